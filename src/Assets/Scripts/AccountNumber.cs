@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public struct AccountNumber
+{
+    public string account;
+    public int number;
+}

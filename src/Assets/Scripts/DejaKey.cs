@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public struct DejaKey
+{
+    public int seed;
+    public int index;
+}

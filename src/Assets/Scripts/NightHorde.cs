@@ -1,0 +1,251 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+/// The ONE hunt. The cold dark is the mod's result; this is what stays afterwards —
+/// it is also the only thing anywhere that SPAWNS monsters (MonsterSync: host-only
+/// spawn).
+[RequireComponent(typeof(MazeFauna))]
+public class NightHorde : MonoBehaviour {
+    /// The hard cap on how many hunters walk the maze at once.
+    [SerializeField] private int most = 60;
+
+    private readonly List<Monster> horde = new List<Monster>();
+
+    private static readonly float[] Joins = { 0f, 0f, 1f, 3f, 5f };
+
+    /// Their own minutes starting when the door shut — never the player's deeper count.
+    private class Hunt {
+        public float startedAt;
+        public float nextSpawn;
+    }
+    private readonly Dictionary<Prey, Hunt> hunts = new Dictionary<Prey, Hunt>();
+    private readonly List<Prey> over = new List<Prey>();
+
+    /// When the local player's hunt began.
+    private static float startedAt;
+
+    public static bool Hunting { get; private set; }
+    public static float Elapsed => Hunting ? Time.time - startedAt : 0f;
+
+    /// The open world's catch across ALL minds — any of them alone is a hunt, and
+    /// the gate (and the colour) follow it.
+    public static bool Holds {
+        get { foreach (var p in Prey.All) if (p.OutAtNight) return true; return false; }
+    }
+
+    [SerializeField] private AudioClip[] wake;
+    [SerializeField] private AudioClip loop;
+    private MazeFauna fauna;
+    private AudioSource bed;
+    private AudioSource call;
+
+    private float hideMessageAt = -1f;
+
+    private void Awake() {
+        fauna = GetComponent<MazeFauna>();
+        bed = Source("HordeBed", loop, true);
+        call = Source("HordeCall", null, false);
+    }
+
+    private void OnDisable() { Hunting = false; }
+
+    private AudioSource Source(string name, AudioClip clip, bool looping) {
+        var go = new GameObject(name);
+        go.transform.SetParent(transform, false);
+        var source = go.AddComponent<AudioSource>();
+        source.clip = clip;
+        source.loop = looping;
+        source.playOnAwake = false;
+        source.spatialBlend = 0f;
+        source.volume = 0f;
+        return source;
+    }
+
+    private void Update() {
+        var health = fauna.Health;
+        var prey = Prey.Local;
+        bool hunt = prey != null && prey.Hunted && fauna.Layout != null;
+        if (hunt && !Hunting) Begin();
+        Hunting = hunt;
+
+        /// The horde is what we hear: the bed the monsters walk over, building
+        /// continuously over six minutes.
+        float minutes = Elapsed / 60f;
+        float target = Hunting ? Mathf.Lerp(0.3f, 0.9f, Mathf.Clamp01(minutes / 6f)) : 0f;
+        bed.volume = Mathf.MoveTowards(bed.volume, target, Time.deltaTime * (Hunting ? 0.1f : 0.25f));
+        if (bed.volume <= 0f && bed.isPlaying) bed.Stop();
+
+        if (hideMessageAt > 0f && Time.time > hideMessageAt) {
+            hideMessageAt = -1f;
+            /// Only hide OUR OWN message — the power cut's space bar stays.
+            if (health != null && health.Alive && ScreenMessage.Instance != null) ScreenMessage.Instance.Hide();
+        }
+
+        Spawn();
+    }
+
+    private void Begin() {
+        startedAt = Time.time;
+        if (loop != null) { bed.volume = 0f; bed.Play(); }
+        if (wake != null && wake.Length > 0) { call.volume = 0.9f; call.PlayOneShot(wake[Random.Range(0, wake.Length)]); }
+        if (ScreenMessage.Instance != null) {
+            ScreenMessage.Instance.Show("ВОРОТА ЗАКРЫЛИСЬ",
+                "Ты остался в Лабиринте на ночь.\nСлышишь? Они уже знают, где ты.", false);
+            hideMessageAt = Time.time + 6f;
+        }
+    }
+
+    /// The host, and only the host — a client's own Update never reaches an Entity.
+    private void Spawn() {
+        if (!MonsterSync.IsHost || fauna.Layout == null) { hunts.Clear(); return; }
+        horde.RemoveAll(m => m == null || m.Dead);
+
+        /// One clock per hunted player, their own minutes. Gone the moment they're
+        /// freed or they left — or the night would still fill a map nobody is in.
+        over.Clear();
+        foreach (var key in hunts.Keys)
+            if (!key.Hunted || !Prey.All.Contains(key)) over.Add(key);
+        foreach (var gone in over) hunts.Remove(gone);
+
+        foreach (var prey in Prey.All) {
+            if (!prey.Hunted) continue;
+            if (!hunts.TryGetValue(prey, out var hunt))
+                hunts[prey] = hunt = new Hunt { startedAt = Time.time, nextSpawn = Time.time + Random.Range(6f, 9f) };
+            if (Time.time < hunt.nextSpawn) continue;
+            float minutes = (Time.time - hunt.startedAt) / 60f;
+
+            /// Faster as it wears on. The pace is the only thing you can put
+            /// distance between, and a room this big has nowhere to walk to.
+            hunt.nextSpawn = Time.time + Mathf.Lerp(16f, 6f, Mathf.Clamp01(minutes / 6f)) * Random.Range(0.8f, 1.2f);
+            if (horde.Count < most) SpawnPack(prey, minutes);
+        }
+    }
+
+    /// Always tonight's. A player's pack spawns on his floor (his corner logic picks
+    /// the actual spot within range); a walker's own hunt (his fear) stays in the open.
+    private void SpawnPack(Prey prey, float minutes) {
+        /// WHICH kind comes next depends on how long he's run: seekers first, then
+        /// sightrings, then the waxers join — ABOVE him, determined by the minute he
+        /// prances. His own level is what raises his share of whatever arrived.
+        float totalWeight = 0f;
+        var weights = new float[5];
+        for (int k = 0; k < 5; k++) {
+            if (minutes < Joins[k]) continue;
+            var s = Monster.For((Monster.Kind)k);
+            weights[k] = s.rarity * (1f + minutes * 0.15f * s.level);
+            totalWeight += weights[k];
+        }
+        float roll = Random.value * totalWeight;
+        int kind = 0;   // a plain maze-dweller is always a first arrival
+        while (kind < 4) { roll -= weights[kind]; if (roll <= 0f) break; kind++; }
+        var stats = Monster.For((Monster.Kind)kind);
+
+        int size = Mathf.Min(
+            2 + Mathf.FloorToInt(minutes * 0.9f) + Random.Range(0, 2),   // a pack, not ones
+            9,                                         // a party — at 11 gens, a corner can be a whole cell of empties
+            most - horde.Count);                        // and nothing past the cap, wherever the wall it spawned from
+
+        /// The deep rarity is sparse: land THREE anywhere and a player gets hunted by
+        /// a swarm of three, and finds none of the others in a whole playthrough.
+        int same = stats.level >= 4 ? Mathf.Min(size, Random.Range(1, 3)) : size;
+
+        var kinds = new List<Monster.Kind>();
+        for (int n = 0; n < size; n++)
+            kinds.Add((Monster.Kind)(n < same ? kind : 0));
+
+        /// Whoever can climb arrives ON the wall — directly above the player, on the
+        /// far side of one, with a close rect to walk down. Their own odds: the
+        /// spider every time, the others more often than not.
+        /// They arrive in ANOTHER room: spawned where the player stands, the
+        /// struck-blind cutoff unglues whatever lands partly outside his disc, and a
+        /// billboard in the open is the whole reason everything else walks.
+        var pack = new Monster.Pack();
+        bool onWall = stats.climbs && (kind == 4 || Random.value < 0.6f);
+        if (!onWall || !FromWall(prey, kinds, pack)) FromCorner(prey, kinds, pack);
+        horde.AddRange(pack.members);
+    }
+
+    /// One flood from his floor, shared by both spawn shapes: a corner can only
+    /// pick a cell inside its range, the wall anywhere — and both choices need his
+    /// distance per cell, not just whether it is some.
+    private Dictionary<Vector2Int, int> Steps(MazeLayout layout, Vector2Int from, int reach, int level = 0) {
+        var step = new Dictionary<Vector2Int, int> { [from] = 0 };
+        var spread = new Queue<Vector2Int>();
+        spread.Enqueue(from);
+        while (spread.Count > 0) {
+            var cell = spread.Dequeue();
+            if (step[cell] >= reach) continue;
+            for (int dir = 0; dir < 4; dir++) {
+                var next = cell + MazeSpace.Step(dir);
+                if (MazeSpace.Open(layout, cell, dir, level) && !step.ContainsKey(next)) {
+                    step[next] = step[cell] + 1;
+                    spread.Enqueue(next);
+                }
+            }
+        }
+        return step;
+    }
+
+    /// The visual horror, and the fresh-death shape — one ring at a time, because
+    /// inventing WHERE from behind the wall is the same trap, only with more corridors.
+    private void FromCorner(Prey prey, List<Monster.Kind> kinds, Monster.Pack pack) {
+        var layout = fauna.Layout;
+        var eyes = prey.Eyes;
+        var at = prey.Position;
+        int level = MazeSpace.LevelOf(layout, at);
+        var drop = Vector3.up * MazeLayout.LevelHeight(level);
+        var step = Steps(layout, MazeSpace.CellAt(layout, at), 7, level);
+
+        /// 2-6 cells away out of the line of sight — but where there's no wall left
+        /// to hold that line, the places DEEP are what put him at his back instead.
+        var sheltered = new List<Vector2Int>();
+        var deep = new List<Vector2Int>();
+        /// Seen from his eyes, aimed a little above the floor of each cell.
+        foreach (var (cell, count) in step) {
+            if (count < 2) continue;
+            var there = MazeSpace.Center(layout, cell) + drop + Vector3.up * 1.2f;
+            if (count <= 6 && Physics.Linecast(eyes, there, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                sheltered.Add(cell);
+            else if (count >= 6) deep.Add(cell);
+        }
+        var pool = sheltered.Count > 0 ? sheltered : deep;
+        if (pool.Count == 0) return;
+        /// Wherever it spawns, it holds no ground — MonsterAI puts it on the navmesh
+        /// of whichever `MazeSpace.LevelOf` it ends up on.
+        var from = MazeSpace.Center(layout, pool[Random.Range(0, pool.Count)]) + drop;
+        foreach (var kind in kinds)
+            fauna.Spawn(kind, from + new Vector3(Random.Range(-2.5f, 2.5f), 0f, Random.Range(-2.5f, 2.5f)),
+                hunting: true, pack: pack, prey: prey);
+    }
+
+    /// On the wall above him. Only from his own floor: a wall above a post-fall
+    /// 2.7 m hole reads as a spawn closet, and an upper floor's walls top out at
+    /// the same 27 m the headroom ceiling caps everything else at.
+    private bool FromWall(Prey prey, List<Monster.Kind> kinds, Monster.Pack pack) {
+        var layout = fauna.Layout;
+        if (MazeSpace.LevelOf(layout, prey.Position) > 0) return false;
+        var step = Steps(layout, MazeSpace.CellAt(layout, prey.Position), 4);
+
+        /// High AND over rooms: a wall over somebody's own floor reads as a closet
+        /// above its spawn, and a 12.5 m outdoor one is just a low curtain.
+        var sheltered = new List<(Vector2Int cell, int face)>();
+        foreach (var (cell, count) in step) {
+            if (count < 1) continue;
+            for (int dir = 0; dir < 4; dir++)
+                if (MazeSpace.FaceHeight(layout, cell, dir) >= 27f)
+                    sheltered.Add((cell, dir));
+        }
+        if (sheltered.Count == 0) return false;
+        var (pick, face) = sheltered[Random.Range(0, sheltered.Count)];
+
+        /// Everybody else keeps the corner logic: out of sight, far arrivals.
+        var otherKinds = new List<Monster.Kind>();
+        foreach (var kind in kinds) {
+            if (!Monster.For(kind).climbs) { otherKinds.Add(kind); continue; }
+            fauna.Spawn(kind, MazeSpace.Center(layout, pick), hunting: true, pack: pack, prey: prey)
+                .StartOnWall(pick, face, Random.Range(-3.2f, 3.2f), Random.Range(16f, 24f));
+        }
+        if (otherKinds.Count > 0) FromCorner(prey, otherKinds, pack);
+        return true;
+    }
+}

@@ -1,0 +1,48 @@
+using UnityEngine;
+
+/// <summary>
+/// Through-walls treatment for all audio sources on this object: muffled and turned down by
+/// how the maze lies between them and the listener; the sources themselves stay where they
+/// are.
+/// </summary>
+public class MazeVoice : MonoBehaviour
+{
+    private AudioSource[] sources;
+    private AudioLowPassFilter filter;
+    private float next;
+
+    /// <summary>
+    /// Component.
+    /// </summary>
+    private void Start()
+    {
+        sources = GetComponents<AudioSource>();
+        filter = GetComponent<AudioLowPassFilter>();
+    }
+
+    /// <summary>
+    /// Component update.
+    /// </summary>
+    private void Update()
+    {
+        if (Time.time < next || sources == null)
+        {
+            return;
+        }
+
+        next = Time.time + 0.2f;
+        MazeAcoustics.Hear(transform.position, out _, out float cutoff, out float gain);
+        if (filter != null)
+        {
+            filter.cutoffFrequency = cutoff;
+        }
+
+        foreach (AudioSource source in sources)
+        {
+            if (source != null)
+            {
+                source.volume = Mathf.Clamp01(0.25f + gain);
+            }
+        }
+    }
+}
