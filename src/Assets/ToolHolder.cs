@@ -565,7 +565,7 @@ public class ToolHolder : MonoBehaviour
             return;
         }
 
-        var surface = playerAudio != null ? playerAudio.SurfaceAt(hit) : PlayerAudio.Surface.Generic;
+        var surface = playerAudio != null ? playerAudio.SurfaceAt(hit) : PlayerAudio.Surface.Dirt;
         var clips = surface switch
         {
             PlayerAudio.Surface.Wood => woodHits,

@@ -32,7 +32,7 @@ public struct HandGrip
             return new HandGrip(gun.position + up * GripRise - dir * GripBack, dir - up * GripSlant,
                 leftHand ? side : -side);
         Vector3 sp = support != null ? support.position : gun.position + dir * 0.25f;
-        if (type == Gun.Class.Breather)
+        if (type == Gun.Class.Sniper)
             return new HandGrip(sp - up * 0.02f, dir - up * 0.90f, side * 0.8f + up * 0.6f);
         return new HandGrip(sp - up * 0.025f, side * 0.75f + dir * 0.55f, up);
     }

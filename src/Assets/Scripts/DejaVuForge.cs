@@ -92,7 +92,7 @@ public class DejaVuForge : MonoBehaviour
             return true;
         }
 
-        if (!field.Forged && field.Stash >= DejaVuField.ForgeAt)
+        if (!field.Forged && field.Stash >= DejaVuField.ForPower)
         {
             field.Forge();
             return true;
@@ -121,7 +121,7 @@ public class DejaVuForge : MonoBehaviour
         // Gather the shards into itself, then form the storm from them.
         forging = 0f;
         folding.Clear();
-        for (int i = 0; i < DejaVuField.ForgeAt && stored.Count > 0; i++)
+        for (int i = 0; i < DejaVuField.ForPower && stored.Count > 0; i++)
         {
             folding.Add(stored[stored.Count - 1]);
             stored.RemoveAt(stored.Count - 1);
@@ -256,8 +256,8 @@ public class DejaVuForge : MonoBehaviour
             else if (field.HasPower) text = k + "оставить вихрь в мастерской";
             else if (field.Forged && field.PowerHolder == 0) text = k + "забрать <color=#F07ACB>вихрь</color>";
             else if (field.Forged) text = "вихрь у " + (network != null ? network.NameOf(field.PowerHolder) ?? "другого игрока" : "другого игрока");
-            else if (field.Stash >= DejaVuField.ForgeAt) text = k + "сплавить " + DejaVuField.ForgeAt + " дежавю в <color=#F07ACB>вихрь</color>";
-            else text = "дежавю в мастерской: " + field.Stash + " из " + DejaVuField.ForgeAt;
+            else if (field.Stash >= DejaVuField.ForPower) text = k + "сплавить " + DejaVuField.ForPower + " дежавю в <color=#F07ACB>вихрь</color>";
+            else text = "дежавю в мастерской: " + field.Stash + " из " + DejaVuField.ForPower;
         }
 
         prompt.gameObject.SetActive(text != null);

@@ -215,7 +215,7 @@ public class NightHorde : MonoBehaviour {
         var from = MazeSpace.Center(layout, pool[Random.Range(0, pool.Count)]) + drop;
         foreach (var kind in kinds)
             fauna.Spawn(kind, from + new Vector3(Random.Range(-2.5f, 2.5f), 0f, Random.Range(-2.5f, 2.5f)),
-                hunting: true, pack: pack, prey: prey);
+                horde: true, pack: pack, quarry: prey);
     }
 
     /// On the wall above him. Only from his own floor: a wall above a post-fall
@@ -242,7 +242,7 @@ public class NightHorde : MonoBehaviour {
         var otherKinds = new List<Monster.Kind>();
         foreach (var kind in kinds) {
             if (!Monster.For(kind).climbs) { otherKinds.Add(kind); continue; }
-            fauna.Spawn(kind, MazeSpace.Center(layout, pick), hunting: true, pack: pack, prey: prey)
+            fauna.Spawn(kind, MazeSpace.Center(layout, pick), horde: true, pack: pack, quarry: prey)
                 .StartOnWall(pick, face, Random.Range(-3.2f, 3.2f), Random.Range(16f, 24f));
         }
         if (otherKinds.Count > 0) FromCorner(prey, otherKinds, pack);

@@ -267,7 +267,7 @@ public class RemoteHero : MonoBehaviour
         if (gun != null && (transform.position - camPos).sqrMagnitude < 30f * 30f)
         {
             var port = GunFx.Node(gun, "Ejector");
-            fx.Eject(port.position, gun.transform.rotation, Vector3.zero, spec.size);
+            fx.Eject(port.position, gun.transform.rotation, Vector3.zero, spec.size, null);
         }
 
         var struck = (GunFx.Struck)what;

@@ -627,7 +627,7 @@ public class Arsenal : MonoBehaviour
         else Fill(longGun);
 
         if (Fx != null && gun != null)
-            Fx.Handle(gun.spec.bolt ? Fx.Clips?.boltCycle : Fx.Clips?.slideRack, null, 0.7f);
+            if (gun.spec.bolt) Fx.Handle(Fx.Clips?.boltCycle, null, 0.7f); else Fx.Handle(Fx.Clips?.slideRack, null, 0.7f);
 
         Save();
     }

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Выбор героя.
+/// </summary>
+public class HeroSelect : MonoBehaviour
+{
+}

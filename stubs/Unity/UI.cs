@@ -1,0 +1,138 @@
+// Stand-in for Unity: ui part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.EventSystems;
+using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
+using UnityEngine.Events;
+using UnityEngine.Networking;
+using UnityEngine.Audio;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using TMPro;
+using Unity.Collections;
+using Unity.Netcode;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace TMPro
+{
+    [Flags] public enum FontStyles
+    {
+        Normal=0,
+        Bold=1,
+        Italic=2,
+    }
+    public enum TextAlignmentOptions
+    {
+        TopLeft=257,
+        Left=4097,
+        Center=514,
+        MidlineLeft=8193,
+        MidlineRight=8196,
+        Bottom=1026,
+    }
+    public partial class TextMeshPro : TMP_Text
+    {
+    }
+    public partial class TextMeshProUGUI : TMP_Text
+    {
+    }
+    public enum TextWrappingModes
+    {
+        NoWrap=0,
+    }
+    public abstract partial class TMP_Asset : ScriptableObject
+    {
+    }
+    public partial class TMP_FontAsset : TMP_Asset
+    {
+    }
+    public partial class TMP_Settings : ScriptableObject
+    {
+        public static TMP_FontAsset defaultFontAsset => throw new NotImplementedException();
+    }
+    public abstract partial class TMP_Text : MaskableGraphic
+    {
+        public virtual string text { get; set; }
+        public float alpha { get; set; }
+        public float fontSize { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextAlignmentOptions alignment { get; set; }
+        public float characterSpacing { get; set; }
+        public TMP_FontAsset font { get; set; }
+        public Color32 outlineColor { get; set; }
+        public float outlineWidth { get; set; }
+        public TextWrappingModes textWrappingMode { get; set; }
+        public bool richText { get; set; }
+    }
+}
+
+namespace UnityEngine
+{
+    public sealed partial class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+    }
+    public sealed partial class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; }
+        public bool interactable { get; set; }
+        public bool blocksRaycasts { get; set; }
+    }
+    public enum RenderMode
+    {
+        ScreenSpaceOverlay=0,
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public abstract partial class UIBehaviour : MonoBehaviour
+    {
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public abstract partial class Graphic : UIBehaviour
+    {
+        public virtual Color color { get; set; }
+        public virtual bool raycastTarget { get; set; }
+        public RectTransform rectTransform => throw new NotImplementedException();
+    }
+    public partial class Image : MaskableGraphic
+    {
+        public Sprite sprite { get; set; }
+        public Image.Type type { get; set; }
+        public Image.FillMethod fillMethod { get; set; }
+        public int fillOrigin { get; set; }
+        public float fillAmount { get; set; }
+        public bool fillClockwise { get; set; }
+        public enum FillMethod
+        {
+            Horizontal=0,
+            Vertical=1,
+            Radial360=4,
+        }
+        public enum Origin360
+        {
+            Top=2,
+        }
+        public enum OriginHorizontal
+        {
+            Left=0,
+        }
+        public enum Type
+        {
+            Filled=3,
+        }
+    }
+    public abstract partial class MaskableGraphic : Graphic
+    {
+    }
+}
