@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Net;
+using System.Text;
 using UnityEngine;
 
 /// <summary>
@@ -6,6 +10,79 @@ using UnityEngine;
 /// </summary>
 public class WorldAdmin : MonoBehaviour
 {
+    WorldServer server;
+    HttpListener listener;
+    // Taken on the listener's thread, carried out in Update: the world is not thread-safe.
+    readonly ConcurrentQueue<HttpListenerContext> requests = new ConcurrentQueue<HttpListenerContext>();
+
+    void Start()
+    {
+        server = GetComponent<WorldServer>();
+        string port = Flag("-admin-port") ?? Environment.GetEnvironmentVariable("ADMIN_PORT");
+        if (string.IsNullOrEmpty(port)) return;
+        listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        Listen();
+        Debug.Log($"[admin] on http://127.0.0.1:{port}/: GET /status, POST /kick?number=N&minutes=M, /pardon?account=A, /save");
+    }
+
+    // The value after a command-line flag, as in `-admin-port 7790`.
+    static string Flag(string name)
+    {
+        string[] args = Environment.GetCommandLineArgs();
+        int at = Array.IndexOf(args, name);
+        return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+    }
+
+    async void Listen()
+    {
+        try
+        {
+            while (true) requests.Enqueue(await listener.GetContextAsync());
+        }
+        catch (Exception) when (!listener.IsListening) { }   // closed with the server
+    }
+
+    void Update()
+    {
+        while (requests.TryDequeue(out HttpListenerContext context))
+        {
+            HttpListenerRequest request = context.Request;
+            (int code, string body) = Answer(request.HttpMethod + " " + request.Url.AbsolutePath,
+                request.QueryString["number"], request.QueryString["minutes"], request.QueryString["account"]);
+            byte[] bytes = Encoding.UTF8.GetBytes(body + "\n");
+            context.Response.StatusCode = code;
+            context.Response.ContentType = body.StartsWith("{") ? "application/json" : "text/plain; charset=utf-8";
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+    }
+
+    (int code, string body) Answer(string command, string number, string minutes, string account)
+    {
+        switch (command)
+        {
+            case "GET /status":
+                var status = new Status();
+                server.Describe(status);
+                return (200, JsonUtility.ToJson(status));
+            case "POST /kick":
+                float.TryParse(minutes, NumberStyles.Float, CultureInfo.InvariantCulture, out float away);
+                return int.TryParse(number, out int n) && server.Kick(n, away)
+                    ? (200, $"player {n} kicked") : (404, $"no player {number} online");
+            case "POST /pardon":
+                return server.Pardon(account ?? "") ? (200, $"{account} pardoned") : (404, $"{account} is not barred");
+            case "POST /save":
+                server.SaveNow();
+                return (200, "saving");
+            default:
+                return (404, "GET /status, POST /kick?number=N&minutes=M, /pardon?account=A, /save");
+        }
+    }
+
+    void OnDestroy() => listener?.Close();
+
     [Serializable]
     public class Status
     {
