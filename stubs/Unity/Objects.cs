@@ -2,61 +2,121 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
 using UnityEngine.Events;
-using UnityEngine.Networking;
-using UnityEngine.Audio;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
-using TMPro;
-using Unity.Collections;
-using Unity.Netcode;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
     public static partial class Application
     {
-        public static bool isPlaying => throw new NotImplementedException();
-        public static bool isEditor => throw new NotImplementedException();
-        public static bool isBatchMode => throw new NotImplementedException();
-        public static string persistentDataPath => throw new NotImplementedException();
-        public static void Quit(int exitCode) => throw new NotImplementedException();
+        internal static volatile bool quit;
+        internal static int exitCode;
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isBatchMode { get; internal set; }
+        public static string persistentDataPath => Directory.CreateDirectory(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Glade")).FullName;
+        public static void Quit(int exitCode) { Application.exitCode = exitCode; quit = true; }
         public static event Action quitting;
+        internal static void Quitting() => quitting?.Invoke();
+        internal static void Reset() { quit = false; exitCode = 0; quitting = null; isBatchMode = false; }
     }
     public partial class AsyncOperation : YieldInstruction
     {
+        /// <summary>Whether a coroutine that yields this may go on; a subclass says when its work is done.</summary>
+        internal virtual bool isDone => true;
     }
     public partial class Behaviour : Component
     {
-        public bool enabled { get; set; }
-        public bool isActiveAndEnabled => throw new NotImplementedException();
+        internal bool on = true, awoken, live, started;
+        internal int order;
+        public bool enabled
+        {
+            get => on;
+            set
+            {
+                if (on == value) return;
+                on = value;
+                if (!awoken || !gameObject.activeInHierarchy) return;
+                if (value) Host.Enable(this);
+                else Host.Disable(this, false);
+            }
+        }
+        public bool isActiveAndEnabled => live;
     }
     public partial class Component : Object
     {
-        public Transform transform => throw new NotImplementedException();
-        public GameObject gameObject => throw new NotImplementedException();
-        public T GetComponent<T>() => throw new NotImplementedException();
-        public bool TryGetComponent<T>(out T component) => throw new NotImplementedException();
-        public T GetComponentInChildren<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => throw new NotImplementedException();
-        public T GetComponentInParent<T>() => throw new NotImplementedException();
-        public T[] GetComponents<T>() => throw new NotImplementedException();
-        public bool CompareTag(string tag) => throw new NotImplementedException();
+        internal GameObject go;
+        public Transform transform => go.tr;
+        public GameObject gameObject => go;
+        public T GetComponent<T>() => go.GetComponent<T>();
+        public bool TryGetComponent<T>(out T component) => (component = go.GetComponent<T>()) != null;
+        public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>()
+        {
+            for (var t = go.tr; t is not null; t = t.above)
+                if (t.go.activeInHierarchy && t.go.GetComponent<T>() is T found) return found;
+            return default;
+        }
+        public T[] GetComponents<T>() => go.components.OfType<T>().ToArray();
+        public bool CompareTag(string tag) => go.tag == tag;
     }
+    /// <summary>A running coroutine: its stack of nested routines and what it waits for.</summary>
     public sealed partial class Coroutine : YieldInstruction
     {
+        readonly Stack<IEnumerator> stack = new();
+        internal readonly MonoBehaviour owner;
+        internal bool done;
+        object wait;
+        double due;
+        int frame;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            this.owner = owner;
+            stack.Push(routine);
+            Step();
+        }
+
+        /// <summary>Whether it goes on in this pass: after Update for a frame's wait, before FixedUpdate for the rest.</summary>
+        internal bool Ready(bool afterUpdate) => wait switch
+        {
+            WaitForSeconds => !afterUpdate && Time.now >= due,
+            AsyncOperation operation => !afterUpdate && operation.isDone,
+            Coroutine other => !afterUpdate && other.done,
+            _ => afterUpdate && frame < Time.frame,
+        };
+
+        internal void Step()
+        {
+            try
+            {
+                while (stack.Count > 0)
+                {
+                    var top = stack.Peek();
+                    if (!top.MoveNext()) { stack.Pop(); continue; }
+                    if (top.Current is IEnumerator nested) { stack.Push(nested); continue; }
+                    wait = top.Current;
+                    frame = Time.frame;
+                    if (wait is WaitForSeconds seconds) due = Time.now + seconds.seconds;
+                    return;
+                }
+            }
+            catch (Exception e) { Debug.LogError(e); }
+            done = true;
+        }
     }
     public static partial class Cursor
     {
         public static CursorLockMode lockState { get; set; }
-        public static bool visible { get; set; }
+        public static bool visible { get; set; } = true;
     }
     public enum CursorLockMode
     {
@@ -65,32 +125,105 @@ namespace UnityEngine
     }
     public static partial class Debug
     {
-        public static void Log(object message) => throw new NotImplementedException();
-        public static void LogWarning(object message) => throw new NotImplementedException();
-        public static void LogError(object message) => throw new NotImplementedException();
+        public static void Log(object message) => Console.Out.WriteLine(message);
+        public static void LogWarning(object message) => Console.Error.WriteLine(message);
+        public static void LogError(object message) => Console.Error.WriteLine(message);
     }
     public partial class DefaultExecutionOrder : Attribute
     {
-        public DefaultExecutionOrder(int order) { }
+        internal readonly int order;
+        public DefaultExecutionOrder(int order) { this.order = order; }
     }
     public sealed partial class ExecuteAlways : Attribute
     {
     }
     public sealed partial class GameObject : Object
     {
-        public GameObject(string name) { }
-        public GameObject(string name, params Type[] components) { }
-        public Transform transform => throw new NotImplementedException();
-        public GameObject gameObject => throw new NotImplementedException();
+        internal readonly List<Component> components = new();
+        internal Transform tr;
+        internal bool self = true, kept;
+        internal string tag = "Untagged";
+
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            tr = (Transform)Attach(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
+            Host.roots.Add(tr);
+            foreach (var type in components) AddComponent(type);
+        }
+        public Transform transform => tr;
+        public GameObject gameObject => this;
         public int layer { get; set; }
-        public bool activeSelf => throw new NotImplementedException();
-        public void SetActive(bool value) => throw new NotImplementedException();
-        public T AddComponent<T>() where T : Component => throw new NotImplementedException();
-        public T GetComponent<T>() => throw new NotImplementedException();
-        public T GetComponentInChildren<T>() => throw new NotImplementedException();
-        public T GetComponentInChildren<T>(bool includeInactive) => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>() => throw new NotImplementedException();
-        public static GameObject CreatePrimitive(PrimitiveType type) => throw new NotImplementedException();
+        public bool activeSelf => self;
+        internal bool activeInHierarchy => self && (tr.above is null || tr.above.go.activeInHierarchy);
+        public void SetActive(bool value)
+        {
+            if (self == value) return;
+            bool was = activeInHierarchy;
+            self = value;
+            Host.Activation(this, was);
+        }
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        internal Component AddComponent(Type type)
+        {
+            if (typeof(Transform).IsAssignableFrom(type))
+                return type == typeof(RectTransform) && tr is not RectTransform ? tr.ToRect() : tr;
+            foreach (RequireComponent need in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (!components.Any(need.type.IsInstanceOfType)) AddComponent(need.type);
+            var added = Attach(type);
+            if (added is Behaviour behaviour && activeInHierarchy) Host.Wake(behaviour);
+            return added;
+        }
+        /// <summary>Puts a new component of the type on the object, without its messages.</summary>
+        internal Component Attach(Type type)
+        {
+            var added = (Component)Activator.CreateInstance(type, true);
+            added.go = this;
+            components.Add(added);
+            if (added is Behaviour behaviour) Host.Register(behaviour);
+            return added;
+        }
+        public T GetComponent<T>()
+        {
+            foreach (var c in components) if (c is T found) return found;
+            return default;
+        }
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.components).OfType<T>().FirstOrDefault();
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        internal T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.components).OfType<T>().ToArray();
+        /// <summary>The object and its descendants depth first, leaving out inactive ones unless asked.</summary>
+        internal IEnumerable<GameObject> Tree(bool includeInactive) => includeInactive || activeInHierarchy ? Branch(includeInactive) : Enumerable.Empty<GameObject>();
+        /// <summary>The object and its descendants depth first, skipping those set inactive themselves (and theirs) unless all.</summary>
+        internal List<GameObject> Branch(bool all)
+        {
+            var found = new List<GameObject>();
+            void Walk(GameObject g)
+            {
+                found.Add(g);
+                foreach (var child in g.tr.children) if (all || child.go.self) Walk(child.go);
+            }
+            Walk(this);
+            return found;
+        }
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var made = new GameObject(type.ToString());
+            var size = type == PrimitiveType.Capsule ? new Vector3(1, 2, 1) : new Vector3(1, 1, 1);
+            made.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(new Vector3(0, 0, 0), size) };
+            made.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Sphere) made.AddComponent<SphereCollider>().radius = 0.5f;
+            else if (type == PrimitiveType.Cube) made.AddComponent<BoxCollider>().size = size;
+            else
+            {
+                var capsule = made.AddComponent<CapsuleCollider>();
+                capsule.radius = 0.5f;
+                capsule.height = 2;
+                capsule.direction = 1;
+            }
+            return made;
+        }
     }
     public partial class HeaderAttribute : PropertyAttribute
     {
@@ -103,22 +236,133 @@ namespace UnityEngine
     }
     public partial class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(IEnumerator routine) => throw new NotImplementedException();
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (!go.activeInHierarchy)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
+                return null;
+            }
+            var started = new Coroutine(this, routine);
+            Host.routines.Add(started);
+            return started;
+        }
     }
     public partial class Object
     {
-        public string name { get; set; }
+        internal bool destroyed;
+        string title;
+        public string name
+        {
+            get => this is Component c ? c.go.name : title;
+            set { if (this is Component c) c.go.name = value; else title = value; }
+        }
         public HideFlags hideFlags { get; set; }
-        public static void Destroy(Object obj) => throw new NotImplementedException();
-        public static void Destroy(Object obj, float t) => throw new NotImplementedException();
-        public static void DestroyImmediate(Object obj) => throw new NotImplementedException();
-        public static void DontDestroyOnLoad(Object target) => throw new NotImplementedException();
-        public static T FindAnyObjectByType<T>() where T : Object => throw new NotImplementedException();
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => throw new NotImplementedException();
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => throw new NotImplementedException();
-        public static implicit operator bool(Object exists) => throw new NotImplementedException();
-        public static bool operator ==(Object x, Object y) => throw new NotImplementedException();
-        public static bool operator !=(Object x, Object y) => throw new NotImplementedException();
+        public override string ToString() => $"{name} ({GetType().FullName})";
+        public static void Destroy(Object obj) => Destroy(obj, 0);
+        public static void Destroy(Object obj, float t) => Host.doomed.Add((obj, Time.now + t));
+        public static void DestroyImmediate(Object obj) => Host.DestroyNow(obj);
+        public static void DontDestroyOnLoad(Object target) => (target is Component c ? c.go : (GameObject)target).kept = true;
+        public static T FindAnyObjectByType<T>() where T : Object
+        {
+            foreach (var root in Host.roots)
+                foreach (var g in root.go.Tree(false))
+                {
+                    if (g is T self) return self;
+                    foreach (var c in g.components) if (c is T found) return found;
+                }
+            return null;
+        }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        {
+            var source = original is Component c ? c.go : original as GameObject;
+            if (source is null)
+            {
+                var copy = (T)original.MemberwiseClone();
+                copy.name = original.name + "(Clone)";
+                return copy;
+            }
+            var map = new Dictionary<Object, Object>();
+            var clone = Copy(source, null, map);
+            clone.name = source.name + "(Clone)";
+            foreach (var (from, to) in map) if (from is Component && from is not Transform) CopyFields(from, to, map);
+            clone.tr.SetParent(parent, false);
+            if (worldPositionStays)
+            {
+                clone.tr.SetPositionAndRotation(source.tr.position, source.tr.rotation);
+                clone.tr.localScale = parent is null ? source.tr.lossyScale : Transform.Div(source.tr.lossyScale, parent.lossyScale);
+            }
+            clone.self = source.self;
+            Host.Activation(clone, false);
+            return (T)map[original];
+        }
+
+        /// <summary>Builds the copy of one object and its children, inactive at the root, with its components' types only.</summary>
+        static GameObject Copy(GameObject from, Transform parent, Dictionary<Object, Object> map)
+        {
+            var to = new GameObject(from.name, from.tr is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
+            to.self = parent is not null && from.self;
+            to.layer = from.layer;
+            to.tag = from.tag;
+            to.hideFlags = from.hideFlags;
+            map[from] = to;
+            map[from.tr] = to.tr;
+            to.tr.SetParent(parent, false);
+            to.tr.CopyPose(from.tr);
+            foreach (var c in from.components)
+                if (c is not Transform) map[c] = to.Attach(c.GetType());
+            foreach (var child in from.tr.children) Copy(child.go, to.tr, map);
+            return to;
+        }
+
+        /// <summary>Copies what the engine would: an engine component's state, a script's serialized fields, references into the copied tree turned to the copies.</summary>
+        static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+        {
+            if (from is Behaviour b) ((Behaviour)to).on = b.on;
+            for (var t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (t.Assembly == typeof(Object).Assembly || Serialized(f))
+                        f.SetValue(to, Dup(f.GetValue(from), map));
+        }
+
+        static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsNotSerialized
+            && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType);
+
+        static bool Serializable(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
+            || t.Assembly == typeof(Object).Assembly
+            || t.IsArray && t.GetArrayRank() == 1 && Serializable(t.GetElementType())
+            || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Serializable(t.GetGenericArguments()[0])
+            || t.IsSerializable && !t.IsGenericType && !typeof(Delegate).IsAssignableFrom(t) && t.Assembly != typeof(object).Assembly;
+
+        static object Dup(object value, Dictionary<Object, Object> map)
+        {
+            switch (value)
+            {
+                case Object o:
+                    return map.TryGetValue(o, out var copy) ? copy : o;
+                case Array a when a.Rank == 1:
+                    var array = (Array)a.Clone();
+                    for (int i = 0; i < array.Length; i++) array.SetValue(Dup(a.GetValue(i), map), i);
+                    return array;
+                case IList list when list.GetType().IsGenericType && list.GetType().GetGenericTypeDefinition() == typeof(List<>):
+                    var items = (IList)Activator.CreateInstance(list.GetType());
+                    foreach (var item in list) items.Add(Dup(item, map));
+                    return items;
+                case not null when value.GetType() is { IsClass: true, IsSerializable: true } t && value is not string && value is not Delegate
+                        && t.Assembly != typeof(object).Assembly && t.Assembly != typeof(Object).Assembly:
+                    var made = Activator.CreateInstance(t, true);
+                    CopyFields(value, made, map);
+                    return made;
+                default:
+                    return value;
+            }
+        }
+
+        static bool Alive(Object o) => o is not null && !o.destroyed;
+        public static implicit operator bool(Object exists) => Alive(exists);
+        public static bool operator ==(Object x, Object y) => Alive(x) || Alive(y) ? ReferenceEquals(x, y) : true;
+        public static bool operator !=(Object x, Object y) => !(x == y);
     }
     public enum PrimitiveType
     {
@@ -133,23 +377,15 @@ namespace UnityEngine
     {
         public RangeAttribute(float min, float max) { }
     }
-    public sealed partial class RectTransform : Transform
-    {
-        public Vector2 anchorMin { get; set; }
-        public Vector2 anchorMax { get; set; }
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; }
-        public Vector2 pivot { get; set; }
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
-    }
     public sealed partial class RequireComponent : Attribute
     {
-        public RequireComponent(Type requiredComponent) { }
+        internal readonly Type type;
+        public RequireComponent(Type requiredComponent) { type = requiredComponent; }
     }
     public static partial class Resources
     {
-        public static T Load<T>(string path) where T : Object => throw new NotImplementedException();
+        /// <summary>No assets are shipped with the stand-in, so nothing is found.</summary>
+        public static T Load<T>(string path) where T : Object => null;
     }
     public enum RuntimeInitializeLoadType
     {
@@ -161,8 +397,8 @@ namespace UnityEngine
     }
     public static partial class Screen
     {
-        public static int width => throw new NotImplementedException();
-        public static int height => throw new NotImplementedException();
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
     }
     public partial class ScriptableObject : Object
     {
@@ -172,12 +408,15 @@ namespace UnityEngine
     }
     public static partial class Time
     {
-        public static float time => throw new NotImplementedException();
-        public static float deltaTime => throw new NotImplementedException();
-        public static float unscaledTime => throw new NotImplementedException();
-        public static float unscaledDeltaTime => throw new NotImplementedException();
-        public static float realtimeSinceStartup => throw new NotImplementedException();
-        public static double realtimeSinceStartupAsDouble => throw new NotImplementedException();
+        internal static double now;
+        internal static int frame;
+        internal static Stopwatch clock = Stopwatch.StartNew();
+        public static float time => (float)now;
+        public static float deltaTime { get; internal set; }
+        public static float unscaledTime => (float)now;
+        public static float unscaledDeltaTime => deltaTime;
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
     }
     public partial class TooltipAttribute : PropertyAttribute
     {
@@ -186,39 +425,10 @@ namespace UnityEngine
     public partial class TrackedReference
     {
     }
-    public partial class Transform : Component, System.Collections.IEnumerable
-    {
-        public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
-        public Quaternion rotation { get; set; }
-        public Quaternion localRotation { get; set; }
-        public Vector3 eulerAngles { get; set; }
-        public Vector3 localScale { get; set; }
-        public Vector3 lossyScale => throw new NotImplementedException();
-        public Vector3 forward { get; set; }
-        public Vector3 right { get; set; }
-        public Vector3 up { get; set; }
-        public Transform parent { get; set; }
-        public Transform GetChild(int index) => throw new NotImplementedException();
-        public Transform Find(string n) => throw new NotImplementedException();
-        public void SetParent(Transform parent, bool worldPositionStays) => throw new NotImplementedException();
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) => throw new NotImplementedException();
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) => throw new NotImplementedException();
-        public Vector3 TransformPoint(Vector3 position) => throw new NotImplementedException();
-        public Vector3 InverseTransformPoint(Vector3 position) => throw new NotImplementedException();
-        public Vector3 TransformDirection(Vector3 direction) => throw new NotImplementedException();
-        public Vector3 InverseTransformDirection(Vector3 direction) => throw new NotImplementedException();
-        public Vector3 TransformVector(Vector3 vector) => throw new NotImplementedException();
-        public int GetSiblingIndex() => throw new NotImplementedException();
-        public void SetSiblingIndex(int index) => throw new NotImplementedException();
-        public bool IsChildOf(Transform parent) => throw new NotImplementedException();
-        public Matrix4x4 localToWorldMatrix => throw new NotImplementedException();
-        public void Rotate(float xAngle, float yAngle, float zAngle) => throw new NotImplementedException();
-        public IEnumerator GetEnumerator() => throw new NotImplementedException();
-    }
     public sealed partial class WaitForSeconds : YieldInstruction
     {
-        public WaitForSeconds(float seconds) { }
+        internal readonly float seconds;
+        public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public partial class YieldInstruction
     {
@@ -237,10 +447,12 @@ namespace UnityEngine.SceneManagement
     }
     public partial struct Scene
     {
-        public GameObject[] GetRootGameObjects() => throw new NotImplementedException();
+        public GameObject[] GetRootGameObjects() => Host.roots.Where(t => !t.go.kept).Select(t => t.go).ToArray();
     }
     public static partial class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        internal static void Loaded() => sceneLoaded?.Invoke(default, default);
+        internal static void Reset() => sceneLoaded = null;
     }
 }
