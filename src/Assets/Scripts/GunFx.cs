@@ -50,7 +50,7 @@ public class GunFx : MonoBehaviour
     private const int Tracers = 24;
     private const int Lights = 3;
     private const float TracerSpeed = 420f;
-    private const float ShellLife = 8f;
+    public const float ShellLife = 8f;
 
     private ParticleSystem flash;
     private ParticleSystem fire;
