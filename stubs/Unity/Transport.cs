@@ -78,9 +78,10 @@ namespace Unity.Netcode.Transports.UTP
             var current = session = new Session { Socket = listener };
             Run(() =>
             {
-                for (ulong id = 1; ; id++)
+                for (ulong next = 1; ; next++)
                 {
-                    current.Open(id, listener.Accept());
+                    var (id, socket) = (next, listener.Accept());
+                    Run(() => current.Serve(id, socket));
                 }
             });
             return true;
@@ -102,7 +103,7 @@ namespace Unity.Netcode.Transports.UTP
                     current.Events.Enqueue((0, null, Now));
                     return;
                 }
-                current.Open(0, socket);
+                current.Serve(0, socket);
             });
             return true;
         }
@@ -178,24 +179,21 @@ namespace Unity.Netcode.Transports.UTP
             public Socket Socket;
             volatile bool stopped;
 
-            public void Open(ulong id, Socket socket)
+            // A connection's own thread: it tells of the connection, pings at once, then reads until it is closed.
+            public void Serve(ulong id, Socket socket)
             {
-                socket.NoDelay = true;
-                var link = new Link { Id = id, Socket = socket, Stream = new NetworkStream(socket, true) };
+                var link = new Link { Id = id, Socket = socket };
                 Links[id] = link;
                 if (stopped)
                 {
                     socket.Close();
                 }
                 Events.Enqueue((id, Array.Empty<byte>(), Now));
-                link.Write(Ping, BitConverter.GetBytes(Now));
-                Run(() => Read(link));
-            }
-
-            void Read(Link link)
-            {
                 try
                 {
+                    socket.NoDelay = true;
+                    link.Stream = new NetworkStream(socket, true);
+                    link.Write(Ping, BitConverter.GetBytes(Now));
                     var head = new byte[4];
                     while (true)
                     {
