@@ -54,6 +54,21 @@ public class EngineObjectsTests
     }
 
     [Fact]
+    public void SetParentKeepsTheWorldPose()
+    {
+        Host.Reset();
+        var parent = new GameObject("parent").transform;
+        parent.SetPositionAndRotation(new Vector3(1, 2, 3), Quaternion.Euler(0, 90, 0));
+        parent.localScale = new Vector3(2, 2, 2);
+        var child = new GameObject("child").transform;
+        child.position = new Vector3(5, 0, 0);
+        child.SetParent(parent, true);
+        Assert.Equal(0, Vector3.Distance(new Vector3(5, 0, 0), child.position), 4);
+        Assert.Equal(0, Vector3.Distance(new Vector3(1.5f, -1, 2), child.localPosition), 4);
+        Assert.Same(child, parent.Find("child"));
+    }
+
+    [Fact]
     public void InstantiateCopiesTheTreeWithReferencesToTheCopies()
     {
         Host.Reset();

@@ -95,7 +95,7 @@ namespace UnityEngine
             for (var t = this; t is not null; t = t.above) if (ReferenceEquals(t, parent)) return true;
             return false;
         }
-        public Matrix4x4 localToWorldMatrix => throw new NotImplementedException();
+        public Matrix4x4 localToWorldMatrix => above is null ? Matrix4x4.TRS(lp, lr, ls) : above.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls);
         public void Rotate(float xAngle, float yAngle, float zAngle) => lr *= Quaternion.Euler(xAngle, yAngle, zAngle);
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
