@@ -96,7 +96,7 @@ namespace UnityEngine
 
         static void Stop(PosixSignalContext context)
         {
-            context.Cancel = true;
+            context.Cancel = !Application.quit; // a second signal ends the process at once
             Application.Quit(0);
         }
 

@@ -316,24 +316,22 @@ namespace UnityEngine
             return to;
         }
 
-        /// <summary>Copies what the engine would: an engine component's state, a script's serialized fields, references into the copied tree turned to the copies.</summary>
+        /// <summary>Copies what the engine would: an engine component's state, a script's serialized fields (public or [SerializeField]), references into the copied tree turned to the copies.</summary>
         static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             if (from is Behaviour b) ((Behaviour)to).on = b.on;
             for (var t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (t.Assembly == typeof(Object).Assembly || Serialized(f))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && Serializable(f.FieldType)
+                        && (t.Assembly == typeof(Object).Assembly || f.IsPublic || f.IsDefined(typeof(SerializeField))))
                         f.SetValue(to, Dup(f.GetValue(from), map));
         }
-
-        static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsNotSerialized
-            && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType);
 
         static bool Serializable(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
             || t.Assembly == typeof(Object).Assembly
             || t.IsArray && t.GetArrayRank() == 1 && Serializable(t.GetElementType())
             || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Serializable(t.GetGenericArguments()[0])
-            || t.IsSerializable && !t.IsGenericType && !typeof(Delegate).IsAssignableFrom(t) && t.Assembly != typeof(object).Assembly;
+            || t.IsDefined(typeof(SerializableAttribute)) && !t.IsGenericType && !typeof(Delegate).IsAssignableFrom(t) && t.Assembly != typeof(object).Assembly;
 
         static object Dup(object value, Dictionary<Object, Object> map)
         {
@@ -349,7 +347,7 @@ namespace UnityEngine
                     var items = (IList)Activator.CreateInstance(list.GetType());
                     foreach (var item in list) items.Add(Dup(item, map));
                     return items;
-                case not null when value.GetType() is { IsClass: true, IsSerializable: true } t && value is not string && value is not Delegate
+                case not null when value.GetType() is { IsClass: true } t && t.IsDefined(typeof(SerializableAttribute)) && value is not string && value is not Delegate
                         && t.Assembly != typeof(object).Assembly && t.Assembly != typeof(Object).Assembly:
                     var made = Activator.CreateInstance(t, true);
                     CopyFields(value, made, map);
