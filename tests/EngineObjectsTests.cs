@@ -102,4 +102,14 @@ public class EngineObjectsTests
         for (int i = 0; i < 4; i++) Host.Frame(0.1f);
         Assert.Equal(new[] { "after 0.3" }, log);
     }
+
+    [Fact]
+    public void StartSetsTheFlagsAndRunsTheGamesInitializers()
+    {
+        Host.Reset();
+        Monster.All.Add(null);
+        Host.Start("-batchmode");
+        Assert.True(Application.isBatchMode);
+        Assert.Empty(Monster.All);
+    }
 }

@@ -20,14 +20,11 @@ namespace UnityEngine
         internal static readonly List<Coroutine> routines = new();
         /// <summary>Objects that Destroy was asked for, with the game time they go at.</summary>
         internal static readonly List<(Object obj, double at)> doomed = new();
-        /// <summary>The command line the engine was started with.</summary>
-        internal static string[] args = Array.Empty<string>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new();
 
         /// <summary>Starts the engine with the command line (Application's flags), then calls the [RuntimeInitializeOnLoadMethod] methods.</summary>
         public static void Start(params string[] args)
         {
-            Host.args = args;
             Application.isBatchMode = args.Contains("-batchmode");
             Assembly.Load("Assembly-CSharp");
             var methods = AppDomain.CurrentDomain.GetAssemblies()
@@ -108,7 +105,6 @@ namespace UnityEngine
             scripts.Clear();
             routines.Clear();
             doomed.Clear();
-            args = Array.Empty<string>();
             Application.Reset();
             SceneManager.Reset();
             Time.now = Time.frame = 0;
