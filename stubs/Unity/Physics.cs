@@ -1,44 +1,74 @@
 // Stand-in for Unity: physics part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Colliders are tested by their world bounds (axis-aligned boxes, spheres as spheres); bodies move box against box.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
-using UnityEngine.Events;
-using UnityEngine.Networking;
-using UnityEngine.Audio;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
-using TMPro;
-using Unity.Collections;
-using Unity.Netcode;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+using System.Linq;
 
 namespace UnityEngine
 {
     public sealed partial class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; }
+        Vector3 m_Center, m_Size = Vector3.one;
+        bool m_Fitted;
+        public Vector3 center { get { Fit(); return m_Center; } set { Fit(); m_Center = value; } }
+        public Vector3 size { get { Fit(); return m_Size; } set { Fit(); m_Size = value; } }
+
+        /// <summary>A new box takes the bounds of the mesh beside it, as Unity's does when added.</summary>
+        void Fit()
+        {
+            if (m_Fitted) return;
+            m_Fitted = true;
+            if (TryGetComponent(out MeshFilter filter) && filter.sharedMesh != null)
+            {
+                m_Center = filter.sharedMesh.bounds.center;
+                m_Size = filter.sharedMesh.bounds.size;
+            }
+        }
+
+        internal override Bounds World() => Box(center, size);
     }
     public sealed partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
-        public float radius { get; set; }
-        public float height { get; set; }
-        public int direction { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+
+        internal override Bounds World()
+        {
+            float d = 2f * radius, h = Math.Max(height, d);
+            return Box(center, new Vector3(direction == 0 ? h : d, direction == 1 ? h : d, direction == 2 ? h : d));
+        }
     }
+    /// <summary>An upright capsule (radius 0.5, step offset 0.3, as Unity's defaults) moved only by Move.</summary>
     public partial class CharacterController : Collider
     {
-        public CollisionFlags Move(Vector3 motion) => throw new NotImplementedException();
-        public bool isGrounded => throw new NotImplementedException();
-        public Vector3 velocity => throw new NotImplementedException();
+        const float Radius = 0.5f, StepOffset = 0.3f;
+        bool m_Grounded;
+        Vector3 m_Velocity;
+
+        /// <summary>Moves the body until it meets a collider: floors within the step offset are stood on, walls stop it.</summary>
+        public CollisionFlags Move(Vector3 motion)
+        {
+            if (!Live) return 0;
+            var flags = Physics.Sweep(Collider.Scene(), World(), c => c == this || ignored.Contains(c), motion, StepOffset, out var moved, null);
+            transform.position += moved;
+            m_Grounded = (flags & Physics.Below) != 0;
+            m_Velocity = Time.deltaTime > 0f ? moved / Time.deltaTime : Vector3.zero;
+            return flags;
+        }
+
+        public bool isGrounded => m_Grounded;
+        public Vector3 velocity => m_Velocity;
         public Vector3 center { get; set; }
-        public float height { get; set; }
+        public float height { get; set; } = 2f;
+
+        internal override Bounds World()
+        {
+            var s = transform.lossyScale;
+            float d = 2f * Radius * Math.Max(Math.Abs(s.x), Math.Abs(s.z));
+            return new Bounds(transform.TransformPoint(center), new Vector3(d, Math.Max(height * Math.Abs(s.y), d), d));
+        }
     }
     public partial class CharacterJoint : Joint
     {
@@ -53,18 +83,60 @@ namespace UnityEngine
     }
     public partial class Collider : Component
     {
-        public bool enabled { get; set; }
-        public Rigidbody attachedRigidbody => throw new NotImplementedException();
+        /// <summary>Every collider made; the destroyed ones drop out as the scene is read.</summary>
+        static readonly List<Collider> all = new List<Collider>();
+        internal readonly HashSet<Collider> ignored = new HashSet<Collider>();
+
+        public Collider() { all.Add(this); }
+
+        public bool enabled { get; set; } = true;
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public bool isTrigger { get; set; }
-        public Bounds bounds => throw new NotImplementedException();
+        public Bounds bounds => World();
         public PhysicsMaterial sharedMaterial { get; set; }
+
+        /// <summary>The shape's box in world space; a collider with no shape of its own has an empty one.</summary>
+        internal virtual Bounds World() => new Bounds(transform.position, Vector3.zero);
+
+        /// <summary>The world box around a local box (center, size) carried through the transform.</summary>
+        internal Bounds Box(Vector3 center, Vector3 size)
+        {
+            var t = transform;
+            Vector3 Arm(float x, float y, float z)
+            {
+                var v = t.TransformVector(new Vector3(x, y, z));
+                return new Vector3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
+            }
+            return new Bounds(t.TransformPoint(center), Arm(size.x, 0f, 0f) + Arm(0f, size.y, 0f) + Arm(0f, 0f, size.z));
+        }
+
+        /// <summary>Not destroyed, switched on, on an object active in the hierarchy.</summary>
+        internal bool Live => this != null && enabled && Physics.Active(gameObject);
+
+        /// <summary>The colliders physics sees now, with their world boxes.</summary>
+        internal static List<(Collider c, Bounds b)> Scene()
+        {
+            all.RemoveAll(c => c == null);
+            return all.Where(c => c.Live).Select(c => (c, b: c.World())).Where(s => s.b.size != Vector3.zero).ToList();
+        }
     }
     public partial class Collision
     {
-        public Collider collider => throw new NotImplementedException();
-        public Vector3 relativeVelocity => throw new NotImplementedException();
-        public int contactCount => throw new NotImplementedException();
-        public ContactPoint GetContact(int index) => throw new NotImplementedException();
+        readonly Collider m_Collider;
+        readonly Vector3 m_Relative;
+        readonly ContactPoint m_Contact;
+
+        internal Collision(Collider collider, Vector3 relativeVelocity, ContactPoint contact)
+        {
+            m_Collider = collider;
+            m_Relative = relativeVelocity;
+            m_Contact = contact;
+        }
+
+        public Collider collider => m_Collider;
+        public Vector3 relativeVelocity => m_Relative;
+        public int contactCount => 1;
+        public ContactPoint GetContact(int index) => index == 0 ? m_Contact : throw new ArgumentOutOfRangeException(nameof(index));
     }
     public enum CollisionDetectionMode
     {
@@ -76,9 +148,16 @@ namespace UnityEngine
     }
     public partial struct ContactPoint
     {
-        public Vector3 point => throw new NotImplementedException();
-        public Vector3 normal => throw new NotImplementedException();
-        public Collider thisCollider => throw new NotImplementedException();
+        internal ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider)
+        {
+            this.point = point;
+            this.normal = normal;
+            this.thisCollider = thisCollider;
+        }
+
+        public Vector3 point { get; }
+        public Vector3 normal { get; }
+        public Collider thisCollider { get; }
     }
     public enum ForceMode
     {
@@ -95,26 +174,291 @@ namespace UnityEngine
     public sealed partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
+
+        internal override Bounds World() => sharedMesh == null ? base.World() : Box(sharedMesh.bounds.center, sharedMesh.bounds.size);
     }
     public static partial class Physics
     {
+        internal const CollisionFlags Sides = (CollisionFlags)1, Below = (CollisionFlags)4;
+        const float Skin = 1e-3f;
+        static readonly Vector3 Gravity = new Vector3(0f, -9.81f, 0f);
+        /// <summary>(trigger, body) pairs that overlapped at the last step.</summary>
+        static HashSet<(Collider, Collider)> inside = new HashSet<(Collider, Collider)>();
+
         /// <summary>Moves the bodies and raises trigger and collision messages; the frame loop calls it after FixedUpdate.</summary>
-        internal static void Step(float deltaTime) { }
+        internal static void Step(float deltaTime)
+        {
+            Rigidbody.all.RemoveAll(r => r == null);
+            foreach (var body in Rigidbody.all.ToList())
+            {
+                if (!body.isKinematic && Active(body.gameObject)) Integrate(body, deltaTime);
+                body.m_Accel = body.m_Push = Vector3.zero;
+            }
+
+            var scene = Collider.Scene();
+            var now = new HashSet<(Collider, Collider)>();
+            var bodies = scene.Where(s => s.c is CharacterController || s.c.attachedRigidbody != null).ToList();
+            foreach (var t in scene.Where(s => s.c.isTrigger))
+            {
+                foreach (var m in bodies)
+                {
+                    if (m.c != t.c && (m.c.attachedRigidbody == null || m.c.attachedRigidbody != t.c.attachedRigidbody)
+                        && !now.Contains((m.c, t.c)) && Touch(t.b, m.b))
+                        now.Add((t.c, m.c));
+                }
+            }
+            var before = inside;
+            inside = now;
+            foreach (var (t, m) in now.Where(p => !before.Contains(p)).ToList()) Meet("OnTriggerEnter", t, m);
+            foreach (var (t, m) in before.Where(p => !now.Contains(p) && p.Item1.Live && p.Item2.Live).ToList()) Meet("OnTriggerExit", t, m);
+        }
+
+        /// <summary>Gravity, forces and damping, then the move box against box: what it meets stops it (or bounces it) along
+        /// the normal, a floor rubs it to rest, and a collider newly met hears OnCollisionEnter as the body does.</summary>
+        static void Integrate(Rigidbody body, float dt)
+        {
+            var v = (body.linearVelocity + (Gravity + body.m_Accel) * dt + body.m_Push) / (1f + body.linearDamping * dt);
+            var t = body.transform;
+            var own = Collider.Scene().Where(s => !s.c.isTrigger && s.c.attachedRigidbody == body).ToList();
+            var met = new HashSet<Collider>();
+            if (own.Count == 0)
+            {
+                t.position += v * dt;
+            }
+            else
+            {
+                var box = own[0].b;
+                foreach (var s in own) box.Encapsulate(s.b);
+                var touched = new List<(Collider c, Vector3 n, Vector3 p)>();
+                var flags = Sweep(Collider.Scene(), box, c => c.attachedRigidbody == body || own.Any(s => s.c.ignored.Contains(c)), v * dt, 0f, out var moved, touched);
+                t.position += moved;
+                var material = own[0].c.sharedMaterial;
+                var hit = v;
+                foreach (var (c, n, p) in touched)
+                {
+                    float into = Vector3.Dot(v, n);
+                    if (into < 0f) v -= n * (into * (1f + (into < -2f && material != null ? material.bounciness : 0f)));
+                    met.Add(c);
+                    if (body.m_Touching.Contains(c)) continue;
+                    var other = c.attachedRigidbody;
+                    var relative = hit - (other != null ? other.linearVelocity : Vector3.zero);
+                    Host.Send(body.gameObject, "OnCollisionEnter", new Collision(c, relative, new ContactPoint(p, n, own[0].c)));
+                    Host.Send(other != null ? other.gameObject : c.gameObject, "OnCollisionEnter", new Collision(own[0].c, -relative, new ContactPoint(p, -n, c)));
+                }
+                if ((flags & Below) != 0)
+                {
+                    var rub = Vector3.MoveTowards(new Vector3(v.x, 0f, v.z), Vector3.zero, (material != null ? material.dynamicFriction : 0.6f) * 9.81f * dt);
+                    v = new Vector3(rub.x, v.y, rub.z);
+                    body.angularVelocity = Vector3.zero;
+                }
+            }
+            body.m_Touching = met;
+            body.linearVelocity = v;
+            var w = body.angularVelocity;
+            if (w.sqrMagnitude > 0f)
+            {
+                t.rotation = Quaternion.AngleAxis(w.magnitude * Mathf.Rad2Deg * dt, w.normalized) * t.rotation;
+                body.angularVelocity = w / (1f + body.angularDamping * dt);
+            }
+        }
+
+        /// <summary>Moves a box by motion, x then z then y, against the solid colliders it doesn't skip: each axis stops at the
+        /// first face ahead (Sides, Above); going down it stands on the highest top below its feet plus step (Below).</summary>
+        internal static CollisionFlags Sweep(List<(Collider c, Bounds b)> scene, Bounds body, Func<Collider, bool> skip, Vector3 motion, float step,
+            out Vector3 moved, List<(Collider c, Vector3 n, Vector3 p)> touched)
+        {
+            float[] lo = Of(body.min), hi = Of(body.max), want = Of(motion), start = Of(body.min);
+            var solid = scene.Where(s => !s.c.isTrigger && !skip(s.c)).Select(s => (s.c, lo: Of(s.b.min), hi: Of(s.b.max))).ToList();
+            CollisionFlags flags = 0;
+            foreach (int a in new[] { 0, 2, 1 })
+            {
+                float d = want[a];
+                foreach (var o in solid)
+                {
+                    bool across = true;
+                    for (int i = 0; i < 3; i++)
+                        if (i != a) across &= lo[i] + (i == 1 ? step : 0f) < o.hi[i] - Skin && hi[i] > o.lo[i] + Skin;
+                    if (!across) continue;
+                    float was = d;
+                    if (a == 1 && d <= 0f)
+                    {
+                        if (o.hi[1] <= lo[1] + step + Skin && o.hi[1] > lo[1] + d) d = o.hi[1] - lo[1];
+                    }
+                    else if (d > 0f && o.lo[a] >= hi[a] - Skin) d = Math.Min(d, Math.Max(0f, o.lo[a] - hi[a]));
+                    else if (d < 0f && o.hi[a] <= lo[a] + Skin) d = Math.Max(d, Math.Min(0f, o.hi[a] - lo[a]));
+                    if (d == was) continue;
+                    flags |= a != 1 ? Sides : was > 0f ? CollisionFlags.Above : Below;
+                    var n = new float[3];
+                    n[a] = was > 0f ? -1f : 1f;
+                    var p = new float[3];
+                    for (int i = 0; i < 3; i++) p[i] = Math.Clamp((lo[i] + hi[i]) / 2f, o.lo[i], o.hi[i]);
+                    touched?.Add((o.c, To(n), To(p)));
+                }
+                lo[a] += d;
+                hi[a] += d;
+            }
+            moved = new Vector3(lo[0] - start[0], lo[1] - start[1], lo[2] - start[2]);
+            return flags;
+        }
+
+        static float[] Of(Vector3 v) => new[] { v.x, v.y, v.z };
+        static Vector3 To(float[] v) => new Vector3(v[0], v[1], v[2]);
+
+        internal static bool Active(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+                if (!t.gameObject.activeSelf) return false;
+            return true;
+        }
+
+        static bool Touch(Bounds a, Bounds b) =>
+            a.min.x <= b.max.x && a.max.x >= b.min.x && a.min.y <= b.max.y && a.max.y >= b.min.y && a.min.z <= b.max.z && a.max.z >= b.min.z;
+
+        /// <summary>Tells both colliders (and a body's rigidbody object) of the other, as Unity does.</summary>
+        static void Meet(string message, Collider a, Collider b)
+        {
+            foreach (var (to, other) in new[] { (a, b), (b, a) })
+            {
+                Host.Send(to.gameObject, message, other);
+                var r = to.attachedRigidbody;
+                if (r != null && r.gameObject != to.gameObject) Host.Send(r.gameObject, message, other);
+            }
+        }
+
+        /// <summary>The colliders a query sees: in the layer mask, and triggers unless asked to ignore them.</summary>
+        static IEnumerable<(Collider c, Bounds b)> Query(int layerMask, QueryTriggerInteraction triggers) =>
+            Collider.Scene().Where(s => (layerMask & (1 << s.c.gameObject.layer)) != 0 && !(s.c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+
+        /// <summary>Hits of a ray, or of a sphere of the radius swept along it, nearest first. A collider the cast starts in is
+        /// left out, or with overlaps reported at distance 0 as the sphere casts that return many do.</summary>
+        static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers, bool overlaps)
+        {
+            var dir = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (var (c, b) in Query(layerMask, triggers))
+            {
+                float t;
+                Vector3 n;
+                if (c is SphereCollider)
+                {
+                    var m = origin - b.center;
+                    float r = b.extents.x + radius, h = Vector3.Dot(m, dir), k = m.sqrMagnitude - r * r, disc = h * h - k;
+                    if (k > 0f && h > 0f || disc < 0f) continue;
+                    t = -h - (float)Math.Sqrt(disc);
+                    n = (origin + dir * t - b.center).normalized;
+                }
+                else
+                {
+                    b.Expand(2f * radius);
+                    if (!Enter(origin, dir, b, out t, out n)) continue;
+                }
+                if (t > maxDistance) continue;
+                if (t < 0f)
+                {
+                    if (overlaps) hits.Add(new RaycastHit { normal = -dir, m_Collider = c });
+                    continue;
+                }
+                hits.Add(new RaycastHit { point = origin + dir * t - n * radius, normal = n, distance = t, m_Collider = c });
+            }
+            hits.Sort((x, y) => x.distance.CompareTo(y.distance));
+            return hits;
+        }
+
+        /// <summary>Where a ray enters a box (t below 0 when it starts inside) and that face's normal.</summary>
+        static bool Enter(Vector3 origin, Vector3 dir, Bounds box, out float t, out Vector3 normal)
+        {
+            float[] o = Of(origin), d = Of(dir), lo = Of(box.min), hi = Of(box.max), n = new float[3];
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-8f)
+                {
+                    if (o[i] < lo[i] || o[i] > hi[i]) { t = 0f; normal = default; return false; }
+                    continue;
+                }
+                float a = (lo[i] - o[i]) / d[i], b = (hi[i] - o[i]) / d[i];
+                if (Math.Min(a, b) > near)
+                {
+                    near = Math.Min(a, b);
+                    Array.Clear(n);
+                    n[i] = -Math.Sign(d[i]);
+                }
+                far = Math.Min(far, Math.Max(a, b));
+            }
+            t = near;
+            normal = To(n);
+            return near <= far && far >= 0f;
+        }
+
+        static bool First(List<RaycastHit> hits, out RaycastHit hitInfo)
+        {
+            hitInfo = hits.FirstOrDefault();
+            return hits.Count > 0;
+        }
+
+        static int Fill(List<RaycastHit> hits, RaycastHit[] results)
+        {
+            int count = Math.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, count);
+            return count;
+        }
+
+        /// <summary>Closest a segment comes to a collider: to a sphere's surface, or to a box by alternating projections.</summary>
+        static float Gap(Vector3 a, Vector3 b, Collider c, Bounds box)
+        {
+            Vector3 OnSegment(Vector3 q)
+            {
+                var ab = b - a;
+                return ab.sqrMagnitude > 0f ? a + ab * Math.Clamp(Vector3.Dot(q - a, ab) / ab.sqrMagnitude, 0f, 1f) : a;
+            }
+            Vector3 InBox(Vector3 q) => new Vector3(Math.Clamp(q.x, box.min.x, box.max.x), Math.Clamp(q.y, box.min.y, box.max.y), Math.Clamp(q.z, box.min.z, box.max.z));
+            if (c is SphereCollider) return Vector3.Distance(OnSegment(box.center), box.center) - box.extents.x;
+            var p = a;
+            for (int i = 0; i < 16; i++) p = OnSegment(InBox(p));
+            return Vector3.Distance(p, InBox(p));
+        }
+
         public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => throw new NotImplementedException();
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => throw new NotImplementedException();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => throw new NotImplementedException();
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => throw new NotImplementedException();
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => throw new NotImplementedException();
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => throw new NotImplementedException();
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => throw new NotImplementedException();
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => throw new NotImplementedException();
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) => throw new NotImplementedException();
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            First(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Fill(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            First(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Fill(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Query(layerMask, queryTriggerInteraction).Any(s => Gap(start, end, s.c, s.b) <= radius);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        /// <summary>Keeps the two colliders from stopping each other's bodies; queries still see both.</summary>
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (ignore)
+            {
+                collider1.ignored.Add(collider2);
+                collider2.ignored.Add(collider1);
+            }
+            else
+            {
+                collider1.ignored.Remove(collider2);
+                collider2.ignored.Remove(collider1);
+            }
+        }
     }
     public partial class PhysicsMaterial : Object
     {
-        public PhysicsMaterial(string name) { }
+        public PhysicsMaterial(string name)
+        {
+            this.name = name;
+            dynamicFriction = staticFriction = 0.6f;
+        }
+
         public float bounciness { get; set; }
         public float dynamicFriction { get; set; }
         public float staticFriction { get; set; }
@@ -126,28 +470,45 @@ namespace UnityEngine
     }
     public partial struct RaycastHit
     {
+        internal Collider m_Collider;
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider => throw new NotImplementedException();
-        public Rigidbody rigidbody => throw new NotImplementedException();
-        public int triangleIndex => throw new NotImplementedException();
+        public Collider collider => m_Collider;
+        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+        /// <summary>Hits are taken on bounds, never on a mesh's triangles: none.</summary>
+        public int triangleIndex => -1;
     }
     public partial class Rigidbody : Component
     {
-        public float mass { get; set; }
+        internal static readonly List<Rigidbody> all = new List<Rigidbody>();
+        /// <summary>Acceleration and velocity change gathered by AddForce for the next step.</summary>
+        internal Vector3 m_Accel, m_Push;
+        /// <summary>Colliders the body touched at the last step.</summary>
+        internal HashSet<Collider> m_Touching = new HashSet<Collider>();
+
+        public Rigidbody() { all.Add(this); }
+
+        public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public float linearDamping { get; set; }
-        public float angularDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxDepenetrationVelocity { get; set; }
-        public int solverIterations { get; set; }
-        public int solverVelocityIterations { get; set; }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) => throw new NotImplementedException();
-        public void AddForce(Vector3 force, ForceMode mode) => throw new NotImplementedException();
+        public int solverIterations { get; set; } = 6;
+        public int solverVelocityIterations { get; set; } = 1;
+        /// <summary>Pushes the body as AddForce does; the stand-in gives it no turn from where the push lands.</summary>
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) => AddForce(force, mode);
+        /// <summary>Force and Impulse are divided by the mass; Force and Acceleration act over the step, the others at once.</summary>
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            var change = (int)mode <= 1 ? force / mass : force;
+            if ((int)mode == 0 || mode == ForceMode.Acceleration) m_Accel += change;
+            else m_Push += change;
+        }
     }
     public enum RigidbodyInterpolation
     {
@@ -160,7 +521,13 @@ namespace UnityEngine
     }
     public sealed partial class SphereCollider : Collider
     {
-        public float radius { get; set; }
+        public float radius { get; set; } = 0.5f;
+
+        internal override Bounds World()
+        {
+            var s = transform.lossyScale;
+            return new Bounds(transform.position, Vector3.one * (2f * radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)))));
+        }
     }
     public sealed partial class TerrainCollider : Collider
     {
