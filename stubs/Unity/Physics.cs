@@ -51,7 +51,7 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             if (!Live) return 0;
-            var flags = Physics.Sweep(Collider.Scene(), World(), c => c == this || ignored.Contains(c), motion, StepOffset, out var moved, null);
+            var flags = Physics.Sweep(Collider.Scene(), World(), c => c == this || Physics.ignoring.Contains((this, c)), motion, StepOffset, out var moved, null);
             transform.position += moved;
             m_Grounded = (flags & Physics.Below) != 0;
             m_Velocity = Time.deltaTime > 0f ? moved / Time.deltaTime : Vector3.zero;
@@ -85,7 +85,6 @@ namespace UnityEngine
     {
         /// <summary>Every collider made; the destroyed ones drop out as the scene is read.</summary>
         static readonly List<Collider> all = new List<Collider>();
-        internal readonly HashSet<Collider> ignored = new HashSet<Collider>();
 
         public Collider() { all.Add(this); }
 
@@ -111,7 +110,7 @@ namespace UnityEngine
         }
 
         /// <summary>Not destroyed, switched on, on an object active in the hierarchy.</summary>
-        internal bool Live => this != null && enabled && Physics.Active(gameObject);
+        internal bool Live => this != null && enabled && gameObject.activeInHierarchy;
 
         /// <summary>The colliders physics sees now, with their world boxes.</summary>
         internal static List<(Collider c, Bounds b)> Scene()
@@ -184,14 +183,17 @@ namespace UnityEngine
         static readonly Vector3 Gravity = new Vector3(0f, -9.81f, 0f);
         /// <summary>(trigger, body) pairs that overlapped at the last step.</summary>
         static HashSet<(Collider, Collider)> inside = new HashSet<(Collider, Collider)>();
+        /// <summary>Pairs kept from stopping each other, both ways round.</summary>
+        internal static readonly HashSet<(Collider, Collider)> ignoring = new HashSet<(Collider, Collider)>();
 
         /// <summary>Moves the bodies and raises trigger and collision messages; the frame loop calls it after FixedUpdate.</summary>
         internal static void Step(float deltaTime)
         {
             Rigidbody.all.RemoveAll(r => r == null);
+            ignoring.RemoveWhere(p => p.Item1 == null || p.Item2 == null);
             foreach (var body in Rigidbody.all.ToList())
             {
-                if (!body.isKinematic && Active(body.gameObject)) Integrate(body, deltaTime);
+                if (!body.isKinematic && body.gameObject.activeInHierarchy) Integrate(body, deltaTime);
                 body.m_Accel = body.m_Push = Vector3.zero;
             }
 
@@ -230,7 +232,7 @@ namespace UnityEngine
                 var box = own[0].b;
                 foreach (var s in own) box.Encapsulate(s.b);
                 var touched = new List<(Collider c, Vector3 n, Vector3 p)>();
-                var flags = Sweep(Collider.Scene(), box, c => c.attachedRigidbody == body || own.Any(s => s.c.ignored.Contains(c)), v * dt, 0f, out var moved, touched);
+                var flags = Sweep(Collider.Scene(), box, c => c.attachedRigidbody == body || own.Any(s => ignoring.Contains((s.c, c))), v * dt, 0f, out var moved, touched);
                 t.position += moved;
                 var material = own[0].c.sharedMaterial;
                 var hit = v;
@@ -303,13 +305,6 @@ namespace UnityEngine
 
         static float[] Of(Vector3 v) => new[] { v.x, v.y, v.z };
         static Vector3 To(float[] v) => new Vector3(v[0], v[1], v[2]);
-
-        internal static bool Active(GameObject go)
-        {
-            for (var t = go.transform; t != null; t = t.parent)
-                if (!t.gameObject.activeSelf) return false;
-            return true;
-        }
 
         static bool Touch(Bounds a, Bounds b) =>
             a.min.x <= b.max.x && a.max.x >= b.min.x && a.min.y <= b.max.y && a.max.y >= b.min.y && a.min.z <= b.max.z && a.max.z >= b.min.z;
@@ -441,13 +436,13 @@ namespace UnityEngine
         {
             if (ignore)
             {
-                collider1.ignored.Add(collider2);
-                collider2.ignored.Add(collider1);
+                ignoring.Add((collider1, collider2));
+                ignoring.Add((collider2, collider1));
             }
             else
             {
-                collider1.ignored.Remove(collider2);
-                collider2.ignored.Remove(collider1);
+                ignoring.Remove((collider1, collider2));
+                ignoring.Remove((collider2, collider1));
             }
         }
     }
