@@ -1,6 +1,5 @@
 // Stand-in for Unity: the host calls that do the engine's part, starting the game and running its frames (the player loop), for play/ and for tests.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;

@@ -277,12 +277,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             var source = original is Component c ? c.go : original as GameObject;
-            if (source is null)
-            {
-                var copy = (T)original.MemberwiseClone();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
             var map = new Dictionary<Object, Object>();
             var clone = Copy(source, null, map);
             clone.name = source.name + "(Clone)";
