@@ -1,22 +1,6 @@
 // Stand-in for Unity: audio part of the engine surface the game calls (UnityEngine and its packages can't be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
-using UnityEngine.Events;
-using UnityEngine.Networking;
+// Nothing is heard: a source keeps its settings and knows, by game time and its clip's length, whether it is playing.
 using UnityEngine.Audio;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
-using TMPro;
-using Unity.Collections;
-using Unity.Netcode;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
@@ -28,7 +12,7 @@ namespace UnityEngine
     }
     public sealed partial class AudioLowPassFilter : Behaviour
     {
-        public float cutoffFrequency { get; set; }
+        public float cutoffFrequency { get; set; } = 5007.7f;
     }
     public enum AudioRolloffMode
     {
@@ -36,25 +20,64 @@ namespace UnityEngine
     }
     public sealed partial class AudioSource : AudioBehaviour
     {
+        bool playing;
+        /// <summary>Game time at which the clip's start is (or was) heard, and where a stopped source stands.</summary>
+        float begun, at;
+        float oneShotsEnd = float.NegativeInfinity;
         public AudioClip clip { get; set; }
-        public float volume { get; set; }
-        public float pitch { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool playOnAwake { get; set; }
+        public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
-        public float dopplerLevel { get; set; }
-        public float minDistance { get; set; }
-        public float maxDistance { get; set; }
+        public float dopplerLevel { get; set; } = 1f;
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public float time { get; set; }
-        public bool isPlaying => throw new NotImplementedException();
+        float Speed => Mathf.Max(Mathf.Abs(pitch), 0.01f);
+        float Played => (Time.time - begun) * Speed;
+        /// <summary>Seconds into the clip.</summary>
+        public float time
+        {
+            get => !playing ? at : loop && clip != null && clip.length > 0f ? Mathf.Repeat(Played, clip.length) : Mathf.Max(0f, Played);
+            set
+            {
+                at = value;
+                begun = Time.time - value / Speed;
+            }
+        }
+        public bool isPlaying => playing && clip != null && (loop || Played < clip.length) || Time.time < oneShotsEnd;
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public void Play() => throw new NotImplementedException();
-        public void PlayDelayed(float delay) => throw new NotImplementedException();
-        public void Stop() => throw new NotImplementedException();
-        public void PlayOneShot(AudioClip clip) => throw new NotImplementedException();
-        public void PlayOneShot(AudioClip clip, float volumeScale) => throw new NotImplementedException();
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) => throw new NotImplementedException();
+        public void Play() => PlayDelayed(0f);
+        public void PlayDelayed(float delay)
+        {
+            playing = true;
+            begun = Time.time + delay - at / Speed;
+            at = 0f;
+        }
+        public void Stop()
+        {
+            playing = false;
+            at = 0f;
+            oneShotsEnd = float.NegativeInfinity;
+        }
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip != null) oneShotsEnd = Mathf.Max(oneShotsEnd, Time.time + clip.length / Speed);
+        }
+        /// <summary>Plays the clip from a new object at the point, destroyed once the clip is over, as the engine does.</summary>
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
+        {
+            var holder = new GameObject("One shot audio");
+            holder.transform.position = position;
+            var source = holder.AddComponent<AudioSource>();
+            source.clip = clip;
+            source.spatialBlend = 1f;
+            source.volume = volume;
+            source.Play();
+            Object.Destroy(holder, clip.length);
+        }
     }
 }
 

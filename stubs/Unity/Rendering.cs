@@ -1,76 +1,99 @@
 // Stand-in for Unity: rendering part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Nothing is drawn: these keep the state the game gives them and answer from it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
 using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
-using UnityEngine.Events;
-using UnityEngine.Networking;
-using UnityEngine.Audio;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
-using TMPro;
-using Unity.Collections;
-using Unity.Netcode;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
+    /// <summary>The components of a type on the scene's active objects, in hierarchy order.</summary>
+    internal static class SceneObjects
+    {
+        internal static IEnumerable<T> All<T>() => Host.roots.SelectMany(r => r.go.Tree(false)).SelectMany(g => g.components).OfType<T>();
+    }
     public sealed partial class Animation : Behaviour, System.Collections.IEnumerable
     {
+        /// <summary>One state per clip the model carries.</summary>
+        internal readonly List<AnimationState> states = new List<AnimationState>();
+        internal AnimationState playing;
         public AnimationClip clip { get; set; }
-        public bool Play(string animation) => throw new NotImplementedException();
-        public void CrossFade(string animation, float fadeLength) => throw new NotImplementedException();
-        public AnimationState this[string name] => throw new NotImplementedException();
-        public IEnumerator GetEnumerator() => throw new NotImplementedException();
+        public bool Play(string animation)
+        {
+            var state = this[animation];
+            if (state == null) return false;
+            playing = state;
+            return true;
+        }
+        public void CrossFade(string animation, float fadeLength) => Play(animation);
+        public AnimationState this[string name] => states.Find(s => s.name == name);
+        public IEnumerator GetEnumerator() => states.GetEnumerator();
     }
     public sealed partial class AnimationClip : Object
     {
     }
     public partial class AnimationCurve
     {
-        public AnimationCurve(params Keyframe[] keys) { }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => throw new NotImplementedException();
+        internal Keyframe[] keys;
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
+            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
     }
     public sealed partial class AnimationState : TrackedReference
     {
+        internal float clipLength;
         public float time { get; set; }
-        public float normalizedTime { get; set; }
-        public float speed { get; set; }
-        public float length => throw new NotImplementedException();
+        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
+        public float speed { get; set; } = 1f;
+        public float length => clipLength;
         public string name { get; set; }
         public WrapMode wrapMode { get; set; }
     }
     public partial class Animator : Behaviour
     {
-        public bool isHuman => throw new NotImplementedException();
+        /// <summary>The humanoid avatar's bones; none without an avatar.</summary>
+        internal Transform[] bones = new Transform[55];
+        internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        internal readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
+        internal readonly Dictionary<(string, int), object> ik = new Dictionary<(string, int), object>();
+        public bool isHuman => bones.Any(b => b != null);
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public Quaternion bodyRotation { get; set; }
-        public AnimatorControllerParameter[] parameters => throw new NotImplementedException();
-        public static int StringToHash(string name) => throw new NotImplementedException();
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => throw new NotImplementedException();
-        public int GetLayerIndex(string layerName) => throw new NotImplementedException();
-        public void SetLayerWeight(int layerIndex, float weight) => throw new NotImplementedException();
-        public void SetBool(int id, bool value) => throw new NotImplementedException();
-        public void SetFloat(int id, float value) => throw new NotImplementedException();
-        public void SetInteger(int id, int value) => throw new NotImplementedException();
-        public void SetTrigger(int id) => throw new NotImplementedException();
-        public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) => throw new NotImplementedException();
-        public void SetIKPositionWeight(AvatarIKGoal goal, float value) => throw new NotImplementedException();
-        public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) => throw new NotImplementedException();
-        public void SetIKRotationWeight(AvatarIKGoal goal, float value) => throw new NotImplementedException();
-        public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) => throw new NotImplementedException();
-        public void SetIKHintPositionWeight(AvatarIKHint hint, float value) => throw new NotImplementedException();
+        public AnimatorControllerParameter[] parameters => runtimeAnimatorController?.parameters.ToArray() ?? new AnimatorControllerParameter[0];
+        /// <summary>The CRC-32 of the name, as the engine hashes it.</summary>
+        public static int StringToHash(string name)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in Encoding.UTF8.GetBytes(name))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1));
+            }
+            return (int)~crc;
+        }
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => bones[(int)humanBoneId];
+        public int GetLayerIndex(string layerName) => runtimeAnimatorController?.layers.IndexOf(layerName) ?? -1;
+        public void SetLayerWeight(int layerIndex, float weight) => layerWeights[layerIndex] = weight;
+        public void SetBool(int id, bool value) => values[id] = value;
+        public void SetFloat(int id, float value) => values[id] = value;
+        public void SetInteger(int id, int value) => values[id] = value;
+        public void SetTrigger(int id) => values[id] = true;
+        public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) => ik[("position", (int)goal)] = goalPosition;
+        public void SetIKPositionWeight(AvatarIKGoal goal, float value) => ik[("positionWeight", (int)goal)] = value;
+        public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) => ik[("rotation", (int)goal)] = goalRotation;
+        public void SetIKRotationWeight(AvatarIKGoal goal, float value) => ik[("rotationWeight", (int)goal)] = value;
+        public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) => ik[("hint", (int)hint)] = hintPosition;
+        public void SetIKHintPositionWeight(AvatarIKHint hint, float value) => ik[("hintWeight", (int)hint)] = value;
     }
     public partial class AnimatorControllerParameter
     {
-        public int nameHash => throw new NotImplementedException();
+        internal string name;
+        public int nameHash => Animator.StringToHash(name);
     }
     public enum AnimatorCullingMode
     {
@@ -91,10 +114,18 @@ namespace UnityEngine
     }
     public sealed partial class Camera : Behaviour
     {
-        public static Camera main => throw new NotImplementedException();
-        public float fieldOfView { get; set; }
-        public CameraType cameraType { get; set; }
-        public Vector3 WorldToScreenPoint(Vector3 position) => throw new NotImplementedException();
+        /// <summary>The first enabled camera on an active object tagged MainCamera.</summary>
+        public static Camera main => SceneObjects.All<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public float fieldOfView { get; set; } = 60f;
+        public CameraType cameraType { get; set; } = CameraType.Game;
+        /// <summary>Pixels from the screen's bottom left, and the depth in front of the camera.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), aspect = Screen.width / (float)Screen.height;
+            return new Vector3((1f + local.x / (local.z * tan * aspect)) * 0.5f * Screen.width,
+                (1f + local.y / (local.z * tan)) * 0.5f * Screen.height, local.z);
+        }
     }
     public enum CameraType
     {
@@ -106,19 +137,29 @@ namespace UnityEngine
     }
     public partial class Gradient
     {
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) => throw new NotImplementedException();
+        internal GradientColorKey[] colorKeys = new GradientColorKey[0];
+        internal GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = (GradientColorKey[])colorKeys.Clone();
+            this.alphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
+        }
     }
     public partial struct GradientAlphaKey
     {
-        public GradientAlphaKey(float alpha, float time) { }
+        internal float alpha, time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
     public partial struct GradientColorKey
     {
-        public GradientColorKey(Color col, float time) { }
+        internal Color color;
+        internal float time;
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
     }
     public static partial class Graphics
     {
-        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) => throw new NotImplementedException();
+        /// <summary>Nothing is drawn here.</summary>
+        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) { }
     }
     public enum HumanBodyBones
     {
@@ -164,14 +205,15 @@ namespace UnityEngine
     }
     public partial struct Keyframe
     {
-        public Keyframe(float time, float value) { }
+        internal float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
     public sealed partial class Light : Behaviour
     {
         public LightType type { get; set; }
-        public Color color { get; set; }
-        public float intensity { get; set; }
-        public float range { get; set; }
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
     }
     public enum LightShadows
@@ -184,31 +226,45 @@ namespace UnityEngine
     }
     public sealed partial class LineRenderer : Renderer
     {
-        public int positionCount { get; set; }
-        public bool useWorldSpace { get; set; }
-        public Color startColor { get; set; }
-        public Color endColor { get; set; }
+        internal Vector3[] positions = new Vector3[2];
+        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
+        public bool useWorldSpace { get; set; } = true;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
-        public AnimationCurve widthCurve { get; set; }
-        public float widthMultiplier { get; set; }
-        public void SetPosition(int index, Vector3 position) => throw new NotImplementedException();
+        public AnimationCurve widthCurve { get; set; } = AnimationCurve.Linear(0f, 1f, 1f, 1f);
+        public float widthMultiplier { get; set; } = 1f;
+        public void SetPosition(int index, Vector3 position) => positions[index] = position;
     }
     public partial class Material : Object
     {
-        public Material(Shader shader) { }
-        public Material(Material source) { }
-        public Texture mainTexture { get; set; }
-        public Color color { get; set; }
-        public void SetColor(string name, Color value) => throw new NotImplementedException();
-        public void SetFloat(string name, float value) => throw new NotImplementedException();
-        public void SetTexture(string name, Texture value) => throw new NotImplementedException();
-        public void EnableKeyword(string keyword) => throw new NotImplementedException();
+        internal Shader shader;
+        /// <summary>The renderer whose own copy this is (Renderer.material).</summary>
+        internal Renderer owner;
+        /// <summary>The shader properties set, by name; color and mainTexture are the render pipeline's _BaseColor and _BaseMap.</summary>
+        internal Dictionary<string, object> properties = new Dictionary<string, object> { ["_BaseColor"] = Color.white };
+        internal HashSet<string> keywords = new HashSet<string>();
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source)
+        {
+            name = source.name;
+            shader = source.shader;
+            properties = new Dictionary<string, object>(source.properties);
+            keywords = new HashSet<string>(source.keywords);
+        }
+        public Texture mainTexture { get => properties.GetValueOrDefault("_BaseMap") as Texture; set => properties["_BaseMap"] = value; }
+        public Color color { get => properties.GetValueOrDefault("_BaseColor") is Color c ? c : default; set => properties["_BaseColor"] = value; }
+        public void SetColor(string name, Color value) => properties[name] = value;
+        public void SetFloat(string name, float value) => properties[name] = value;
+        public void SetTexture(string name, Texture value) => properties[name] = value;
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
     }
     public sealed partial class MaterialPropertyBlock
     {
-        public void SetColor(string name, Color value) => throw new NotImplementedException();
-        public void SetColor(int nameID, Color value) => throw new NotImplementedException();
-        public void SetFloat(int nameID, float value) => throw new NotImplementedException();
+        internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public void SetColor(int nameID, Color value) => values[nameID] = value;
+        public void SetFloat(int nameID, float value) => values[nameID] = value;
     }
     public sealed partial class MeshFilter : Component
     {
@@ -217,52 +273,92 @@ namespace UnityEngine
     public partial class MeshRenderer : Renderer
     {
     }
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed partial class ParticleSystem : Component
     {
-        public ParticleSystem.MainModule main => throw new NotImplementedException();
-        public ParticleSystem.EmissionModule emission => throw new NotImplementedException();
-        public ParticleSystem.ShapeModule shape => throw new NotImplementedException();
-        public ParticleSystem.ColorOverLifetimeModule colorOverLifetime => throw new NotImplementedException();
-        public ParticleSystem.SizeOverLifetimeModule sizeOverLifetime => throw new NotImplementedException();
-        public ParticleSystem.VelocityOverLifetimeModule velocityOverLifetime => throw new NotImplementedException();
-        public ParticleSystem.LimitVelocityOverLifetimeModule limitVelocityOverLifetime => throw new NotImplementedException();
-        public ParticleSystem.ForceOverLifetimeModule forceOverLifetime => throw new NotImplementedException();
-        public ParticleSystem.RotationOverLifetimeModule rotationOverLifetime => throw new NotImplementedException();
-        public ParticleSystem.RotationBySpeedModule rotationBySpeed => throw new NotImplementedException();
-        public ParticleSystem.NoiseModule noise => throw new NotImplementedException();
-        public ParticleSystem.CollisionModule collision => throw new NotImplementedException();
-        public ParticleSystem.TextureSheetAnimationModule textureSheetAnimation => throw new NotImplementedException();
-        public void Play() => throw new NotImplementedException();
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => throw new NotImplementedException();
-        public void Emit(int count) => throw new NotImplementedException();
-        public void Emit(ParticleSystem.EmitParams emitParams, int count) => throw new NotImplementedException();
+        /// <summary>The modules' settings as "module.property" and value (a list, so that Instantiate copies it).</summary>
+        internal List<(string key, object value)> settings = new List<(string key, object value)>();
+        /// <summary>One module's view of the system's settings.</summary>
+        internal struct Store
+        {
+            internal ParticleSystem system;
+            internal string module;
+            internal T Get<T>([CallerMemberName] string key = null)
+            {
+                string name = module + "." + key;
+                int at = system.settings.FindIndex(e => e.key == name);
+                return at < 0 ? default : (T)system.settings[at].value;
+            }
+            internal void Set(object value, [CallerMemberName] string key = null)
+            {
+                string name = module + "." + key;
+                system.settings.RemoveAll(e => e.key == name);
+                system.settings.Add((name, value));
+            }
+        }
+        Store Module([CallerMemberName] string name = null) => new Store { system = this, module = name };
+        internal bool playing;
+        /// <summary>Particles emitted and not cleared; nothing moves them here.</summary>
+        internal int particleCount;
+        public ParticleSystem.MainModule main => new ParticleSystem.MainModule { s = Module() };
+        public ParticleSystem.EmissionModule emission => new ParticleSystem.EmissionModule { s = Module() };
+        public ParticleSystem.ShapeModule shape => new ParticleSystem.ShapeModule { s = Module() };
+        public ParticleSystem.ColorOverLifetimeModule colorOverLifetime => new ParticleSystem.ColorOverLifetimeModule { s = Module() };
+        public ParticleSystem.SizeOverLifetimeModule sizeOverLifetime => new ParticleSystem.SizeOverLifetimeModule { s = Module() };
+        public ParticleSystem.VelocityOverLifetimeModule velocityOverLifetime => new ParticleSystem.VelocityOverLifetimeModule { s = Module() };
+        public ParticleSystem.LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new ParticleSystem.LimitVelocityOverLifetimeModule { s = Module() };
+        public ParticleSystem.ForceOverLifetimeModule forceOverLifetime => new ParticleSystem.ForceOverLifetimeModule { s = Module() };
+        public ParticleSystem.RotationOverLifetimeModule rotationOverLifetime => new ParticleSystem.RotationOverLifetimeModule { s = Module() };
+        public ParticleSystem.RotationBySpeedModule rotationBySpeed => new ParticleSystem.RotationBySpeedModule { s = Module() };
+        public ParticleSystem.NoiseModule noise => new ParticleSystem.NoiseModule { s = Module() };
+        public ParticleSystem.CollisionModule collision => new ParticleSystem.CollisionModule { s = Module() };
+        public ParticleSystem.TextureSheetAnimationModule textureSheetAnimation => new ParticleSystem.TextureSheetAnimationModule { s = Module() };
+        public void Play()
+        {
+            foreach (var system in GetComponentsInChildren<ParticleSystem>()) system.playing = true;
+        }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            foreach (var system in withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this })
+            {
+                system.playing = false;
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) system.particleCount = 0;
+            }
+        }
+        public void Emit(int count) => particleCount += count;
+        public void Emit(ParticleSystem.EmitParams emitParams, int count) => particleCount += count;
         public partial struct Burst
         {
-            public Burst(float _time, ParticleSystem.MinMaxCurve _count) { }
+            internal float time;
+            internal ParticleSystem.MinMaxCurve count;
+            public Burst(float _time, ParticleSystem.MinMaxCurve _count) { time = _time; count = _count; }
         }
         public partial struct CollisionModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystemCollisionType type { get; set; }
-            public ParticleSystemCollisionMode mode { get; set; }
-            public ParticleSystemCollisionQuality quality { get; set; }
-            public ParticleSystem.MinMaxCurve bounce { get; set; }
-            public ParticleSystem.MinMaxCurve dampen { get; set; }
-            public bool enableDynamicColliders { get; set; }
-            public float radiusScale { get; set; }
-            public void SetPlane(int index, Transform transform) => throw new NotImplementedException();
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystemCollisionType type { get => s.Get<ParticleSystemCollisionType>(); set => s.Set(value); }
+            public ParticleSystemCollisionMode mode { get => s.Get<ParticleSystemCollisionMode>(); set => s.Set(value); }
+            public ParticleSystemCollisionQuality quality { get => s.Get<ParticleSystemCollisionQuality>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve bounce { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve dampen { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public bool enableDynamicColliders { get => s.Get<bool>(); set => s.Set(value); }
+            public float radiusScale { get => s.Get<float>(); set => s.Set(value); }
+            public void SetPlane(int index, Transform transform) => s.Set(transform, "plane" + index);
         }
         public partial struct ColorOverLifetimeModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystem.MinMaxGradient color { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxGradient color { get => s.Get<ParticleSystem.MinMaxGradient>(); set => s.Set(value); }
         }
         public partial struct EmissionModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystem.MinMaxCurve rateOverTime { get; set; }
-            public float rateOverTimeMultiplier { get; set; }
-            public void SetBursts(ParticleSystem.Burst[] bursts) => throw new NotImplementedException();
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve rateOverTime { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public float rateOverTimeMultiplier { get => s.Get<float>(); set => s.Set(value); }
+            public void SetBursts(ParticleSystem.Burst[] bursts) => s.Set(bursts.Clone(), "bursts");
         }
         public partial struct EmitParams
         {
@@ -278,115 +374,136 @@ namespace UnityEngine
         }
         public partial struct ForceOverLifetimeModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystemSimulationSpace space { get; set; }
-            public ParticleSystem.MinMaxCurve x { get; set; }
-            public ParticleSystem.MinMaxCurve y { get; set; }
-            public ParticleSystem.MinMaxCurve z { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystemSimulationSpace space { get => s.Get<ParticleSystemSimulationSpace>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve x { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve y { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve z { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
         }
         public partial struct LimitVelocityOverLifetimeModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystem.MinMaxCurve limit { get; set; }
-            public ParticleSystem.MinMaxCurve drag { get; set; }
-            public bool multiplyDragByParticleSize { get; set; }
-            public bool multiplyDragByParticleVelocity { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve limit { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve drag { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public bool multiplyDragByParticleSize { get => s.Get<bool>(); set => s.Set(value); }
+            public bool multiplyDragByParticleVelocity { get => s.Get<bool>(); set => s.Set(value); }
         }
         public partial struct MainModule
         {
-            public float duration { get; set; }
-            public bool loop { get; set; }
-            public bool playOnAwake { get; set; }
-            public int maxParticles { get; set; }
-            public ParticleSystem.MinMaxCurve startLifetime { get; set; }
-            public float startLifetimeMultiplier { get; set; }
-            public ParticleSystem.MinMaxCurve startSpeed { get; set; }
-            public float startSpeedMultiplier { get; set; }
-            public bool startSize3D { get; set; }
-            public ParticleSystem.MinMaxCurve startSize { get; set; }
-            public float startSizeMultiplier { get; set; }
-            public bool startRotation3D { get; set; }
-            public ParticleSystem.MinMaxCurve startRotation { get; set; }
-            public ParticleSystem.MinMaxGradient startColor { get; set; }
-            public ParticleSystem.MinMaxCurve gravityModifier { get; set; }
-            public ParticleSystemSimulationSpace simulationSpace { get; set; }
-            public ParticleSystemScalingMode scalingMode { get; set; }
-            public ParticleSystemStopAction stopAction { get; set; }
+            internal Store s;
+            public float duration { get => s.Get<float>(); set => s.Set(value); }
+            public bool loop { get => s.Get<bool>(); set => s.Set(value); }
+            public bool playOnAwake { get => s.Get<bool>(); set => s.Set(value); }
+            public int maxParticles { get => s.Get<int>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve startLifetime { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public float startLifetimeMultiplier { get => s.Get<float>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve startSpeed { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public float startSpeedMultiplier { get => s.Get<float>(); set => s.Set(value); }
+            public bool startSize3D { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve startSize { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public float startSizeMultiplier { get => s.Get<float>(); set => s.Set(value); }
+            public bool startRotation3D { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve startRotation { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxGradient startColor { get => s.Get<ParticleSystem.MinMaxGradient>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve gravityModifier { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystemSimulationSpace simulationSpace { get => s.Get<ParticleSystemSimulationSpace>(); set => s.Set(value); }
+            public ParticleSystemScalingMode scalingMode { get => s.Get<ParticleSystemScalingMode>(); set => s.Set(value); }
+            public ParticleSystemStopAction stopAction { get => s.Get<ParticleSystemStopAction>(); set => s.Set(value); }
         }
         public partial struct MinMaxCurve
         {
-            public MinMaxCurve(float constant) { }
-            public MinMaxCurve(float min, float max) { }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) { }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) { }
+            internal float constantMin, curveMultiplier;
+            internal AnimationCurve curveMin, curveMax;
+            public MinMaxCurve(float constant) : this() { this.constant = constant; }
+            public MinMaxCurve(float min, float max) : this() { mode = (ParticleSystemCurveMode)3; constantMin = min; constant = max; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = (ParticleSystemCurveMode)1; curveMultiplier = multiplier; curveMax = curve; }
+            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
+            {
+                mode = (ParticleSystemCurveMode)2;
+                curveMultiplier = multiplier;
+                curveMin = min;
+                curveMax = max;
+            }
             public ParticleSystemCurveMode mode { get; set; }
+            /// <summary>The constant, or the upper one of two.</summary>
             public float constant { get; set; }
-            public static implicit operator ParticleSystem.MinMaxCurve(float constant) => throw new NotImplementedException();
+            public static implicit operator ParticleSystem.MinMaxCurve(float constant) => new ParticleSystem.MinMaxCurve(constant);
         }
         public partial struct MinMaxGradient
         {
-            public MinMaxGradient(Color min, Color max) { }
-            public static implicit operator ParticleSystem.MinMaxGradient(Color color) => throw new NotImplementedException();
-            public static implicit operator ParticleSystem.MinMaxGradient(Gradient gradient) => throw new NotImplementedException();
+            internal Color colorMin, colorMax;
+            internal Gradient gradient;
+            public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; }
+            public static implicit operator ParticleSystem.MinMaxGradient(Color color) => new ParticleSystem.MinMaxGradient { colorMax = color };
+            public static implicit operator ParticleSystem.MinMaxGradient(Gradient gradient) => new ParticleSystem.MinMaxGradient { gradient = gradient };
         }
         public partial struct NoiseModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystem.MinMaxCurve strength { get; set; }
-            public float frequency { get; set; }
-            public int octaveCount { get; set; }
-            public ParticleSystem.MinMaxCurve scrollSpeed { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve strength { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public float frequency { get => s.Get<float>(); set => s.Set(value); }
+            public int octaveCount { get => s.Get<int>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve scrollSpeed { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
         }
         public partial struct RotationBySpeedModule
         {
-            public bool enabled { get; set; }
-            public bool separateAxes { get; set; }
-            public ParticleSystem.MinMaxCurve x { get; set; }
-            public ParticleSystem.MinMaxCurve y { get; set; }
-            public ParticleSystem.MinMaxCurve z { get; set; }
-            public Vector2 range { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public bool separateAxes { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve x { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve y { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve z { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public Vector2 range { get => s.Get<Vector2>(); set => s.Set(value); }
         }
         public partial struct RotationOverLifetimeModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystem.MinMaxCurve z { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve z { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
         }
         public partial struct ShapeModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystemShapeType shapeType { get; set; }
-            public float radius { get; set; }
-            public float radiusThickness { get; set; }
-            public float angle { get; set; }
-            public Vector3 rotation { get; set; }
-            public Vector3 scale { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystemShapeType shapeType { get => s.Get<ParticleSystemShapeType>(); set => s.Set(value); }
+            public float radius { get => s.Get<float>(); set => s.Set(value); }
+            public float radiusThickness { get => s.Get<float>(); set => s.Set(value); }
+            public float angle { get => s.Get<float>(); set => s.Set(value); }
+            public Vector3 rotation { get => s.Get<Vector3>(); set => s.Set(value); }
+            public Vector3 scale { get => s.Get<Vector3>(); set => s.Set(value); }
         }
         public partial struct SizeOverLifetimeModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystem.MinMaxCurve size { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve size { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
         }
         public partial struct TextureSheetAnimationModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystemAnimationMode mode { get; set; }
-            public ParticleSystemAnimationType animation { get; set; }
-            public ParticleSystemAnimationTimeMode timeMode { get; set; }
-            public int numTilesX { get; set; }
-            public int numTilesY { get; set; }
-            public float fps { get; set; }
-            public ParticleSystem.MinMaxCurve frameOverTime { get; set; }
-            public ParticleSystem.MinMaxCurve startFrame { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystemAnimationMode mode { get => s.Get<ParticleSystemAnimationMode>(); set => s.Set(value); }
+            public ParticleSystemAnimationType animation { get => s.Get<ParticleSystemAnimationType>(); set => s.Set(value); }
+            public ParticleSystemAnimationTimeMode timeMode { get => s.Get<ParticleSystemAnimationTimeMode>(); set => s.Set(value); }
+            public int numTilesX { get => s.Get<int>(); set => s.Set(value); }
+            public int numTilesY { get => s.Get<int>(); set => s.Set(value); }
+            public float fps { get => s.Get<float>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve frameOverTime { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve startFrame { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
         }
         public partial struct VelocityOverLifetimeModule
         {
-            public bool enabled { get; set; }
-            public ParticleSystemSimulationSpace space { get; set; }
-            public ParticleSystem.MinMaxCurve x { get; set; }
-            public ParticleSystem.MinMaxCurve y { get; set; }
-            public ParticleSystem.MinMaxCurve z { get; set; }
-            public ParticleSystem.MinMaxCurve orbitalY { get; set; }
-            public ParticleSystem.MinMaxCurve radial { get; set; }
+            internal Store s;
+            public bool enabled { get => s.Get<bool>(); set => s.Set(value); }
+            public ParticleSystemSimulationSpace space { get => s.Get<ParticleSystemSimulationSpace>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve x { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve y { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve z { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve orbitalY { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
+            public ParticleSystem.MinMaxCurve radial { get => s.Get<ParticleSystem.MinMaxCurve>(); set => s.Set(value); }
         }
     }
     public enum ParticleSystemAnimationMode
@@ -428,7 +545,8 @@ namespace UnityEngine
         public Vector3 pivot { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
         public float sortingFudge { get; set; }
-        public void SetMeshes(Mesh[] meshes) => throw new NotImplementedException();
+        internal Mesh[] meshes = new Mesh[0];
+        public void SetMeshes(Mesh[] meshes) => this.meshes = (Mesh[])meshes.Clone();
     }
     public enum ParticleSystemRenderMode
     {
@@ -472,17 +590,70 @@ namespace UnityEngine
     }
     public partial class Renderer : Component
     {
-        public bool enabled { get; set; }
-        public Bounds bounds { get; set; }
+        Material[] materials = new Material[0];
+        Bounds? given;
+        /// <summary>Property block values, by material index + 1 (0: the whole renderer); each is replaced, never changed.</summary>
+        internal Dictionary<int, object>[] blocks = new Dictionary<int, object>[1];
+        public bool enabled { get; set; } = true;
+        /// <summary>The world box around the mesh bounds as the transform places them, unless set.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                if (given is Bounds set) return set;
+                Mesh mesh = this is SkinnedMeshRenderer skin ? skin.sharedMesh : GetComponent<MeshFilter>()?.sharedMesh;
+                if (mesh is null) return new Bounds(transform.position, Vector3.zero);
+                Matrix4x4 world = transform.localToWorldMatrix;
+                Bounds local = mesh.bounds, box = new Bounds(world.MultiplyPoint3x4(local.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    box.Encapsulate(world.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
+                return box;
+            }
+            set => given = value;
+        }
         public bool forceRenderingOff { get; set; }
-        public bool receiveShadows { get; set; }
-        public ShadowCastingMode shadowCastingMode { get; set; }
-        public Material sharedMaterial { get; set; }
-        public Material[] sharedMaterials { get; set; }
-        public Material material { get; set; }
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => throw new NotImplementedException();
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => throw new NotImplementedException();
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => throw new NotImplementedException();
+        public bool receiveShadows { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public Material sharedMaterial
+        {
+            get => materials.Length > 0 ? materials[0] : null;
+            set
+            {
+                if (materials.Length == 0) materials = new Material[1];
+                materials[0] = value;
+            }
+        }
+        public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = (Material[])value.Clone(); }
+        /// <summary>The renderer's own copy of its first material, made on first use.</summary>
+        public Material material
+        {
+            get
+            {
+                var shared = sharedMaterial;
+                if (shared is null || shared.owner != this)
+                {
+                    sharedMaterial = shared is null ? new Material(Shader.Find("Universal Render Pipeline/Lit")) : new Material(shared) { name = shared.name + " (Instance)" };
+                    sharedMaterial.owner = this;
+                }
+                return materials[0];
+            }
+            set
+            {
+                sharedMaterial = value;
+                value.owner = this;
+            }
+        }
+        public void GetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            properties.values.Clear();
+            foreach (var pair in blocks[0] ?? new Dictionary<int, object>()) properties.values[pair.Key] = pair.Value;
+        }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            if (blocks.Length < materialIndex + 2) Array.Resize(ref blocks, materialIndex + 2);
+            blocks[materialIndex + 1] = new Dictionary<int, object>(properties.values);
+        }
     }
     public partial struct RenderParams
     {
@@ -498,12 +669,19 @@ namespace UnityEngine
     }
     public partial class RuntimeAnimatorController : Object
     {
+        internal List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
+        internal List<string> layers = new List<string>();
     }
     public sealed partial class Shader : Object
     {
-        public static Shader Find(string name) => throw new NotImplementedException();
-        public static int PropertyToID(string name) => throw new NotImplementedException();
-        public static void SetGlobalFloat(int nameID, float value) => throw new NotImplementedException();
+        static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        internal static readonly Dictionary<int, float> globals = new Dictionary<int, float>();
+        /// <summary>The one shader object of that name (every shader is at hand here).</summary>
+        public static Shader Find(string name) => shaders.TryGetValue(name, out var shader) ? shader : shaders[name] = new Shader { name = name };
+        /// <summary>A number for the name, the same for the whole run.</summary>
+        public static int PropertyToID(string name) => ids.TryGetValue(name, out int id) ? id : ids[name] = ids.Count + 1;
+        public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
     }
     public partial class SkinnedMeshRenderer : Renderer
     {
@@ -513,24 +691,50 @@ namespace UnityEngine
     }
     public sealed partial class Terrain : Behaviour
     {
-        public static Terrain[] activeTerrains => throw new NotImplementedException();
+        public static Terrain[] activeTerrains => SceneObjects.All<Terrain>().Where(t => t.enabled).ToArray();
         public TerrainData terrainData { get; set; }
-        public bool drawHeightmap { get; set; }
-        public bool drawTreesAndFoliage { get; set; }
-        public float SampleHeight(Vector3 worldPosition) => throw new NotImplementedException();
+        public bool drawHeightmap { get; set; } = true;
+        public bool drawTreesAndFoliage { get; set; } = true;
+        /// <summary>Height above the terrain's own position: its heightmap stays flat, as nothing here can raise it.</summary>
+        public float SampleHeight(Vector3 worldPosition) => 0f;
     }
     public sealed partial class TerrainData : Object
     {
+        internal int alphamapResolution = 16, detailSize = 16;
+        /// <summary>Splat weights [y, x, layer]; unpainted ground is all the first layer.</summary>
+        internal float[,,] alphas;
+        internal readonly Dictionary<int, int[,]> detailLayers = new Dictionary<int, int[,]>();
         public Vector3 size { get; set; }
-        public int alphamapWidth => throw new NotImplementedException();
-        public int alphamapHeight => throw new NotImplementedException();
-        public int alphamapLayers => throw new NotImplementedException();
-        public TerrainLayer[] terrainLayers { get; set; }
-        public DetailPrototype[] detailPrototypes { get; set; }
-        public float[,,] GetAlphamaps(int x, int y, int width, int height) => throw new NotImplementedException();
-        public int detailResolution => throw new NotImplementedException();
-        public int[,] GetDetailLayer(int xBase, int yBase, int width, int height, int layer) => throw new NotImplementedException();
-        public void SetDetailLayer(int xBase, int yBase, int layer, int[,] details) => throw new NotImplementedException();
+        public int alphamapWidth => alphamapResolution;
+        public int alphamapHeight => alphamapResolution;
+        public int alphamapLayers => terrainLayers.Length;
+        public TerrainLayer[] terrainLayers { get; set; } = new TerrainLayer[0];
+        public DetailPrototype[] detailPrototypes { get; set; } = new DetailPrototype[0];
+        public float[,,] GetAlphamaps(int x, int y, int width, int height)
+        {
+            var map = new float[height, width, alphamapLayers];
+            for (int j = 0; j < height; j++)
+                for (int i = 0; i < width; i++)
+                    for (int k = 0; k < alphamapLayers; k++)
+                        map[j, i, k] = alphas != null && k < alphas.GetLength(2) ? alphas[y + j, x + i, k] : k == 0 ? 1f : 0f;
+            return map;
+        }
+        public int detailResolution => detailSize;
+        /// <summary>Detail counts [y, x] of one layer.</summary>
+        public int[,] GetDetailLayer(int xBase, int yBase, int width, int height, int layer)
+        {
+            var cells = new int[height, width];
+            if (detailLayers.TryGetValue(layer, out var all))
+                for (int j = 0; j < height; j++)
+                    for (int i = 0; i < width; i++) cells[j, i] = all[yBase + j, xBase + i];
+            return cells;
+        }
+        public void SetDetailLayer(int xBase, int yBase, int layer, int[,] details)
+        {
+            if (!detailLayers.TryGetValue(layer, out var all)) detailLayers[layer] = all = new int[detailSize, detailSize];
+            for (int j = 0; j < details.GetLength(0); j++)
+                for (int i = 0; i < details.GetLength(1); i++) all[yBase + j, xBase + i] = details[j, i];
+        }
     }
     public sealed partial class TerrainLayer : Object
     {
@@ -560,7 +764,11 @@ namespace UnityEngine.Rendering
     }
     public partial struct SphericalHarmonicsL2
     {
-        public void Evaluate(Vector3[] directions, Color[] results) => throw new NotImplementedException();
+        /// <summary>No light is baked here: the probe's coefficients are all zero, so every direction is black.</summary>
+        public void Evaluate(Vector3[] directions, Color[] results)
+        {
+            for (int i = 0; i < directions.Length; i++) results[i] = Color.black;
+        }
     }
     public partial struct SubMeshDescriptor
     {

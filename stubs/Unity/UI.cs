@@ -1,22 +1,9 @@
 // Stand-in for Unity: ui part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Nothing is drawn: the UI and TextMesh Pro components keep their state.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
-using UnityEngine.Events;
-using UnityEngine.Networking;
-using UnityEngine.Audio;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
-using TMPro;
-using Unity.Collections;
-using Unity.Netcode;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+using UnityEngine.UI;
 
 namespace TMPro
 {
@@ -53,26 +40,37 @@ namespace TMPro
     }
     public partial class TMP_Settings : ScriptableObject
     {
-        public static TMP_FontAsset defaultFontAsset => throw new NotImplementedException();
+        static TMP_FontAsset font;
+        public static TMP_FontAsset defaultFontAsset => font ??= new TMP_FontAsset { name = "LiberationSans SDF" };
     }
     public abstract partial class TMP_Text : MaskableGraphic
     {
-        public virtual string text { get; set; }
-        public float alpha { get; set; }
-        public float fontSize { get; set; }
+        public virtual string text { get; set; } = "";
+        public float alpha
+        {
+            get => color.a;
+            set
+            {
+                var c = color;
+                c.a = value;
+                color = c;
+            }
+        }
+        public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public float characterSpacing { get; set; }
-        public TMP_FontAsset font { get; set; }
+        public TMP_FontAsset font { get; set; } = TMP_Settings.defaultFontAsset;
         public Color32 outlineColor { get; set; }
         public float outlineWidth { get; set; }
         public TextWrappingModes textWrappingMode { get; set; }
-        public bool richText { get; set; }
+        public bool richText { get; set; } = true;
     }
 }
 
 namespace UnityEngine
 {
+    [RequireComponent(typeof(RectTransform))]
     public sealed partial class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
@@ -80,9 +78,9 @@ namespace UnityEngine
     }
     public sealed partial class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; }
-        public bool interactable { get; set; }
-        public bool blocksRaycasts { get; set; }
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
     }
     public enum RenderMode
     {
@@ -99,11 +97,12 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public abstract partial class Graphic : UIBehaviour
     {
-        public virtual Color color { get; set; }
-        public virtual bool raycastTarget { get; set; }
-        public RectTransform rectTransform => throw new NotImplementedException();
+        public virtual Color color { get; set; } = Color.white;
+        public virtual bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
     }
     public partial class Image : MaskableGraphic
     {
@@ -111,8 +110,8 @@ namespace UnityEngine.UI
         public Image.Type type { get; set; }
         public Image.FillMethod fillMethod { get; set; }
         public int fillOrigin { get; set; }
-        public float fillAmount { get; set; }
-        public bool fillClockwise { get; set; }
+        public float fillAmount { get; set; } = 1f;
+        public bool fillClockwise { get; set; } = true;
         public enum FillMethod
         {
             Horizontal=0,
