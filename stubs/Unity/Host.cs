@@ -1,6 +1,5 @@
 // Stand-in for Unity: the host calls that do the engine's part, starting the game and running its frames (the player loop), for play/ and for tests.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -20,14 +19,11 @@ namespace UnityEngine
         internal static readonly List<Coroutine> routines = new();
         /// <summary>Objects that Destroy was asked for, with the game time they go at.</summary>
         internal static readonly List<(Object obj, double at)> doomed = new();
-        /// <summary>The command line the engine was started with.</summary>
-        internal static string[] args = Array.Empty<string>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new();
 
         /// <summary>Starts the engine with the command line (Application's flags), then calls the [RuntimeInitializeOnLoadMethod] methods.</summary>
         public static void Start(params string[] args)
         {
-            Host.args = args;
             Application.isBatchMode = args.Contains("-batchmode");
             Assembly.Load("Assembly-CSharp");
             var methods = AppDomain.CurrentDomain.GetAssemblies()
@@ -96,7 +92,7 @@ namespace UnityEngine
 
         static void Stop(PosixSignalContext context)
         {
-            context.Cancel = true;
+            context.Cancel = !Application.quit; // a second signal ends the process at once
             Application.Quit(0);
         }
 
@@ -108,7 +104,6 @@ namespace UnityEngine
             scripts.Clear();
             routines.Clear();
             doomed.Clear();
-            args = Array.Empty<string>();
             Application.Reset();
             SceneManager.Reset();
             Time.now = Time.frame = 0;
