@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using UnityEngine;
 
 /// <summary>
@@ -23,7 +24,7 @@ public class WorldAdmin : MonoBehaviour
         listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
-        Listen();
+        Task.Run(Listen);
         Debug.Log($"[admin] on http://127.0.0.1:{port}/: GET /status, POST /kick?number=N&minutes=M, /pardon?account=A, /save");
     }
 
@@ -35,7 +36,7 @@ public class WorldAdmin : MonoBehaviour
         return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
     }
 
-    async void Listen()
+    async Task Listen()
     {
         try
         {
