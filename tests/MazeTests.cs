@@ -11,11 +11,12 @@ public class MazeTests
     static MazeBuilder Maze(bool fauna = false)
     {
         Host.Reset();
-        Host.Start("-batchmode", "-server");
+        Host.Start("-batchmode");
         MazeBuilder.Pinned = null;
         MazeBuilder.Waiting = false;
         new GameObject("Sky").AddComponent<DayNightCycle>();
         DayNightCycle.UseClock(() => clock);
+        if (fauna) new GameObject("Player").AddComponent<FirstPersonController>().enabled = false;
         var maze = new GameObject("Maze");
         var builder = maze.AddComponent<MazeBuilder>();
         maze.AddComponent<MazeMachines>();
