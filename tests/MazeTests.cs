@@ -16,6 +16,7 @@ public class MazeTests
         MazeBuilder.Waiting = false;
         new GameObject("Sky").AddComponent<DayNightCycle>();
         DayNightCycle.UseClock(() => clock);
+        // Fauna is made on a server or for a player: a still one stands in for the client.
         if (fauna) new GameObject("Player").AddComponent<FirstPersonController>().enabled = false;
         var maze = new GameObject("Maze");
         var builder = maze.AddComponent<MazeBuilder>();
