@@ -30,7 +30,7 @@ public class NetworkTests
         Assert.Throws<OverflowException>(() => Wire.ReadString(cut));
     }
 
-    static ushort FreePort()
+    internal static ushort FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -39,7 +39,7 @@ public class NetworkTests
         return port;
     }
 
-    static NetworkManager Manager(ushort port, byte[] payload = null)
+    internal static NetworkManager Manager(ushort port, byte[] payload = null)
     {
         var go = new GameObject("NetworkManager");
         var transport = go.AddComponent<UnityTransport>();

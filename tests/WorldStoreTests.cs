@@ -1,5 +1,9 @@
 using System;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
 using System.Threading.Tasks;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -8,7 +12,10 @@ public class WorldStoreTests
 {
     readonly WorldStore store = WorldStore.Open();
     readonly int world = System.Random.Shared.Next(1000, int.MaxValue);
-    readonly string account = "device-" + Guid.NewGuid();
+    readonly string device = Guid.NewGuid().ToString("N");
+    string account => "device-" + device;
+    HttpClient admin;
+    ushort port;
 
     [Fact]
     public async Task WorldAndCharacterComeBackAsSaved()
@@ -58,4 +65,70 @@ public class WorldStoreTests
         Assert.Null(await store.LoadWorld(world));
         Assert.Null(await store.LoadCharacter(account));
     }
+
+    [Fact]
+    public void OperatorSeesKicksBarsAndPardonsAPlayer()
+    {
+        Serve();
+        NetworkManager first = Join();
+        WorldAdmin.PlayerInfo player = Assert.Single(Status().players);
+        Assert.Equal((account, true), (player.account, player.online));
+
+        Assert.Equal(HttpStatusCode.NotFound, Admin(HttpMethod.Post, $"/kick?number={player.number + 1}").code);
+        Assert.Equal(HttpStatusCode.OK, Admin(HttpMethod.Post, $"/kick?number={player.number}&minutes=5").code);
+        Assert.True(Host.RunUntil(() => !first.IsConnectedClient, 5f));
+        Assert.Equal("Вас отключил администратор, попробуйте позже", Join().DisconnectReason);
+        Assert.Equal(HttpStatusCode.OK, Admin(HttpMethod.Post, "/pardon?account=" + account).code);
+        Assert.True(Join().IsConnectedClient);
+    }
+
+    [Fact]
+    public void RestartedServerComesBackAsSaved()
+    {
+        Serve();
+        Join();
+        Admin(HttpMethod.Post, "/save");
+        WorldAdmin.Status saved = Status();
+        for (int i = 0; i < 100 && saved.savedAgo < 0; i++) saved = Status();
+        Assert.True(saved.version > 0);
+        Serve();
+        WorldAdmin.Status back = Status();
+        Assert.Equal((saved.version, 1), (back.version, back.knownPlayers));
+    }
+
+    // The world server as HubNetwork starts it, on free loopback ports, keeping this test's world.
+    void Serve()
+    {
+        Host.Reset();
+        Host.Start("-batchmode");
+        Environment.SetEnvironmentVariable("WORLD_ID", world.ToString());
+        Environment.SetEnvironmentVariable("GLADE_PORT", (port = NetworkTests.FreePort()).ToString());
+        ushort adminPort = NetworkTests.FreePort();
+        Environment.SetEnvironmentVariable("ADMIN_PORT", adminPort.ToString());
+        admin = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{adminPort}") };
+        var hub = new GameObject("Hub").AddComponent<HubNetwork>();
+        hub.enabled = false;   // its Start would sign in as a client: the test process has no -server flag
+        typeof(HubNetwork).GetMethod("StartServer", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hub, null);
+        Assert.True(Host.RunUntil(() => WorldServer.Instance.Ready, 10f));
+    }
+
+    // A client of this test's device, once it is let in or sent away.
+    NetworkManager Join()
+    {
+        NetworkManager client = NetworkTests.Manager(port, WorldServer.WritePayload(2, "", device));
+        bool gone = false;
+        client.OnClientDisconnectCallback += _ => gone = true;
+        client.StartClient();
+        Assert.True(Host.RunUntil(() => gone || client.IsConnectedClient && WorldServer.Instance.Present > 0, 10f));
+        return client;
+    }
+
+    (HttpStatusCode code, string body) Admin(HttpMethod method, string path)
+    {
+        Task<HttpResponseMessage> call = admin.SendAsync(new HttpRequestMessage(method, path));
+        Assert.True(Host.RunUntil(() => call.IsCompleted, 5f));
+        return (call.Result.StatusCode, call.Result.Content.ReadAsStringAsync().Result);
+    }
+
+    WorldAdmin.Status Status() => JsonUtility.FromJson<WorldAdmin.Status>(Admin(HttpMethod.Get, "/status").body);
 }

@@ -27,6 +27,7 @@ public class WorldStore
     // A server on this machine, unless DATABASE_URL names another.
     const string Local = "postgres://postgres@127.0.0.1:5432/glade";
 
+    // The tables in their plainest form, made when missing.
     const string Schema =
         "create table if not exists worlds (id integer primary key, version integer not null, " +
         "world_time double precision not null, maze_seed integer not null, state jsonb not null);" +
