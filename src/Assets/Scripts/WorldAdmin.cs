@@ -50,6 +50,8 @@ public class WorldAdmin : MonoBehaviour
         while (requests.TryDequeue(out HttpListenerContext context))
         {
             HttpListenerRequest request = context.Request;
+            // A POST that gives no length (curl -X POST without -d '') the listener has already answered: 411.
+            if (request.HttpMethod == "POST" && !request.HasEntityBody && request.Headers["Content-Length"] == null) continue;
             (int code, string body) = Answer(request.HttpMethod + " " + request.Url.AbsolutePath,
                 request.QueryString["number"], request.QueryString["minutes"], request.QueryString["account"]);
             byte[] bytes = Encoding.UTF8.GetBytes(body + "\n");
