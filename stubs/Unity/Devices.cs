@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine.InputSystem.Controls;
 
@@ -101,7 +102,30 @@ namespace UnityEngine
         internal static string Describe()
         {
             var text = new StringBuilder();
-            return text.ToString();
+            foreach (var label in SceneObjects.All<TMP_Text>())
+                if (label.isActiveAndEnabled && label.color.a > 0f && !string.IsNullOrWhiteSpace(label.text) && OnScreen(label.transform))
+                    text.AppendLine(Regex.Replace(label.text, "<[^>]*>", "").Trim());
+            var eye = Camera.main?.transform;
+            if (eye == null) return text.Append("no camera").ToString();
+            var p = eye.position;
+            var f = eye.forward;
+            text.Append(string.Format(CultureInfo.InvariantCulture, "at ({0:0.0}, {1:0.0}, {2:0.0}) facing {3:0}° pitch {4:0}°",
+                p.x, p.y, p.z, eye.eulerAngles.y, Mathf.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg));
+            return text.Append(Physics.Raycast(p, f, out var hit)
+                ? string.Format(CultureInfo.InvariantCulture, ", looking at {0} {1:0.0} m away", hit.collider.name, hit.distance)
+                : ", looking at nothing").ToString();
+        }
+
+        /// <summary>Under an enabled canvas, with no canvas group on the way up faded out.</summary>
+        static bool OnScreen(Transform t)
+        {
+            bool canvas = false;
+            for (; t != null; t = t.parent)
+            {
+                if (t.GetComponent<CanvasGroup>() is { alpha: <= 0f }) return false;
+                canvas |= t.GetComponent<Canvas>() is { isActiveAndEnabled: true };
+            }
+            return canvas;
         }
     }
 }

@@ -43,6 +43,7 @@ namespace UnityEngine
         /// <summary>Runs one frame that advances game time by deltaTime.</summary>
         public static void Frame(float deltaTime = 1f / 60f)
         {
+            InputSystem.Devices.Update();
             Time.frame++;
             Time.now += deltaTime;
             Time.deltaTime = deltaTime;

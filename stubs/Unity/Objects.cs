@@ -369,6 +369,7 @@ namespace UnityEngine
     {
         public RangeAttribute(float min, float max) { }
     }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed partial class RequireComponent : Attribute
     {
         internal readonly Type type;

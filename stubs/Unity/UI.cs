@@ -22,6 +22,7 @@ namespace TMPro
         MidlineRight=8196,
         Bottom=1026,
     }
+    [RequireComponent(typeof(MeshRenderer)), RequireComponent(typeof(MeshFilter))]
     public partial class TextMeshPro : TMP_Text
     {
     }
