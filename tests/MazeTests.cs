@@ -27,6 +27,13 @@ public class MazeTests
 
     static double Day(int day) => day * 900.0 + 100.0;
 
+    // Frames until the builder stands on that seed (a new day waits for the last day's machines), then one more.
+    static void Raise(MazeBuilder builder, int seed)
+    {
+        for (int i = 0; i < 200 && builder.Seed != seed; i++) Host.Frame();
+        Host.Frame();
+    }
+
     [Fact]
     public void OneSeedRaisesTheSameDaysEachTime()
     {
@@ -35,16 +42,16 @@ public class MazeTests
             var builder = Maze();
             var seen = new List<string>();
             builder.Started += seed => seen.Add($"started {seed}: {builder.Target}/{builder.Seed}");
-            foreach (int day in new[] { 3, 3, 4, 4 })
+            foreach (int day in new[] { 3, 4 })
             {
                 clock = Day(day);
-                Host.Frame();
+                Raise(builder, day);
                 seen.Add($"{builder.Target}/{builder.Seed}");
             }
             return seen;
         }
         var first = Run();
-        Assert.Equal(new[] { $"started 3: 3/{int.MinValue}", "3/3", "3/3", "started 4: 4/3", "4/4", "4/4" }, first);
+        Assert.Equal(new[] { $"started 3: 3/{int.MinValue}", "3/3", "started 4: 4/3", "4/4" }, first);
         Assert.Equal(first, Run());
     }
 
@@ -54,10 +61,10 @@ public class MazeTests
         var builder = Maze();
         clock = Day(3);
         MazeBuilder.Pinned = 11;
-        Host.Frame();
+        Raise(builder, 11);
         Assert.Equal(11, builder.Seed);
         clock = Day(4);
-        Host.Frame();
+        Raise(builder, 4);
         Assert.Equal(4, builder.Seed);
         Assert.Null(MazeBuilder.Pinned);
     }

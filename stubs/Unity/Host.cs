@@ -20,11 +20,30 @@ namespace UnityEngine
         /// <summary>Objects that Destroy was asked for, with the game time they go at.</summary>
         internal static readonly List<(Object obj, double at)> doomed = new();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new();
+        static readonly MainThread mainThread = new();
+
+        /// <summary>The main thread's context, as Unity's: what an await on the main thread resumes, the frame loop runs there.</summary>
+        sealed class MainThread : SynchronizationContext
+        {
+            readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback call, object state)> posted = new();
+
+            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue((d, state));
+
+            internal void Run()
+            {
+                for (int n = posted.Count; n > 0 && posted.TryDequeue(out var p); n--)
+                {
+                    try { p.call(p.state); }
+                    catch (Exception e) { Debug.LogError(e); }
+                }
+            }
+        }
 
         /// <summary>Starts the engine with the command line (Application's flags), then calls the [RuntimeInitializeOnLoadMethod] methods.</summary>
         public static void Start(params string[] args)
         {
             Application.isBatchMode = args.Contains("-batchmode");
+            SynchronizationContext.SetSynchronizationContext(mainThread);
             Assembly.Load("Assembly-CSharp");
             var methods = AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == "UnityEngine"))
@@ -53,6 +72,7 @@ namespace UnityEngine
             Physics.Step(deltaTime);
             Starts();
             Each("Update");
+            mainThread.Run();
             Resume(true);
             Each("LateUpdate");
             var due = doomed.FindAll(d => d.at <= Time.now);
@@ -112,6 +132,7 @@ namespace UnityEngine
             Time.clock.Restart();
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
+            if (SynchronizationContext.Current == mainThread) SynchronizationContext.SetSynchronizationContext(null);
         }
 
         /// <summary>Calls the named message (OnTriggerEnter, OnCollisionEnter…) on the object's enabled behaviours.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -32,6 +33,7 @@ public class MazeBuilder : MonoBehaviour
     private MazeLayout layout;
     private int? pin;
     private int pinDay;
+    private bool building;
 
     private void Awake()
     {
@@ -40,7 +42,7 @@ public class MazeBuilder : MonoBehaviour
 
     private void Update()
     {
-        if (Waiting) return;
+        if (Waiting || building) return;
         int day = DayNightCycle.Instance.MazeDay;
         // A pin holds for the day it came on; when the world's day moves on, the maze moves with it.
         if (Pinned != pin)
@@ -71,10 +73,18 @@ public class MazeBuilder : MonoBehaviour
         Towers(braziers);
         Ground(ground);
         Trees(seed, ground);
-        StartCoroutine(GetComponent<MazeMachines>().Build(layout, ground, root, braziers, stone, ivy));
+        StartCoroutine(Machines(ground, braziers));
 
         Layout = layout;
         Seed = Target;
+    }
+
+    /// The machines go up over a few frames; the next day waits for them, so two builds never share the machines.
+    private IEnumerator Machines(MazeGround ground, List<Light> braziers)
+    {
+        building = true;
+        yield return GetComponent<MazeMachines>().Build(layout, ground, root, braziers, stone, ivy);
+        building = false;
     }
 
     // ------------------------------------------------------------------ blocks
