@@ -7,14 +7,19 @@ public class PlayTests
 {
     // The world server is play/ started as a build with -batchmode -server (the flag is read from the process's command line);
     // the client is play/'s scene in this process, with no account service, so it is let in by its device.
+    internal static Process Server(int port)
+    {
+        var start = new ProcessStartInfo("dotnet", $"Glade.dll -batchmode -server -port {port}") { WorkingDirectory = AppContext.BaseDirectory };
+        start.Environment.Remove("JWT_SECRET");
+        start.Environment["WORLD_ID"] = System.Random.Shared.Next(1000, int.MaxValue).ToString();
+        return Process.Start(start);
+    }
+
     [Fact]
     public void ClientSceneIsLetIntoTheServerScenesWorld()
     {
         var port = NetworkTests.FreePort();
-        var start = new ProcessStartInfo("dotnet", $"Glade.dll -batchmode -server -port {port}") { WorkingDirectory = AppContext.BaseDirectory };
-        start.Environment.Remove("JWT_SECRET");
-        start.Environment["WORLD_ID"] = System.Random.Shared.Next(1000, int.MaxValue).ToString();
-        using var server = Process.Start(start);
+        using var server = Server(port);
         Environment.SetEnvironmentVariable("GLADE_SERVER", "127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("GLADE_API", "http://127.0.0.1:9");
         try

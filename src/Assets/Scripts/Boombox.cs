@@ -96,7 +96,7 @@ public class Boombox : MonoBehaviour
     }
 
     /// <summary>Включает или выключает; в сети время ставит сервер и присылает всем.</summary>
-    public void Switch()
+    void Switch()
     {
         if (network != null && network.Online)
         {
