@@ -62,7 +62,10 @@ public static class NetConfig
         return ip != null;
     }
 
-    static string Setting(string flag, string variable)
+    /// <summary>
+    /// A setting: the value after its flag on the command line, else its environment variable; null when neither is set.
+    /// </summary>
+    public static string Setting(string flag, string variable)
     {
         var at = Array.IndexOf(args, flag);
         var value = at >= 0 && at + 1 < args.Length ? args[at + 1] : Environment.GetEnvironmentVariable(variable);

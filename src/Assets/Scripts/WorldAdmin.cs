@@ -19,21 +19,13 @@ public class WorldAdmin : MonoBehaviour
     void Start()
     {
         server = GetComponent<WorldServer>();
-        string port = Flag("-admin-port") ?? Environment.GetEnvironmentVariable("ADMIN_PORT");
-        if (string.IsNullOrEmpty(port)) return;
+        string port = NetConfig.Setting("-admin-port", "ADMIN_PORT");
+        if (port == null) return;
         listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         Task.Run(Listen);
         Debug.Log($"[admin] on http://127.0.0.1:{port}/: GET /status, POST /kick?number=N&minutes=M, /pardon?account=A, /save");
-    }
-
-    // The value after a command-line flag, as in `-admin-port 7790`.
-    static string Flag(string name)
-    {
-        string[] args = Environment.GetCommandLineArgs();
-        int at = Array.IndexOf(args, name);
-        return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
     }
 
     async Task Listen()
