@@ -111,6 +111,7 @@ public static class Scene
         Add<Vibe>(player);
         Add<PlayerAudio>(player);
         Add<Whirlwind>(player);
+        Add<Cold>(player);
     }
 
     /// <summary>What only a client shows: effects, the HUDs, the hero picker, sound, sky and the hub's dressing.</summary>
