@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
@@ -28,15 +26,6 @@ public class AccountTests : IDisposable
 
     [Serializable] class Saved { public string accountId; }
 
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     /// <summary>Runs AccountClient.SignIn as the game does, in a coroutine, against the service on the port; gives the token.</summary>
     static string SignIn(int port)
     {
@@ -57,7 +46,7 @@ public class AccountTests : IDisposable
     [Fact]
     public void SignInGivesTokenOfSavedAccount()
     {
-        int port = FreePort();
+        int port = NetworkTests.FreePort();
         using var service = AccountService.Listen(port, Key);
         string account = Account(SignIn(port));
         Assert.NotEqual("", account);
@@ -67,7 +56,7 @@ public class AccountTests : IDisposable
     [Fact]
     public void SecondClientOnSameProfileSignsInToSameAccount()
     {
-        int port = FreePort();
+        int port = NetworkTests.FreePort();
         using var service = AccountService.Listen(port, Key);
         string first = Account(SignIn(port));
         Assert.NotEqual("", first);
@@ -77,7 +66,7 @@ public class AccountTests : IDisposable
     [Fact]
     public void ForgottenSecretLeadsToNewGuest()
     {
-        int port = FreePort();
+        int port = NetworkTests.FreePort();
         string first;
         using (AccountService.Listen(port, Key)) first = Account(SignIn(port));
         using var restarted = AccountService.Listen(port, Key); // Accounts are in memory: the restart forgets them
@@ -87,5 +76,5 @@ public class AccountTests : IDisposable
     }
 
     [Fact]
-    public void UnreachableServiceLeavesTokenEmpty() => Assert.Equal("", SignIn(FreePort()));
+    public void UnreachableServiceLeavesTokenEmpty() => Assert.Equal("", SignIn(NetworkTests.FreePort()));
 }
