@@ -135,12 +135,29 @@ public static class Scene
             ("ruleBottom", Child(content, "RuleBottom", Vector3.zero).AddComponent<RectTransform>()), ("sting", Add<AudioSource>(message)));
         Add<HeroSelect>(Root("HeroSelect"));
         var sound = Root("Soundscape");
-        Add<AmbientSoundscape>(sound);
-        Add<MazeSoundscape>(sound);
+        // The island's spots: the workshop, the maple groves, creaking trees and owl perches in them.
+        Transform[] Spots(string name, params Vector3[] at) => at.Select((p, i) => Child(sound, name + " " + i, p).transform).ToArray();
+        Add<AmbientSoundscape>(sound, ("workshopSpots", Spots("Workshop", new Vector3(-14, 1, -10))),
+            ("rustleSpots", Spots("Grove", new Vector3(-38, 2, 36), new Vector3(38, 2, 36), new Vector3(38, 2, -36), new Vector3(-38, 2, -36))),
+            ("creakSpots", Spots("CreakingTree", new Vector3(-44, 4, 42), new Vector3(44, 4, -42))),
+            ("owlSpots", Spots("OwlPerch", new Vector3(-42, 9, 40), new Vector3(42, 9, -40))));
+        // A placeholder under each name the game asks MazeSound for: the beds, the maze's life and dread, the machines.
+        Add<MazeSoundscape>(sound, ("clips", Enum.GetNames(typeof(MazeLayout.Zone)).SelectMany(zone => new[] { $"Bed_{zone}_Day", $"Bed_{zone}_Night" })
+            .Concat(new[] { "Bed_Tunnel", "Wind_Corridor_Loop", "Wind_High_Loop", "Drone_Dread_Loop", "Heartbeat_Loop", "Heartbeat_Fast_Loop",
+                "Bird_Song", "Woodpecker", "Frog_Croak", "Toad_Trill", "Pigeon_Coo", "Crow_Caw", "Fly_Buzz_Loop", "Rat_Squeak", "Scurry", "Bat_Squeak",
+                "Owl_Hoot", "Distant_Animal", "Wings_Takeoff", "Metal_Creak", "Gear_Clank", "Water_Drip", "Pebbles_Fall", "Stone_Groan", "Chain_Rattle",
+                "Whisper", "Knock_Wall", "Scratch_Wall", "Creature_Breath", "Scream_Distant",
+                "Bone_Break", "Fall_Impact_Heavy", "Arrow_Hit_Flesh", "Gear_Hit_Flesh", "Vine_Grow_Loop", "Vine_Chop", "Vine_Tear", "Rock_Crumble",
+                "Floor_Collapse", "Stone_Grind_Loop", "Stone_Slam", "Rumble_Distant", "Portcullis_Raise_Loop", "Portcullis_Slam", "Lever_Pull",
+                "Gear_Grind_Loop", "Saw_Spin_Loop", "Ratchet", "Chain_Creak_Loop", "Blade_Swish", "Plate_Click", "Arrow_Release", "Arrow_Whoosh",
+                "Arrow_Hit_Stone", "Crack_Warning", "Boulder_Roll_Loop", "Boulder_Impact", "Crusher_Slam", "Steam_Hiss_Loop", "Fire_Jet_Loop",
+                "Steam_Burst", "Fire_Burst", "Bone_Chimes", "Tin_Cans_Rattle", "Bear_Trap_Open", "Bear_Trap_Snap", "Cough_M", "Cough_F", "Spore_Puff",
+                "Mud_Squelch" }).Select(Blank<AudioClip>).ToArray()));
         Add<NightSky>(Root("NightSky"));
 
         var dust = Child(hub, "Dust", new Vector3(6, 0, 4));
-        Add<ParticleSystem>(dust);
+        var emission = Add<ParticleSystem>(dust).emission;
+        emission.rateOverTimeMultiplier = 4f;
         Add<GustDriven>(dust);
         Add<HammockSway>(Child(hub, "Hammock", new Vector3(-10, 1, -10)));
         var lantern = Child(hub, "Lantern", new Vector3(3, 2.5f, 8));

@@ -39,4 +39,23 @@ public class PlayTests
             Host.Reset();
         }
     }
+
+    // play/'s client scene, offline: the groves' rustles play from the island's spots, the workshop's hammering starts, and the maze finds its beds by name.
+    [Fact]
+    public void ClientSceneSoundsTheIslandsSpotsAndFindsTheMazeBedsByName()
+    {
+        try
+        {
+            ArmoryTests.Client();
+            var sound = UnityEngine.Object.FindAnyObjectByType<AmbientSoundscape>().transform;
+            Assert.True(sound.Find("Grove 0").GetComponentInChildren<AudioSource>().isPlaying);
+            Assert.NotNull(sound.Find("Hammering"));
+            Assert.True(sound.Find("Wind_Corridor_Loop").GetComponent<AudioSource>().isPlaying);
+        }
+        finally
+        {
+            Host.Reset();
+            ArmoryTests.Restore();
+        }
+    }
 }
