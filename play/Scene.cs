@@ -28,7 +28,7 @@ public static class Scene
         prefabs = Root("Prefabs").transform;
 
         Add<HubNetwork>(Root("Network"), ("heroAnimator", new RuntimeAnimatorController()), ("looks", Enumerable.Range(0, Hero.All.Length)
-            .Select(i => new RemoteHero.Look { model = Prefab("Hero" + i, typeof(Animator)), materials = new[] { Blank<Material>("M_Hero_Body") } }).ToArray()));
+            .Select(i => new RemoteHero.Look { model = HeroModel(i), materials = new[] { Blank<Material>("M_Hero_Body") } }).ToArray()));
         if (!server)
         {
             Player();
@@ -207,6 +207,28 @@ public static class Scene
         var made = new GameObject(name, components);
         made.transform.SetParent(prefabs, false);
         return made;
+    }
+
+    /// <summary>
+    /// A blank hero facing +z, arms hanging: the bones the scripts ask its Animator for, as empty objects named as a
+    /// humanoid avatar maps them, from the chest up and out to each finger's three joints.
+    /// </summary>
+    static GameObject HeroModel(int i)
+    {
+        var model = Prefab("Hero" + i, typeof(Animator));
+        var chest = Child(model, "Chest", new Vector3(0, 1.3f, 0));
+        Child(Child(chest, "Neck", new Vector3(0, 0.15f, 0)), "Head", new Vector3(0, 0.12f, 0));
+        foreach (var (side, x) in new[] { ("Left", -0.18f), ("Right", 0.18f) })
+        {
+            var arm = Child(chest, side + "UpperArm", new Vector3(x, 0.1f, 0));
+            var hand = Child(Child(arm, side + "LowerArm", new Vector3(0, -0.28f, 0)), side + "Hand", new Vector3(0, -0.25f, 0));
+            foreach (var (finger, z) in new[] { ("Thumb", 0.03f), ("Index", 0.025f), ("Middle", 0.005f), ("Ring", -0.015f), ("Little", -0.033f) })
+            {
+                var joint = Child(hand, side + finger + "Proximal", new Vector3(0, finger == "Thumb" ? -0.03f : -0.09f, z));
+                Child(Child(joint, side + finger + "Intermediate", new Vector3(0, -0.035f, 0)), side + finger + "Distal", new Vector3(0, -0.025f, 0));
+            }
+        }
+        return model;
     }
 
     static T Blank<T>(string name) where T : Object => (T)Blank(typeof(T), name);

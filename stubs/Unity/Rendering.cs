@@ -54,12 +54,11 @@ namespace UnityEngine
     }
     public partial class Animator : Behaviour
     {
-        /// <summary>The humanoid avatar's bones; none without an avatar.</summary>
-        internal Transform[] bones = new Transform[55];
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
         internal readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
         internal readonly Dictionary<(string, int), object> ik = new Dictionary<(string, int), object>();
-        public bool isHuman => bones.Any(b => b != null);
+        /// <summary>A humanoid avatar: bones under the animator's object named as the avatar maps them; none without them.</summary>
+        public bool isHuman => Enum.GetValues<HumanBodyBones>().Any(b => GetBoneTransform(b) != null);
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
@@ -76,7 +75,8 @@ namespace UnityEngine
             }
             return (int)~crc;
         }
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => bones[(int)humanBoneId];
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) =>
+            GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == humanBoneId.ToString());
         public int GetLayerIndex(string layerName) => runtimeAnimatorController?.layers.IndexOf(layerName) ?? -1;
         public void SetLayerWeight(int layerIndex, float weight) => layerWeights[layerIndex] = weight;
         public void SetBool(int id, bool value) => values[id] = value;
