@@ -32,15 +32,15 @@ public class CompassModel
         var model = new CompassModel { Root = new GameObject(name), glow = glow };
         Transform root = model.Root.transform;
         root.SetParent(parent, false);
-        MazeMeshes.Spawn("Case", MazeMeshes.Arc(0f, 360f, Radius, 0.006f, Depth), rim, root, Vector3.zero, Quaternion.identity);
-        MazeMeshes.Spawn("Face", MazeMeshes.Arc(0f, 360f, Radius * 0.5f, Radius, Depth * 0.5f), face, root, Vector3.zero, Quaternion.identity);
+        MazeMeshes.Spawn("Case", MazeMeshes.Arc(0f, 360f, Radius, 0.006f, Depth), rim, root, root.position, root.rotation);
+        MazeMeshes.Spawn("Face", MazeMeshes.Arc(0f, 360f, Radius * 0.5f, Radius, Depth * 0.5f), face, root, root.position, root.rotation);
 
         // Стрелка смотрит вдоль +z своей оси: остриё вперёд, хвост из стали назад.
         model.needle = new GameObject("Needle").transform;
         model.needle.SetParent(root, false);
         model.needle.localPosition = Vector3.up * Depth * 0.7f;
-        MazeMeshes.Spawn("Point", MazeMeshes.Box(new Vector3(-0.002f, 0f, 0f), new Vector3(0.002f, 0.0015f, Radius * 0.85f)), point, model.needle, Vector3.zero, Quaternion.identity);
-        MazeMeshes.Spawn("Tail", MazeMeshes.Box(new Vector3(-0.002f, 0f, -Radius * 0.7f), new Vector3(0.002f, 0.0015f, 0f)), MazeMeshes.Steel, model.needle, Vector3.zero, Quaternion.identity);
+        MazeMeshes.Spawn("Point", MazeMeshes.Box(new Vector3(-0.002f, 0f, 0f), new Vector3(0.002f, 0.0015f, Radius * 0.85f)), point, model.needle, model.needle.position, model.needle.rotation);
+        MazeMeshes.Spawn("Tail", MazeMeshes.Box(new Vector3(-0.002f, 0f, -Radius * 0.7f), new Vector3(0.002f, 0.0015f, 0f)), MazeMeshes.Steel, model.needle, model.needle.position, model.needle.rotation);
         return model;
     }
 
@@ -60,7 +60,7 @@ public class CompassModel
     {
         Color tint = glow.maxColorComponent > 0f ? glow : Color.white;
         Material halo = MazeMeshes.Plain("CompassHalo" + brightness, tint, 0f, 0f, tint * brightness);
-        MazeMeshes.Spawn("Halo", MazeMeshes.Arc(0f, 360f, Radius + offset, width, Depth * 0.5f), halo, Root.transform, Vector3.zero, Quaternion.identity);
+        MazeMeshes.Spawn("Halo", MazeMeshes.Arc(0f, 360f, Radius + offset, width, Depth * 0.5f), halo, Root.transform, Root.transform.position, Root.transform.rotation);
     }
 
     // Стрелка на пружине: проскакивает цель и успокаивается; шаг трясёт её.
