@@ -39,4 +39,48 @@ public class PlayTests
             Host.Reset();
         }
     }
+
+    // The holder is a second client, play/ run as a player would with typed commands: it picks, walks off the world's
+    // origin (so parts left at world zero would show) and takes out the plain compass; this client's copy of its hero
+    // holds the model on its left hand.
+    [Fact]
+    public void ARemoteHeroHoldsItsCompassInItsLeftHand()
+    {
+        var port = NetworkTests.FreePort();
+        using var server = Server(port);
+        var start = new ProcessStartInfo("dotnet", $"Glade.dll -profile holder -connect 127.0.0.1:{port} -api http://127.0.0.1:9")
+            { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.Environment["XDG_DATA_HOME"] = System.IO.Directory.CreateTempSubdirectory().FullName;
+        using var holder = Process.Start(start);
+        var joined = false;
+        holder.OutputDataReceived += (_, line) => joined |= line.Data?.Contains("in the world") == true;
+        holder.BeginOutputReadLine();
+        Environment.SetEnvironmentVariable("GLADE_SERVER", "127.0.0.1:" + port);
+        Environment.SetEnvironmentVariable("GLADE_API", "http://127.0.0.1:9");
+        try
+        {
+            Host.Reset();
+            Host.Start();
+            Scene.Load(server: false);
+            Assert.True(Host.RunUntil(() => joined, 60));
+            holder.StandardInput.WriteLine("press enter");
+            Assert.True(Host.RunUntil(() => UnityEngine.Object.FindAnyObjectByType<RemoteHero>() != null, 60));
+            holder.StandardInput.WriteLine("press w 1");
+            holder.StandardInput.WriteLine("wait 1");
+            holder.StandardInput.WriteLine("press 4");
+            var hero = UnityEngine.Object.FindAnyObjectByType<RemoteHero>();
+            Transform compass = null;
+            Assert.True(Host.RunUntil(() => (compass = hero.transform.Find("Compass")) != null && compass.gameObject.activeSelf, 60));
+            Host.Frame();
+            Assert.True(Vector3.Distance(compass.Find("Case").position, hero.HandBone(false).position) < 0.1f);
+        }
+        finally
+        {
+            holder.Kill();
+            server.Kill();
+            Environment.SetEnvironmentVariable("GLADE_SERVER", null);
+            Environment.SetEnvironmentVariable("GLADE_API", null);
+            Host.Reset();
+        }
+    }
 }
