@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -94,6 +95,29 @@ public class WorldStoreTests
         Serve();
         WorldAdmin.Status back = Status();
         Assert.Equal((saved.version, 1), (back.version, back.knownPlayers));
+    }
+
+    // Stopped while the day's machines still go up, the world server keeps the world and the player who came in meanwhile.
+    [Fact]
+    public void StopWhileTheMazeGoesUpKeepsThePlayer()
+    {
+        Host.Reset();
+        using Process server = PlayTests.Server(port = NetworkTests.FreePort());
+        try
+        {
+            NetworkManager client = NetworkTests.Manager(port, WorldServer.WritePayload(2, "", device));
+            // Turned away until the world is awake, and it raises the maze as it wakes: asked again until let in.
+            Assert.True(Host.RunUntil(() => { client.StartClient(); return client.IsConnectedClient; }, 60f));
+            Process.Start("kill", $"-TERM {server.Id}").WaitForExit();
+            Assert.True(server.WaitForExit(60000));
+            Assert.Equal(0, server.ExitCode);
+            Assert.NotNull(store.LoadCharacter(account).Result);
+        }
+        finally
+        {
+            if (!server.HasExited) server.Kill();
+            Host.Reset();
+        }
     }
 
     // The world server as HubNetwork starts it, on free loopback ports, keeping this test's world.

@@ -500,7 +500,7 @@ public class MazeMachines : MonoBehaviour
     public Saved Save()
     {
         var s = new Saved { seed = Seed };
-        for (int i = 0; i < states.Length; i++)
+        for (int i = 0; i < states.Length && parts[i] != null; i++) // the machines not up yet are left out
             if (states[i].state != (byte)0 || states[i].value != parts[i].Toughness)
             {
                 s.ids.Add(i); s.states.Add(states[i].state); s.since.Add(states[i].since); s.values.Add(states[i].value);
