@@ -24,6 +24,7 @@ public class HeroSelect : MonoBehaviour
     TMP_Text heading, list, footer, status;
     int current;
     string playerName;
+    string refusal;
 
     // Имя помнится для каждого профиля, как арсенал.
     static string NameKey => "name" + (NetConfig.AccountProfile is { Length: > 0 } profile ? "." + profile : "");
@@ -119,6 +120,10 @@ public class HeroSelect : MonoBehaviour
                 .Append($"<size=75%>{hero.about}</size></color>\n\n");
         }
         list.text = text.ToString();
+        // Пока сервер не пускает, внизу сказано почему; пустили — надпись уходит.
+        string reason = network == null || network.Refusal == null ? null
+            : network.Full ? "Мир полон. Ждём, когда освободится место…" : network.Refusal;
+        if (reason != refusal) status.text = (refusal = reason) ?? "";
         footer.text = $"Имя: <b>{playerName}</b>   ·   <b>Q</b>/<b>E</b> выбор   ·   <b>R</b> другое имя   ·   <b>Enter</b> в путь";
     }
 
