@@ -88,7 +88,7 @@ public class WorldStore
     // either way the row's new version comes back, and anything else is refused.
     async Task<int> Save(string what, int version, string insert, string update, params (string name, object value)[] values)
     {
-        int stored = await Query(row => row.GetInt32(0), version == 0 ? insert : update, [.. values, ("version", version)]);
+        int stored = await Query(row => row.GetInt32(0), version == 0 ? insert : update, [.. values, ("version", version)]).ConfigureAwait(false);
         return stored > 0 ? stored
             : throw new InvalidOperationException($"{what} was saved elsewhere since version {version}; not saved");
     }
