@@ -362,7 +362,7 @@ public class MazeMachines : MonoBehaviour
 
     private void ApplyPending()
     {
-        if (pending.Item2 == null || pending.Item1 != Seed) return;
+        if (pending.Item2 == null || pending.Item1 != Seed || parts.Length > 0 && parts[^1] == null) return; // still going up: Build applies it at its end
         foreach (var (id, st) in pending.Item2)
         {
             if (id < 0 || id >= states.Length) continue;
