@@ -148,7 +148,6 @@ public static class Scene
         Add<LightFlicker>(lantern);
         Add<Mowing>(Child(hub, "Mowing", Vector3.zero));
         Add<Mowable>(Child(hub, "Grass", new Vector3(12, 0, -12)));
-        Add<Spin>(Shape(hub, "Weathervane", new Vector3(-2, 6, 10), new Vector3(0.1f, 0.1f, 1)));
         Add<BirdFlock>(Child(hub, "Birds", Vector3.zero));
     }
 
