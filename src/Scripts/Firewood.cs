@@ -714,7 +714,8 @@ public class Firewood : MonoBehaviour
     private static float Ground(Vector3 at)
     {
         if (Physics.Raycast(at + Vector3.up * 2.5f, Vector3.down, out RaycastHit hit, 6f,
-            Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) && hit.collider.GetComponentInParent<Monster>() == null)
+            Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) && hit.collider.GetComponentInParent<Monster>() == null
+            && !(hit.collider is CharacterController))
         {
             return hit.point.y;
         }
