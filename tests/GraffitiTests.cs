@@ -1,36 +1,37 @@
+using System;
+using System.Net.Http;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
 public class GraffitiTests
 {
-    // The client scene let into the server's world, once the maze the tags belong to stands.
-    static void Join(int port)
-    {
-        ArmoryTests.Client("127.0.0.1:" + port);
-        var network = Object.FindAnyObjectByType<HubNetwork>();
-        var maze = Object.FindAnyObjectByType<MazeBuilder>();
-        Assert.True(Host.RunUntil(() => network.Online && maze.Seed != int.MinValue, 60));
-    }
-
+    // The server's record stands for the other players (it is what the server saves and hands each newcomer): a reloaded client
+    // could find the next day's maze up, which hides older tags.
     [Fact]
-    public void ATagSprayedOnTheGroundIsKeptByTheServerForTheNextPlayer()
+    public void ATagSprayedOnTheGroundGoesIntoTheServersRecord()
     {
         var port = NetworkTests.FreePort();
+        var admin = NetworkTests.FreePort();
+        Environment.SetEnvironmentVariable("ADMIN_PORT", admin.ToString());   // the server process takes it with it
         using var server = PlayTests.Server(port);
+        Environment.SetEnvironmentVariable("ADMIN_PORT", null);
+        using var http = new HttpClient();
+        int Tags() => JsonUtility.FromJson<WorldAdmin.Status>(http.GetStringAsync($"http://127.0.0.1:{admin}/status").Result).tags;
         try
         {
-            Join(port);
+            ArmoryTests.Client("127.0.0.1:" + port);
+            var network = Object.FindAnyObjectByType<HubNetwork>();
+            var maze = Object.FindAnyObjectByType<MazeBuilder>();
             var picker = Object.FindAnyObjectByType<HeroSelect>();
+            Assert.True(Host.RunUntil(() => network.Online && maze.Seed != int.MinValue, 60));   // a tag belongs to the day's maze
             picker.Pick(0);
             Assert.True(Host.RunUntil(() => !picker.enabled, 10));
             ArmoryTests.Face(Vector3.zero);
             ArmoryTests.Press("press f");
-            Host.RunUntil(() => false, 1);   // on its way to the server
-
-            Join(port);   // another player, on another device
             var tags = Graffiti.Instance.transform.Find("GraffitiTags").GetComponent<MeshFilter>().sharedMesh;
-            Assert.True(Host.RunUntil(() => tags.vertices.Length == 4, 10));
+            Assert.Equal(4, tags.vertices.Length);
+            Assert.True(Host.RunUntil(() => Tags() == 1, 10));
         }
         finally
         {
