@@ -27,7 +27,7 @@ public class ArmoryTests
     }
 
     // Stands the player a step in front of the target and points the view at it.
-    static void Face(Vector3 target)
+    internal static void Face(Vector3 target)
     {
         var player = Object.FindAnyObjectByType<FirstPersonController>();
         player.Place(new Vector3(target.x, 0, target.z - 1.5f), 0);
@@ -37,7 +37,7 @@ public class ArmoryTests
         Host.Frame();
     }
 
-    static void Press(string command)
+    internal static void Press(string command)
     {
         UnityEngine.InputSystem.Devices.Type(command);
         Host.Frame();
