@@ -46,7 +46,7 @@ public class AccountTests : IDisposable
     [Fact]
     public void SignInGivesTokenOfSavedAccount()
     {
-        int port = NetworkTests.FreePort();
+        int port = PlayTests.FreePort();
         using var service = AccountService.Listen(port, Key);
         string account = Account(SignIn(port));
         Assert.NotEqual("", account);
@@ -56,7 +56,7 @@ public class AccountTests : IDisposable
     [Fact]
     public void SecondClientOnSameProfileSignsInToSameAccount()
     {
-        int port = NetworkTests.FreePort();
+        int port = PlayTests.FreePort();
         using var service = AccountService.Listen(port, Key);
         string first = Account(SignIn(port));
         Assert.NotEqual("", first);
@@ -66,7 +66,7 @@ public class AccountTests : IDisposable
     [Fact]
     public void ForgottenSecretLeadsToNewGuest()
     {
-        int port = NetworkTests.FreePort();
+        int port = PlayTests.FreePort();
         string first;
         using (AccountService.Listen(port, Key)) first = Account(SignIn(port));
         using var restarted = AccountService.Listen(port, Key); // Accounts are in memory: the restart forgets them
@@ -76,5 +76,5 @@ public class AccountTests : IDisposable
     }
 
     [Fact]
-    public void UnreachableServiceLeavesTokenEmpty() => Assert.Equal("", SignIn(NetworkTests.FreePort()));
+    public void UnreachableServiceLeavesTokenEmpty() => Assert.Equal("", SignIn(PlayTests.FreePort()));
 }

@@ -85,7 +85,7 @@ public class ArmoryTests
     [Fact]
     public void ABoomboxTurnedOnInHandPlaysThroughTheServer()
     {
-        var port = NetworkTests.FreePort();
+        var port = PlayTests.FreePort();
         using var server = PlayTests.Server(port);
         try
         {

@@ -1,5 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using Xunit;
 
@@ -15,10 +19,29 @@ public class PlayTests
         return Process.Start(start);
     }
 
+    internal static ushort FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    internal static NetworkManager Manager(ushort port, byte[] payload = null)
+    {
+        var go = new GameObject("NetworkManager");
+        var transport = go.AddComponent<UnityTransport>();
+        transport.SetConnectionData("127.0.0.1", port);
+        var manager = go.AddComponent<NetworkManager>();
+        manager.NetworkConfig = new NetworkConfig { NetworkTransport = transport, ConnectionApproval = true, ConnectionData = payload };
+        return manager;
+    }
+
     [Fact]
     public void ClientSceneIsLetIntoTheServerScenesWorld()
     {
-        var port = NetworkTests.FreePort();
+        var port = FreePort();
         using var server = Server(port);
         Environment.SetEnvironmentVariable("GLADE_SERVER", "127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("GLADE_API", "http://127.0.0.1:9");

@@ -102,8 +102,8 @@ public class WorldStoreTests
         Host.Reset();
         Host.Start("-batchmode");
         Environment.SetEnvironmentVariable("WORLD_ID", world.ToString());
-        Environment.SetEnvironmentVariable("GLADE_PORT", (port = NetworkTests.FreePort()).ToString());
-        ushort adminPort = NetworkTests.FreePort();
+        Environment.SetEnvironmentVariable("GLADE_PORT", (port = PlayTests.FreePort()).ToString());
+        ushort adminPort = PlayTests.FreePort();
         Environment.SetEnvironmentVariable("ADMIN_PORT", adminPort.ToString());
         admin = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{adminPort}") };
         var hub = new GameObject("Hub").AddComponent<HubNetwork>();
@@ -115,7 +115,7 @@ public class WorldStoreTests
     // A client of this test's device, once it is let in or sent away.
     NetworkManager Join()
     {
-        NetworkManager client = NetworkTests.Manager(port, WorldServer.WritePayload(2, "", device));
+        NetworkManager client = PlayTests.Manager(port, WorldServer.WritePayload(2, "", device));
         bool gone = false;
         client.OnClientDisconnectCallback += _ => gone = true;
         client.StartClient();
