@@ -6,7 +6,7 @@ using Object = UnityEngine.Object;
 public class ArmoryTests
 {
     // play/'s client scene, with saved data of its own; with no server and no account service where the settings point, it plays offline.
-    static void Client(string server = "127.0.0.1:9")
+    internal static void Client(string server = "127.0.0.1:9")
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Directory.CreateTempSubdirectory().FullName);
         Environment.SetEnvironmentVariable("GLADE_SERVER", server);
@@ -19,7 +19,7 @@ public class ArmoryTests
 
     static readonly string home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-    static void Restore()
+    internal static void Restore()
     {
         Environment.SetEnvironmentVariable("GLADE_SERVER", null);
         Environment.SetEnvironmentVariable("GLADE_API", null);
@@ -27,7 +27,7 @@ public class ArmoryTests
     }
 
     // Stands the player a step in front of the target and points the view at it.
-    static void Face(Vector3 target)
+    internal static void Face(Vector3 target)
     {
         var player = Object.FindAnyObjectByType<FirstPersonController>();
         player.Place(new Vector3(target.x, 0, target.z - 1.5f), 0);
@@ -37,7 +37,7 @@ public class ArmoryTests
         Host.Frame();
     }
 
-    static void Press(string command)
+    internal static void Press(string command)
     {
         UnityEngine.InputSystem.Devices.Type(command);
         Host.Frame();

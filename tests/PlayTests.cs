@@ -11,11 +11,13 @@ public class PlayTests
 {
     // The world server is play/ started as a build with -batchmode -server (the flag is read from the process's command line);
     // the client is play/'s scene in this process, with no account service, so it is let in by its device.
-    internal static Process Server(int port)
+    // It keeps a new world unless given one, and opens the operator's port if given one.
+    internal static Process Server(int port, int world = 0, int admin = 0)
     {
-        var start = new ProcessStartInfo("dotnet", $"Glade.dll -batchmode -server -port {port}") { WorkingDirectory = AppContext.BaseDirectory };
+        var start = new ProcessStartInfo("dotnet", $"Glade.dll -batchmode -server -port {port}" + (admin > 0 ? $" -admin-port {admin}" : ""))
+            { WorkingDirectory = AppContext.BaseDirectory };
         start.Environment.Remove("JWT_SECRET");
-        start.Environment["WORLD_ID"] = System.Random.Shared.Next(1000, int.MaxValue).ToString();
+        start.Environment["WORLD_ID"] = (world > 0 ? world : System.Random.Shared.Next(1000, int.MaxValue)).ToString();
         return Process.Start(start);
     }
 
