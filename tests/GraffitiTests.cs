@@ -11,8 +11,8 @@ public class GraffitiTests
     [Fact]
     public void ATagSprayedOnTheGroundGoesIntoTheServersRecord()
     {
-        var port = NetworkTests.FreePort();
-        var admin = NetworkTests.FreePort();
+        var port = PlayTests.FreePort();
+        var admin = PlayTests.FreePort();
         Environment.SetEnvironmentVariable("ADMIN_PORT", admin.ToString());   // the server process takes it with it
         using var server = PlayTests.Server(port);
         Environment.SetEnvironmentVariable("ADMIN_PORT", null);

@@ -21,7 +21,7 @@ public class HealthTests
     [Fact]
     public void TheServerHurtsAFallingHeroKillsItAndWakesItInTheHub()
     {
-        var port = NetworkTests.FreePort();
+        var port = PlayTests.FreePort();
         using var server = PlayTests.Server(port);
         try
         {

@@ -7,7 +7,7 @@ public class LinkTests
     [Fact]
     public void TheClientMeasuresItsRoundTripByTheServersAnswersAndHearsItsRegion()
     {
-        var port = NetworkTests.FreePort();
+        var port = PlayTests.FreePort();
         Environment.SetEnvironmentVariable("GLADE_REGION", "Урал");   // the server process takes it with it
         using var server = PlayTests.Server(port);
         Environment.SetEnvironmentVariable("GLADE_REGION", null);

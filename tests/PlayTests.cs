@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using TMPro;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using Xunit;
 
@@ -9,18 +13,39 @@ public class PlayTests
 {
     // The world server is play/ started as a build with -batchmode -server (the flag is read from the process's command line);
     // the client is play/'s scene in this process, with no account service, so it is let in by its device.
-    internal static Process Server(int port)
+    // It keeps a new world unless given one, and opens the operator's port if given one.
+    internal static Process Server(int port, int world = 0, int admin = 0)
     {
-        var start = new ProcessStartInfo("dotnet", $"Glade.dll -batchmode -server -port {port}") { WorkingDirectory = AppContext.BaseDirectory };
+        var start = new ProcessStartInfo("dotnet", $"Glade.dll -batchmode -server -port {port}" + (admin > 0 ? $" -admin-port {admin}" : ""))
+            { WorkingDirectory = AppContext.BaseDirectory };
         start.Environment.Remove("JWT_SECRET");
-        start.Environment["WORLD_ID"] = System.Random.Shared.Next(1000, int.MaxValue).ToString();
+        start.Environment["WORLD_ID"] = (world > 0 ? world : System.Random.Shared.Next(1000, int.MaxValue)).ToString();
         return Process.Start(start);
+    }
+
+    internal static ushort FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    internal static NetworkManager Manager(ushort port, byte[] payload = null)
+    {
+        var go = new GameObject("NetworkManager");
+        var transport = go.AddComponent<UnityTransport>();
+        transport.SetConnectionData("127.0.0.1", port);
+        var manager = go.AddComponent<NetworkManager>();
+        manager.NetworkConfig = new NetworkConfig { NetworkTransport = transport, ConnectionApproval = true, ConnectionData = payload };
+        return manager;
     }
 
     [Fact]
     public void ClientSceneIsLetIntoTheServerScenesWorld()
     {
-        var port = NetworkTests.FreePort();
+        var port = FreePort();
         using var server = Server(port);
         Environment.SetEnvironmentVariable("GLADE_SERVER", "127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("GLADE_API", "http://127.0.0.1:9");
@@ -67,7 +92,7 @@ public class PlayTests
     [Fact]
     public void ARemoteHeroHoldsItsCompassInItsLeftHand()
     {
-        var port = NetworkTests.FreePort();
+        var port = FreePort();
         using var server = Server(port);
         var start = new ProcessStartInfo("dotnet", $"Glade.dll -profile holder -connect 127.0.0.1:{port} -api http://127.0.0.1:9")
             { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true };
@@ -109,7 +134,7 @@ public class PlayTests
     [Fact]
     public void ClientTurnedAwayFromAFullWorldIsToldSoInThePicker()
     {
-        var port = NetworkTests.FreePort();
+        var port = FreePort();
         using var server = Server(port);
         Environment.SetEnvironmentVariable("GLADE_SERVER", "127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("GLADE_API", "http://127.0.0.1:9");
@@ -117,7 +142,7 @@ public class PlayTests
         {
             Host.Reset();
             Host.Start();
-            var others = Enumerable.Range(0, 6).Select(i => NetworkTests.Manager(port, WorldServer.WritePayload(2, "", "full-" + i))).ToArray();
+            var others = Enumerable.Range(0, 6).Select(i => Manager(port, WorldServer.WritePayload(2, "", "full-" + i))).ToArray();
             // Turned away until the world is awake: asked again until all six are in.
             Assert.True(Host.RunUntil(() => others.Count(other => { other.StartClient(); return other.IsConnectedClient; }) == 6, 60));
             Scene.Load(server: false);

@@ -9,7 +9,7 @@ using UnityEngine;
 using Xunit;
 
 // Against the PostgreSQL that DATABASE_URL names (.ci/postgres starts one); fresh ids each run.
-public class WorldStoreTests
+public class WorldStoreTests : IDisposable
 {
     readonly WorldStore store = WorldStore.Open();
     readonly int world = System.Random.Shared.Next(1000, int.MaxValue);
@@ -17,6 +17,12 @@ public class WorldStoreTests
     string account => "device-" + device;
     HttpClient admin;
     ushort port;
+
+    // Serve's settings stay in this test: the servers that later tests start read their own.
+    public void Dispose()
+    {
+        foreach (var name in new[] { "WORLD_ID", "GLADE_PORT", "ADMIN_PORT" }) Environment.SetEnvironmentVariable(name, null);
+    }
 
     [Fact]
     public async Task WorldAndCharacterComeBackAsSaved()
@@ -102,10 +108,10 @@ public class WorldStoreTests
     public void StopWhileTheMazeGoesUpKeepsThePlayer()
     {
         Host.Reset();
-        using Process server = PlayTests.Server(port = NetworkTests.FreePort());
+        using Process server = PlayTests.Server(port = PlayTests.FreePort());
         try
         {
-            NetworkManager client = NetworkTests.Manager(port, WorldServer.WritePayload(2, "", device));
+            NetworkManager client = PlayTests.Manager(port, WorldServer.WritePayload(2, "", device));
             // Turned away until the world is awake, and it raises the maze as it wakes: asked again until let in.
             Assert.True(Host.RunUntil(() => { client.StartClient(); return client.IsConnectedClient; }, 60f));
             Process.Start("kill", $"-TERM {server.Id}").WaitForExit();
@@ -126,8 +132,8 @@ public class WorldStoreTests
         Host.Reset();
         Host.Start("-batchmode");
         Environment.SetEnvironmentVariable("WORLD_ID", world.ToString());
-        Environment.SetEnvironmentVariable("GLADE_PORT", (port = NetworkTests.FreePort()).ToString());
-        ushort adminPort = NetworkTests.FreePort();
+        Environment.SetEnvironmentVariable("GLADE_PORT", (port = PlayTests.FreePort()).ToString());
+        ushort adminPort = PlayTests.FreePort();
         Environment.SetEnvironmentVariable("ADMIN_PORT", adminPort.ToString());
         admin = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{adminPort}") };
         var hub = new GameObject("Hub").AddComponent<HubNetwork>();
@@ -139,7 +145,7 @@ public class WorldStoreTests
     // A client of this test's device, once it is let in or sent away.
     NetworkManager Join()
     {
-        NetworkManager client = NetworkTests.Manager(port, WorldServer.WritePayload(2, "", device));
+        NetworkManager client = PlayTests.Manager(port, WorldServer.WritePayload(2, "", device));
         bool gone = false;
         client.OnClientDisconnectCallback += _ => gone = true;
         client.StartClient();
