@@ -10,8 +10,8 @@ namespace UnityEngine
     {
         Vector3 m_Center, m_Size = Vector3.one;
         bool m_Fitted;
-        public Vector3 center { get { Fit(); return m_Center; } set { Fit(); m_Center = value; } }
-        public Vector3 size { get { Fit(); return m_Size; } set { Fit(); m_Size = value; } }
+        public Vector3 center { get { Fit(); return m_Center; } set { Fit(); m_Center = value; Reshaped(); } }
+        public Vector3 size { get { Fit(); return m_Size; } set { Fit(); m_Size = value; Reshaped(); } }
 
         /// <summary>A new box takes the bounds of the mesh beside it, as Unity's does when added.</summary>
         void Fit()
@@ -29,10 +29,13 @@ namespace UnityEngine
     }
     public sealed partial class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
+        Vector3 m_Center;
+        float m_Radius = 0.5f, m_Height = 2f;
+        int m_Direction = 1;
+        public Vector3 center { get => m_Center; set { m_Center = value; Reshaped(); } }
+        public float radius { get => m_Radius; set { m_Radius = value; Reshaped(); } }
+        public float height { get => m_Height; set { m_Height = value; Reshaped(); } }
+        public int direction { get => m_Direction; set { m_Direction = value; Reshaped(); } }
 
         internal override Bounds World()
         {
@@ -51,7 +54,7 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             if (!Live) return 0;
-            var flags = Physics.Sweep(Collider.Scene(), World(), c => c == this || Physics.ignoring.Contains((this, c)), motion, StepOffset, out var moved, null);
+            var flags = Physics.Sweep(Collider.Near(World(), motion), World(), c => c == this || Physics.ignoring.Contains((this, c)), motion, StepOffset, out var moved, null);
             transform.position += moved;
             m_Grounded = (flags & Physics.Below) != 0;
             m_Velocity = Time.deltaTime > 0f ? moved / Time.deltaTime : Vector3.zero;
@@ -60,8 +63,10 @@ namespace UnityEngine
 
         public bool isGrounded => m_Grounded;
         public Vector3 velocity => m_Velocity;
-        public Vector3 center { get; set; }
-        public float height { get; set; } = 2f;
+        Vector3 m_Center;
+        float m_Height = 2f;
+        public Vector3 center { get => m_Center; set { m_Center = value; Reshaped(); } }
+        public float height { get => m_Height; set { m_Height = value; Reshaped(); } }
 
         internal override Bounds World()
         {
@@ -83,10 +88,31 @@ namespace UnityEngine
     }
     public partial class Collider : Component
     {
-        /// <summary>Every collider made; the destroyed ones drop out as the scene is read.</summary>
+        /// <summary>Every collider made, in the order made; the destroyed ones drop out as the triggers are read.</summary>
         static readonly List<Collider> all = new List<Collider>();
+        /// <summary>The grid that finds colliders near a place: each cell, Cell metres a side, lists those whose world box
+        /// reaches into it, as last placed. Boxes too big for it, and meshes (whose bounds may change), are looked at by every query.</summary>
+        static readonly Dictionary<(int, int, int), List<Collider>> grid = new();
+        static readonly List<Collider> wide = new List<Collider>();
+        /// <summary>Made but not yet placed: a collider is placed once it is live, as the scene read it then.</summary>
+        static readonly List<Collider> unplaced = new List<Collider>();
+        /// <summary>Cells are Cell metres a side; a query looks Margin further; boxes that reach past Reach go with the wide ones.</summary>
+        const float Cell = 8f, Margin = 0.5f, Reach = 1e5f;
+        static int made, looks;
+        /// <summary>The cells that hold any collider.</summary>
+        static (int x, int y, int z) first = (int.MaxValue, int.MaxValue, int.MaxValue), last = (int.MinValue, int.MinValue, int.MinValue);
+        // Physics' own bookkeeping, which a copy doesn't take.
+        readonly int order = made++;
+        [NonSerialized] bool placed, isWide;
+        [NonSerialized] int looked;
+        [NonSerialized] Bounds box;
+        [NonSerialized] (int x, int y, int z) from, to;
 
-        public Collider() { all.Add(this); }
+        public Collider()
+        {
+            all.Add(this);
+            unplaced.Add(this);
+        }
 
         public bool enabled { get; set; } = true;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
@@ -112,12 +138,141 @@ namespace UnityEngine
         /// <summary>Not destroyed, switched on, on an object active in the hierarchy.</summary>
         internal bool Live => this != null && enabled && gameObject.activeInHierarchy;
 
-        /// <summary>The colliders physics sees now, with their world boxes.</summary>
-        internal static List<(Collider c, Bounds b)> Scene()
+        /// <summary>The shape changed: its box is taken anew at the next query.</summary>
+        internal void Reshaped() => transform.Moved();
+
+        /// <summary>The colliders physics sees now of those given, with their world boxes, in the order made.</summary>
+        internal static List<(Collider c, Bounds b)> Scene(IEnumerable<Collider> among)
         {
-            all.RemoveAll(c => c == null);
-            return all.Where(c => c.Live).Select(c => (c, b: c.World())).Where(s => s.b.size != Vector3.zero).ToList();
+            Sync();
+            return among.Where(c => c.Live && c.box.size != Vector3.zero).OrderBy(c => c.order).Select(c => (c, c.box)).ToList();
         }
+
+        /// <summary>The triggers physics sees now, with their world boxes, in the order made; the destroyed colliders drop out.</summary>
+        internal static List<(Collider c, Bounds b)> Triggers()
+        {
+            all.RemoveAll(c =>
+            {
+                if (!c.destroyed) return false;
+                c.Unplace();
+                return true;
+            });
+            return Scene(all.Where(c => c.isTrigger));
+        }
+
+        /// <summary>The colliders physics sees now that may meet a box swept along a direction (normalized or zero) for a
+        /// length, with their world boxes, in the order made: those in the cells along the way, and the wide ones.</summary>
+        internal static List<(Collider c, Bounds b)> Near(Bounds region, Vector3 direction, float length)
+        {
+            Sync();
+            looks++;
+            var found = new List<Collider>();
+            void Take(Collider c)
+            {
+                if (c.looked == looks) return;
+                c.looked = looks;
+                found.Add(c);
+            }
+            foreach (var c in wide) Take(c);
+            if (Far(region) || !float.IsFinite(direction.sqrMagnitude) || float.IsNaN(length) || direction == Vector3.zero && length > Margin)
+            {
+                foreach (var c in all) if (c.placed) Take(c);
+            }
+            else if (first.x <= last.x)
+            {
+                region.Expand(2f * Margin);
+                // Past the cells that hold colliders the way meets nothing more.
+                float[] lo = Physics.Of(region.min), hi = Physics.Of(region.max), d = Physics.Of(direction),
+                    start = { first.x * Cell, first.y * Cell, first.z * Cell }, end = { (last.x + 1) * Cell, (last.y + 1) * Cell, (last.z + 1) * Cell };
+                length = direction == Vector3.zero ? 0f : Math.Max(length, 0f);
+                for (int i = 0; i < 3; i++)
+                {
+                    if (d[i] > 0f) length = Math.Min(length, Math.Max(0f, (end[i] - lo[i]) / d[i]));
+                    if (d[i] < 0f) length = Math.Min(length, Math.Max(0f, (start[i] - hi[i]) / d[i]));
+                }
+                int steps = Math.Max(1, (int)Math.Ceiling(length / Cell));
+                for (int k = 0; k < steps; k++)
+                {
+                    var piece = new Bounds(region.center + direction * (length * k / steps), region.size);
+                    piece.Encapsulate(new Bounds(region.center + direction * (length * (k + 1) / steps), region.size));
+                    var (a, b) = (CellOf(piece.min), CellOf(piece.max));
+                    for (int x = Math.Max(a.x, first.x); x <= Math.Min(b.x, last.x); x++)
+                        for (int y = Math.Max(a.y, first.y); y <= Math.Min(b.y, last.y); y++)
+                            for (int z = Math.Max(a.z, first.z); z <= Math.Min(b.z, last.z); z++)
+                                if (grid.TryGetValue((x, y, z), out var cell)) foreach (var c in cell) Take(c);
+                }
+            }
+            found.Sort((a, b) => a.order.CompareTo(b.order));
+            return found.Where(c => c.Live && c.box.size != Vector3.zero).Select(c => (c, c.box)).ToList();
+        }
+
+        /// <summary>The colliders physics sees now that may meet a box moved by motion an axis at a time: those near the box
+        /// around both ends, with their world boxes, in the order made.</summary>
+        internal static List<(Collider c, Bounds b)> Near(Bounds box, Vector3 motion)
+        {
+            box.Encapsulate(new Bounds(box.center + motion, box.size));
+            return Near(box, Vector3.zero, 0f);
+        }
+
+        /// <summary>Brings the grid up to date: places the colliders newly live, and places anew those under the transforms that
+        /// moved (or whose shape changed) since the last query, and the meshes.</summary>
+        static void Sync()
+        {
+            unplaced.RemoveAll(c => c == null);
+            foreach (var c in unplaced.Where(c => c.Live).ToList()) c.Place();
+            foreach (var t in Transform.moved)
+                if (t.stirred)
+                    foreach (var g in t.go.Branch(true))
+                    {
+                        g.tr.stirred = false;
+                        foreach (var component in g.components) if (component is Collider { placed: true } c) c.Place();
+                    }
+            Transform.moved.Clear();
+            foreach (var c in wide.OfType<MeshCollider>().ToList()) c.Place();
+        }
+
+        /// <summary>Takes the world box now and lists the collider in the cells it reaches, or with the wide ones.</summary>
+        void Place()
+        {
+            var b = World();
+            var (lo, hi) = Far(b) ? default : (CellOf(b.min), CellOf(b.max));
+            box = b;
+            if (placed && !isWide && lo == from && hi == to) return;
+            Unplace();
+            placed = true;
+            unplaced.Remove(this);
+            (from, to) = (lo, hi);
+            isWide = this is MeshCollider || Far(b) || (hi.x - lo.x + 1L) * (hi.y - lo.y + 1) * (hi.z - lo.z + 1) > 512;
+            if (isWide)
+            {
+                wide.Add(this);
+                return;
+            }
+            first = (Math.Min(first.x, lo.x), Math.Min(first.y, lo.y), Math.Min(first.z, lo.z));
+            last = (Math.Max(last.x, hi.x), Math.Max(last.y, hi.y), Math.Max(last.z, hi.z));
+            for (int x = lo.x; x <= hi.x; x++)
+                for (int y = lo.y; y <= hi.y; y++)
+                    for (int z = lo.z; z <= hi.z; z++)
+                    {
+                        if (!grid.TryGetValue((x, y, z), out var cell)) grid[(x, y, z)] = cell = new List<Collider>();
+                        cell.Add(this);
+                    }
+        }
+
+        void Unplace()
+        {
+            if (isWide) wide.Remove(this);
+            else if (placed)
+                for (int x = from.x; x <= to.x; x++)
+                    for (int y = from.y; y <= to.y; y++)
+                        for (int z = from.z; z <= to.z; z++)
+                            grid[(x, y, z)].Remove(this);
+            placed = isWide = false;
+        }
+
+        static (int x, int y, int z) CellOf(Vector3 p) => ((int)Math.Floor(p.x / Cell), (int)Math.Floor(p.y / Cell), (int)Math.Floor(p.z / Cell));
+        static bool Far(Bounds b) => !(Math.Abs(b.min.x) < Reach && Math.Abs(b.min.y) < Reach && Math.Abs(b.min.z) < Reach
+            && Math.Abs(b.max.x) < Reach && Math.Abs(b.max.y) < Reach && Math.Abs(b.max.z) < Reach);
     }
     public partial class Collision
     {
@@ -197,12 +352,10 @@ namespace UnityEngine
                 body.m_Accel = body.m_Push = Vector3.zero;
             }
 
-            var scene = Collider.Scene();
             var now = new HashSet<(Collider, Collider)>();
-            var bodies = scene.Where(s => s.c is CharacterController || s.c.attachedRigidbody != null).ToList();
-            foreach (var t in scene.Where(s => s.c.isTrigger))
+            foreach (var t in Collider.Triggers())
             {
-                foreach (var m in bodies)
+                foreach (var m in Collider.Near(t.b, Vector3.zero, 0f).Where(s => s.c is CharacterController || s.c.attachedRigidbody != null))
                 {
                     if (m.c != t.c && (m.c.attachedRigidbody == null || m.c.attachedRigidbody != t.c.attachedRigidbody)
                         && !now.Contains((m.c, t.c)) && Touch(t.b, m.b))
@@ -221,7 +374,7 @@ namespace UnityEngine
         {
             var v = (body.linearVelocity + (Gravity + body.m_Accel) * dt + body.m_Push) / (1f + body.linearDamping * dt);
             var t = body.transform;
-            var own = Collider.Scene().Where(s => !s.c.isTrigger && s.c.attachedRigidbody == body).ToList();
+            var own = Collider.Scene(body.GetComponentsInChildren<Collider>()).Where(s => !s.c.isTrigger && s.c.attachedRigidbody == body).ToList();
             var met = new HashSet<Collider>();
             if (own.Count == 0)
             {
@@ -232,7 +385,7 @@ namespace UnityEngine
                 var box = own[0].b;
                 foreach (var s in own) box.Encapsulate(s.b);
                 var touched = new List<(Collider c, Vector3 n, Vector3 p)>();
-                var flags = Sweep(Collider.Scene(), box, c => c.attachedRigidbody == body || own.Any(s => ignoring.Contains((s.c, c))), v * dt, 0f, out var moved, touched);
+                var flags = Sweep(Collider.Near(box, v * dt), box, c => c.attachedRigidbody == body || own.Any(s => ignoring.Contains((s.c, c))), v * dt, 0f, out var moved, touched);
                 t.position += moved;
                 var material = own[0].c.sharedMaterial;
                 var hit = v;
@@ -303,7 +456,7 @@ namespace UnityEngine
             return flags;
         }
 
-        static float[] Of(Vector3 v) => new[] { v.x, v.y, v.z };
+        internal static float[] Of(Vector3 v) => new[] { v.x, v.y, v.z };
         static Vector3 To(float[] v) => new Vector3(v[0], v[1], v[2]);
 
         static bool Touch(Bounds a, Bounds b) =>
@@ -321,8 +474,8 @@ namespace UnityEngine
         }
 
         /// <summary>The colliders a query sees: in the layer mask, and triggers unless asked to ignore them.</summary>
-        static IEnumerable<(Collider c, Bounds b)> Query(int layerMask, QueryTriggerInteraction triggers) =>
-            Collider.Scene().Where(s => (layerMask & (1 << s.c.gameObject.layer)) != 0 && !(s.c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+        static IEnumerable<(Collider c, Bounds b)> Query(List<(Collider c, Bounds b)> near, int layerMask, QueryTriggerInteraction triggers) =>
+            near.Where(s => (layerMask & (1 << s.c.gameObject.layer)) != 0 && !(s.c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 
         /// <summary>Hits of a ray, or of a sphere of the radius swept along it, nearest first. A collider the cast starts in is
         /// left out, or with overlaps reported at distance 0 as the sphere casts that return many do.</summary>
@@ -330,7 +483,7 @@ namespace UnityEngine
         {
             var dir = direction.normalized;
             var hits = new List<RaycastHit>();
-            foreach (var (c, b) in Query(layerMask, triggers))
+            foreach (var (c, b) in Query(Collider.Near(new Bounds(origin, Vector3.one * (2f * Math.Max(radius, 0f))), dir, maxDistance), layerMask, triggers))
             {
                 float t;
                 Vector3 n;
@@ -428,7 +581,7 @@ namespace UnityEngine
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Query(layerMask, queryTriggerInteraction).Any(s => Gap(start, end, s.c, s.b) <= radius);
+            Query(Collider.Near(new Bounds(start, Vector3.one * (2f * Math.Max(radius, 0f))), (end - start).normalized, (end - start).magnitude), layerMask, queryTriggerInteraction).Any(s => Gap(start, end, s.c, s.b) <= radius);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
         /// <summary>Keeps the two colliders from stopping each other's bodies; queries still see both.</summary>
@@ -516,7 +669,8 @@ namespace UnityEngine
     }
     public sealed partial class SphereCollider : Collider
     {
-        public float radius { get; set; } = 0.5f;
+        float m_Radius = 0.5f;
+        public float radius { get => m_Radius; set { m_Radius = value; Reshaped(); } }
 
         internal override Bounds World()
         {

@@ -11,23 +11,26 @@ namespace UnityEngine
         internal readonly List<Transform> children = new();
         Vector3 lp, ls = new Vector3(1, 1, 1);
         Quaternion lr = new Quaternion(0, 0, 0, 1);
+        /// <summary>Transforms whose pose or parent changed since physics last looked, for it to place their colliders anew.</summary>
+        internal static readonly List<Transform> moved = new();
+        internal bool stirred;
 
         internal List<Transform> Siblings => above?.children ?? Host.roots;
 
         public Vector3 position
         {
             get => above is null ? lp : above.TransformPoint(lp);
-            set => lp = above is null ? value : above.InverseTransformPoint(value);
+            set { lp = above is null ? value : above.InverseTransformPoint(value); Moved(); }
         }
-        public Vector3 localPosition { get => lp; set => lp = value; }
+        public Vector3 localPosition { get => lp; set { lp = value; Moved(); } }
         public Quaternion rotation
         {
             get => above is null ? lr : above.rotation * lr;
-            set => lr = above is null ? value : Quaternion.Inverse(above.rotation) * value;
+            set { lr = above is null ? value : Quaternion.Inverse(above.rotation) * value; Moved(); }
         }
-        public Quaternion localRotation { get => lr; set => lr = value; }
+        public Quaternion localRotation { get => lr; set { lr = value; Moved(); } }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localScale { get => ls; set => ls = value; }
+        public Vector3 localScale { get => ls; set { ls = value; Moved(); } }
         public Vector3 lossyScale => above is null ? ls : Vector3.Scale(above.lossyScale, ls);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -49,6 +52,7 @@ namespace UnityEngine
             Siblings.Remove(this);
             above = parent;
             Siblings.Add(this);
+            Moved();
             if (worldPositionStays)
             {
                 ls = parent is null ? s : Div(s, parent.lossyScale);
@@ -65,6 +69,7 @@ namespace UnityEngine
         {
             lp = localPosition;
             lr = localRotation;
+            Moved();
         }
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -96,15 +101,27 @@ namespace UnityEngine
             return false;
         }
         public Matrix4x4 localToWorldMatrix => above is null ? Matrix4x4.TRS(lp, lr, ls) : above.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls);
-        public void Rotate(float xAngle, float yAngle, float zAngle) => lr *= Quaternion.Euler(xAngle, yAngle, zAngle);
+        public void Rotate(float xAngle, float yAngle, float zAngle)
+        {
+            lr *= Quaternion.Euler(xAngle, yAngle, zAngle);
+            Moved();
+        }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         internal static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(a.x / b.x, a.y / b.y, a.z / b.z);
+
+        internal void Moved()
+        {
+            if (stirred) return;
+            stirred = true;
+            moved.Add(this);
+        }
 
         /// <summary>Takes another transform's local pose (and rect), for a copy.</summary>
         internal void CopyPose(Transform from)
         {
             (lp, lr, ls) = (from.lp, from.lr, from.ls);
+            Moved();
             if (from is RectTransform rect) ((RectTransform)this).CopyRect(rect);
         }
 
@@ -118,6 +135,7 @@ namespace UnityEngine
             go.components[go.components.IndexOf(this)] = rect;
             go.tr = rect;
             destroyed = true;
+            rect.Moved();
             return rect;
         }
     }
