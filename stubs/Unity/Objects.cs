@@ -51,7 +51,11 @@ namespace UnityEngine
     }
     public partial class Component : Object
     {
+        /// <summary>Every type of component made so far: a search for a type that none of them is skips the scene.</summary>
+        static readonly HashSet<Type> kinds = new();
         internal GameObject go;
+        public Component() { kinds.Add(GetType()); }
+        internal static bool Made(Type type) => kinds.Any(type.IsAssignableFrom);
         public Transform transform => go.tr;
         public GameObject gameObject => go;
         public T GetComponent<T>() => go.GetComponent<T>();
@@ -265,6 +269,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) => (target is Component c ? c.go : (GameObject)target).kept = true;
         public static T FindAnyObjectByType<T>() where T : Object
         {
+            if (!typeof(T).IsAssignableFrom(typeof(GameObject)) && !Component.Made(typeof(T))) return null;
             foreach (var root in Host.roots)
                 foreach (var g in root.go.Tree(false))
                 {

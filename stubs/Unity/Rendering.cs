@@ -13,7 +13,8 @@ namespace UnityEngine
     /// <summary>The components of a type on the scene's active objects, in hierarchy order.</summary>
     internal static class SceneObjects
     {
-        internal static IEnumerable<T> All<T>() => Host.roots.SelectMany(r => r.go.Tree(false)).SelectMany(g => g.components).OfType<T>();
+        internal static IEnumerable<T> All<T>() =>
+            Component.Made(typeof(T)) ? Host.roots.SelectMany(r => r.go.Tree(false)).SelectMany(g => g.components).OfType<T>() : Enumerable.Empty<T>();
     }
     public sealed partial class Animation : Behaviour, System.Collections.IEnumerable
     {
