@@ -161,13 +161,17 @@ public static class Scene
             var facing = Quaternion.Euler(0, 90 * i, 0);
             var wall = Child(holder, "GateWall " + i, facing * new Vector3(0, 0, Hub));
             wall.transform.rotation = facing;
-            Shape(wall, "GateDoor_A", new Vector3(-1.7f, 3, 0), new Vector3(3.4f, 6, 0.6f));
-            Shape(wall, "GateDoor_B", new Vector3(1.7f, 3, 0), new Vector3(3.4f, 6, 0.6f));
-            Shape(wall, "GateEdge_A", new Vector3(-3.5f, 3, 0), new Vector3(0.2f, 6, 0.8f));
-            Shape(wall, "GateEdge_B", new Vector3(3.5f, 3, 0), new Vector3(0.2f, 6, 0.8f));
+            // Door A stands on +x and B on -x, each held at its jamb and reaching to the seam, with its seal edge
+            // there; MazeGates slides A toward +x and B toward -x, into the wall.
+            foreach (var (name, side) in new[] { ("A", 1), ("B", -1) })
+            {
+                Shape(Child(wall, "GateDoor_" + name, new Vector3(3.4f * side, 0, 0)), "GateDoor_" + name, new Vector3(-1.7f * side, 3, 0), new Vector3(3.4f, 6, 0.6f));
+                Shape(wall, "GateEdge_" + name, new Vector3(0.1f * side, 3, 0), new Vector3(0.2f, 6, 0.8f));
+            }
             Shape(wall, "GateBlock", new Vector3(0, 3, 0.5f), new Vector3(7, 6, 0.4f));
-            Shape(wall, "SeamCore", new Vector3(0, 3, -0.31f), new Vector3(0.05f, 6, 0.02f));
-            Shape(wall, "SeamGlow", new Vector3(0, 3, -0.32f), new Vector3(0.3f, 6, 0.02f));
+            // The seam's core and glow are only drawn: nothing to walk into once the doors are open.
+            Object.DestroyImmediate(Shape(wall, "SeamCore", new Vector3(0, 3, -0.31f), new Vector3(0.05f, 6, 0.02f)).GetComponent<Collider>());
+            Object.DestroyImmediate(Shape(wall, "SeamGlow", new Vector3(0, 3, -0.32f), new Vector3(0.3f, 6, 0.02f)).GetComponent<Collider>());
             walls[i] = wall.transform;
         }
         Add<MazeGates>(holder, ("walls", walls));

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class MazeTests
 {
@@ -84,6 +85,41 @@ public class MazeTests
         string first = Run();
         Assert.NotEmpty(first);
         Assert.Equal(first, Run());
+    }
+
+    [Fact]
+    public void ByDayAPlayerWalksFromTheHubThroughTheNorthGateIntoTheMaze()
+    {
+        string home = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Directory.CreateTempSubdirectory().FullName);
+        System.Environment.SetEnvironmentVariable("GLADE_SERVER", "127.0.0.1:9");
+        System.Environment.SetEnvironmentVariable("GLADE_API", "http://127.0.0.1:9");
+        try
+        {
+            // play/'s client scene, offline, by day: the gates stand open.
+            Host.Reset();
+            Host.Start();
+            Scene.Load(server: false);
+            clock = Day(3);
+            DayNightCycle.UseClock(() => clock);
+            Host.Frame();
+            Object.FindAnyObjectByType<HeroSelect>().Pick(0);
+            var player = Object.FindAnyObjectByType<FirstPersonController>();
+            player.Place(new Vector3(0, 0, 44), 0);
+            UnityEngine.InputSystem.Devices.Type("press w 4");
+            for (int i = 0; i < 50; i++) Host.Frame(0.1f);
+
+            Assert.Equal(1f, MazeGates.Instance.Openness);
+            Assert.True(player.transform.position.z > 56f, $"stopped at {player.transform.position}");
+            Assert.False(MazeGates.Instance.IsInside(player.transform.position));
+        }
+        finally
+        {
+            Host.Reset();
+            System.Environment.SetEnvironmentVariable("GLADE_SERVER", null);
+            System.Environment.SetEnvironmentVariable("GLADE_API", null);
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        }
     }
 
     [Fact]
