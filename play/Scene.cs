@@ -53,6 +53,7 @@ public static class Scene
         Gates(Child(hub, "Gates", Vector3.zero));
         var hearth = Child(hub, "Hearth", new Vector3(0, 0, 8));
         var fire = Child(hearth, "HearthFire", Vector3.zero);
+        Shape(hearth, "HearthStones", new Vector3(0, 0.2f, 0), new Vector3(1.6f, 0.4f, 1.6f));   // the ring the fire burns in
         Add<HearthFire>(fire, ("crackle", Add<AudioSource>(fire)), ("fireLight", Add<Light>(Child(fire, "FireLight", Vector3.up))));
         Add<Hearth>(hearth, ("center", Child(hearth, "Center", Vector3.zero).transform));
         var armory = Child(hub, "Armory", new Vector3(-12, 0, 0));
