@@ -212,7 +212,7 @@ namespace UnityEngine
             var made = new GameObject(type.ToString());
             var size = type == PrimitiveType.Capsule ? new Vector3(1, 2, 1) : new Vector3(1, 1, 1);
             made.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(new Vector3(0, 0, 0), size) };
-            made.AddComponent<MeshRenderer>();
+            made.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));   // Unity's default one
             if (type == PrimitiveType.Sphere) made.AddComponent<SphereCollider>().radius = 0.5f;
             else if (type == PrimitiveType.Cube) made.AddComponent<BoxCollider>().size = size;
             else
