@@ -265,7 +265,8 @@ namespace UnityEngine
         }
 
         /// <summary>Moves a box by motion, x then z then y, against the solid colliders it doesn't skip: each axis stops at the
-        /// first face ahead (Sides, Above); going down it stands on the highest top below its feet plus step (Below).</summary>
+        /// first face ahead (Sides, Above), and the face of a still collider it already sticks through keeps it from going
+        /// deeper, as Unity's depenetration would; going down it stands on the highest top below its feet plus step (Below).</summary>
         internal static CollisionFlags Sweep(List<(Collider c, Bounds b)> scene, Bounds body, Func<Collider, bool> skip, Vector3 motion, float step,
             out Vector3 moved, List<(Collider c, Vector3 n, Vector3 p)> touched)
         {
@@ -288,6 +289,7 @@ namespace UnityEngine
                     }
                     else if (d > 0f && o.lo[a] >= hi[a] - Skin) d = Math.Min(d, Math.Max(0f, o.lo[a] - hi[a]));
                     else if (d < 0f && o.hi[a] <= lo[a] + Skin) d = Math.Max(d, Math.Min(0f, o.hi[a] - lo[a]));
+                    else if (d != 0f && (d > 0f ? o.lo[a] > lo[a] + Skin : o.hi[a] < hi[a] - Skin) && o.c.attachedRigidbody == null) d = 0f;
                     if (d == was) continue;
                     flags |= a != 1 ? Sides : was > 0f ? CollisionFlags.Above : Below;
                     var n = new float[3];
