@@ -101,13 +101,9 @@ public class PlayTests
         var joined = false;
         holder.OutputDataReceived += (_, line) => joined |= line.Data?.Contains("in the world") == true;
         holder.BeginOutputReadLine();
-        Environment.SetEnvironmentVariable("GLADE_SERVER", "127.0.0.1:" + port);
-        Environment.SetEnvironmentVariable("GLADE_API", "http://127.0.0.1:9");
         try
         {
-            Host.Reset();
-            Host.Start();
-            Scene.Load(server: false);
+            ArmoryTests.Client("127.0.0.1:" + port);
             Assert.True(Host.RunUntil(() => joined, 60));
             holder.StandardInput.WriteLine("press enter");
             Assert.True(Host.RunUntil(() => UnityEngine.Object.FindAnyObjectByType<RemoteHero>() != null, 60));
@@ -124,9 +120,8 @@ public class PlayTests
         {
             holder.Kill();
             server.Kill();
-            Environment.SetEnvironmentVariable("GLADE_SERVER", null);
-            Environment.SetEnvironmentVariable("GLADE_API", null);
             Host.Reset();
+            ArmoryTests.Restore();
         }
     }
 
