@@ -430,7 +430,7 @@ public class MazeMachines : MonoBehaviour
                 reader.ReadValueSafe(out int theirs);
                 if (theirs != Seed) break; // Belongs to a layout that does not exist here.
                 var loose = new List<int>();
-                for (int i = 0; i < states.Length; i++) if (states[i].state != (byte)0 || states[i].value != parts[i].Toughness) loose.Add(i);
+                for (int i = 0; i < states.Length && parts[i] != null; i++) if (states[i].state != (byte)0 || states[i].value != parts[i].Toughness) loose.Add(i);
                 using var w = Wire.Begin(Wire.Msg.Machines, 16 + loose.Count * 16);
                 int seed = Seed; w.WriteValueSafe(in seed);
                 ushort count = (ushort)loose.Count; w.WriteValueSafe(in count);
