@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -59,9 +58,7 @@ public class HubJobsTests
         InWorld(1, (network, port) =>
         {
             // The other player is a client process of play/, typed to: Enter takes the first hero, W walks.
-            var start = new ProcessStartInfo("dotnet", $"Glade.dll -profile other -connect 127.0.0.1:{port} -api http://127.0.0.1:9")
-                { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true };
-            using var other = Process.Start(start);
+            using var other = PlayTests.Player(port, "other");
             try
             {
                 other.StandardInput.WriteLine("press enter");

@@ -23,6 +23,19 @@ public class PlayTests
         return Process.Start(start);
     }
 
+    // A second player: play/ started as a client with its own profile and data folder, typed to on its standard input;
+    // what it prints goes to heard.
+    internal static Process Player(int port, string profile, DataReceivedEventHandler heard = null)
+    {
+        var start = new ProcessStartInfo("dotnet", $"Glade.dll -profile {profile} -connect 127.0.0.1:{port} -api http://127.0.0.1:9")
+            { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.Environment["XDG_DATA_HOME"] = System.IO.Directory.CreateTempSubdirectory().FullName;
+        var player = Process.Start(start);
+        player.OutputDataReceived += heard ?? ((_, _) => { });
+        player.BeginOutputReadLine();
+        return player;
+    }
+
     internal static ushort FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -94,13 +107,8 @@ public class PlayTests
     {
         var port = FreePort();
         using var server = Server(port);
-        var start = new ProcessStartInfo("dotnet", $"Glade.dll -profile holder -connect 127.0.0.1:{port} -api http://127.0.0.1:9")
-            { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.Environment["XDG_DATA_HOME"] = System.IO.Directory.CreateTempSubdirectory().FullName;
-        using var holder = Process.Start(start);
         var joined = false;
-        holder.OutputDataReceived += (_, line) => joined |= line.Data?.Contains("in the world") == true;
-        holder.BeginOutputReadLine();
+        using var holder = Player(port, "holder", (_, line) => joined |= line.Data?.Contains("in the world") == true);
         try
         {
             ArmoryTests.Client("127.0.0.1:" + port);
