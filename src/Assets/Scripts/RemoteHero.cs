@@ -551,7 +551,7 @@ public class RemoteHero : MonoBehaviour
         if (near == shadowOnly && !force) return;
         shadowOnly = near;
         foreach (var r in renderers)
-            r.shadowCastingMode = near
+            if (r != null) r.shadowCastingMode = near
                 ? UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly
                 : UnityEngine.Rendering.ShadowCastingMode.On;
     }
