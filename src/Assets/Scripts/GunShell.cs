@@ -20,14 +20,14 @@ public class GunShell : MonoBehaviour
 
     public void Throw(Vector3 at, Quaternion rotation, Vector3 velocity, Vector3 spin, float size, Collider ignore)
     {
-        if (ignored != null) Physics.IgnoreCollision(own, ignored, false);
-        ignored = ignore;
-        if (ignore != null) Physics.IgnoreCollision(own, ignore);
-
         this.size = size;
         thrownAt = Time.time;
         transform.SetPositionAndRotation(at, rotation);
         gameObject.SetActive(true);
+        // Only now: activating a collider drops the pairs it ignores.
+        if (ignored != null) Physics.IgnoreCollision(own, ignored, false);
+        ignored = ignore;
+        if (ignore != null) Physics.IgnoreCollision(own, ignore);
         body.linearVelocity = velocity;
         body.angularVelocity = spin;
     }
