@@ -213,7 +213,7 @@ public class FirstPersonController : MonoBehaviour
     {
         controller.enabled = false;
         transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
-        controller.enabled = true;
+        controller.enabled = Seat != 2;
         velocity = lunge = Vector3.zero;
         pitch = 0f;
     }
