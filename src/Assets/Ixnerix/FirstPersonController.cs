@@ -261,7 +261,7 @@ public class FirstPersonController : MonoBehaviour
         // A passenger is carried by the vehicle and has no motion of its own.
         if (Seat == 2) { IsGrounded = true; return; }
 
-        if (ClimbLadder(dt)) { lunge = Vector3.zero; return; }
+        if (!Held && ClimbLadder(dt)) { lunge = Vector3.zero; return; }
 
         bool sprinting = !Riding && sprintAction.IsPressed() && MoveInput.y > 0.1f;
         float speed = Driving ? RideSpeed * Stumble : sprinting ? SprintSpeed : WalkSpeed;
