@@ -658,7 +658,7 @@ public class GunFx : MonoBehaviour
     {
         ParticleSystem.SizeOverLifetimeModule sizes = system.sizeOverLifetime;
         sizes.enabled = true;
-        sizes.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, from / to), new Keyframe(1f, 1f)));
+        sizes.size = new ParticleSystem.MinMaxCurve(to, new AnimationCurve(new Keyframe(0f, from / to), new Keyframe(1f, 1f)));
     }
 
     private static Mesh ShellMesh()
