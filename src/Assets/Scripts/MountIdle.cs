@@ -254,7 +254,7 @@ public class MountIdle {
             if (Mathf.Abs(toYaw) > WatchAround) {
                 watching = false;
             } else {
-                yawTo = Mathf.Clamp(toYaw, -LookAround, LookAround);
+                yawTo = Mathf.Clamp(toYaw, ridden ? -LookRidden : -LookAround, ridden ? LookRidden : LookAround);
                 pitchTo = Mathf.Clamp(
                     -Mathf.Atan2(into.y, new Vector2(into.x, into.z).magnitude) * Mathf.Rad2Deg,
                     -25f, 20f);
