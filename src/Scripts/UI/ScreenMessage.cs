@@ -46,7 +46,7 @@ public class ScreenMessage : MonoBehaviour
 
         // Anything already shown or already on its way keeps the text it was
         // first shown with, and the stinger is not played again.
-        if (visible < 0.02f)
+        if (visible < 0.02f && (restart || target < 1f))
         {
             title.text = titleText;
             body.text = bodyText;
