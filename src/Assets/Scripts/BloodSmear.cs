@@ -85,6 +85,8 @@ public static class BloodSmear
         if (root != null && seed == rootSeed) return true;
 
         if (root != null) Object.Destroy(root.gameObject);
+        foreach (var old in marks)
+            if (old != null && old.name == "BloodStreak") Object.Destroy(old.GetComponent<MeshFilter>().sharedMesh);
         marks.Clear();
         rootSeed = seed;
         root = new GameObject("Blood_" + seed).transform;
@@ -106,6 +108,7 @@ public static class BloodSmear
         while (marks.Count > Most)
         {
             var old = marks.Dequeue();
+            if (old != null && old.name == "BloodStreak") Object.Destroy(old.GetComponent<MeshFilter>().sharedMesh);
             if (old != null) Object.Destroy(old);
         }
     }
