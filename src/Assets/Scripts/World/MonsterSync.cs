@@ -752,7 +752,7 @@ public class MonsterSync : MonoBehaviour
 
                     var who = note.by != 0 ? note.by : note.id;
                     var gun = Gun.Valid(note.n - 1) ? note.n - 1 : -1;
-                    if (!Server || note.by != 0 || WorldServer.Instance == null
+                    if (!Server || WorldServer.Instance == null
                         || WorldServer.Instance.MayHit(who, monster, note.d, gun))
                         monster.TakeHit(
                             note.d,
