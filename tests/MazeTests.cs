@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Unity.Collections;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -141,5 +143,22 @@ public class MazeTests
         Assert.True(Physics.Raycast(From(wall), Vector3.right, out RaycastHit hit, 11f));
         Assert.Equal(MazeSpace.Lane, hit.distance, 2);
         Assert.False(Physics.Raycast(From(open), Vector3.right, 11f));
+    }
+
+    // A machine's state the host sends while this page still raises the day's machines: the one not up yet waits for the
+    // list the page asks for once they are all up.
+    [Fact]
+    public void AMachineStateHeardWhileTheMachinesGoUpWaits()
+    {
+        var builder = Maze();
+        clock = Day(3);
+        Host.Frame();
+        using var message = Wire.Begin(Wire.Msg.MachineIs, 32);
+        message.WriteValueSafe(3);
+        message.WriteValueSafe((ushort)(builder.Layout.Machines.Count - 1));
+        message.WriteValueSafe((byte)1);
+        message.WriteValueSafe(0d);
+        message.WriteValueSafe(0f);
+        MazeMachines.Current.OnServer(Wire.Msg.MachineIs, new FastBufferReader(message.ToArray(), Allocator.Temp, -1, 1));
     }
 }

@@ -480,7 +480,7 @@ public class MazeMachines : MonoBehaviour
         if (seed != Seed) { pending = (seed, got); return; }
         foreach (var (id, st) in got)
         {
-            if (id >= states.Length) continue;
+            if (id >= states.Length || parts[id] == null) continue; // not up yet: the list Build asks for at its end has it
             var was = states[id]; states[id] = st; parts[id].Changed(was, st);
         }
     }
