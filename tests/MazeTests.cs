@@ -142,6 +142,10 @@ public class MazeTests
         Vector3 From((int x, int y) c) => MazeSpace.Center(layout, new Vector2Int(c.x, c.y)) + Vector3.up * 1.5f;
         Assert.True(Physics.Raycast(From(wall), Vector3.right, out RaycastHit hit, 11f));
         Assert.Equal(MazeSpace.Lane, hit.distance, 2);
+        // Its faces are wound outward, as their normals say: it encloses a volume of its own sign.
+        var mesh = hit.collider.GetComponent<MeshFilter>().sharedMesh;
+        var v = mesh.vertices; var t = mesh.triangles;
+        Assert.True(Enumerable.Range(0, t.Length / 3).Sum(i => Vector3.Dot(v[t[3 * i]], Vector3.Cross(v[t[3 * i + 1]], v[t[3 * i + 2]]))) > 0);
         Assert.False(Physics.Raycast(From(open), Vector3.right, 11f));
     }
 

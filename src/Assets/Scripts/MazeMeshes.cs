@@ -62,15 +62,15 @@ public static class MazeMeshes
             float a0 = s * Mathf.PI * 2f / n, a1 = (s + 1) * Mathf.PI * 2f / n;
             bool tooth = s % 2 == 0;
             float rr = tooth ? radius : root;
-            b.Quad(Rim(a0, inner, -h), Rim(a0, rr, -h), Rim(a1, rr, -h), Rim(a1, inner, -h));
-            b.Quad(Rim(a1, inner, h), Rim(a1, rr, h), Rim(a0, rr, h), Rim(a0, inner, h));
-            b.Quad(Rim(a0, rr, -h), Rim(a0, rr, h), Rim(a1, rr, h), Rim(a1, rr, -h));
-            b.Quad(Rim(a1, inner, -h), Rim(a1, inner, h), Rim(a0, inner, h), Rim(a0, inner, -h));
+            b.Quad(Rim(a1, inner, -h), Rim(a1, rr, -h), Rim(a0, rr, -h), Rim(a0, inner, -h));
+            b.Quad(Rim(a0, inner, h), Rim(a0, rr, h), Rim(a1, rr, h), Rim(a1, inner, h));
+            b.Quad(Rim(a1, rr, -h), Rim(a1, rr, h), Rim(a0, rr, h), Rim(a0, rr, -h));
+            b.Quad(Rim(a0, inner, -h), Rim(a0, inner, h), Rim(a1, inner, h), Rim(a1, inner, -h));
             if (tooth)
             {
                 // The flanks of each tooth.
-                b.Quad(Rim(a0, root, h), Rim(a0, radius, h), Rim(a0, radius, -h), Rim(a0, root, -h));
-                b.Quad(Rim(a1, root, -h), Rim(a1, radius, -h), Rim(a1, radius, h), Rim(a1, root, h));
+                b.Quad(Rim(a0, root, -h), Rim(a0, radius, -h), Rim(a0, radius, h), Rim(a0, root, h));
+                b.Quad(Rim(a1, root, h), Rim(a1, radius, h), Rim(a1, radius, -h), Rim(a1, root, -h));
             }
         }
         // Six spokes out to the rim, and a hub through the middle.
@@ -102,10 +102,10 @@ public static class MazeMeshes
         {
             float a0 = s * Mathf.PI * 2f / n, a1 = (s + 1) * Mathf.PI * 2f / n;
             // Both faces, so it has a front and a back whichever way it's facing.
-            b.Tri(Vector3.back * h, Rim(a0, rr, -h), Rim(a1, rr, -h));
-            b.Tri(Vector3.forward * h, Rim(a1, rr, h), Rim(a0, rr, h));
-            b.Tri(Rim(a0, rr, -h), Rim(Mathf.Lerp(a0, a1, 0.3f), radius, 0f), Rim(a1, rr, -h));
-            b.Tri(Rim(a1, rr, h), Rim(Mathf.Lerp(a0, a1, 0.3f), radius, 0f), Rim(a0, rr, h));
+            b.Tri(Vector3.back * h, Rim(a1, rr, -h), Rim(a0, rr, -h));
+            b.Tri(Vector3.forward * h, Rim(a0, rr, h), Rim(a1, rr, h));
+            b.Tri(Rim(a1, rr, -h), Rim(Mathf.Lerp(a0, a1, 0.3f), radius, 0f), Rim(a0, rr, -h));
+            b.Tri(Rim(a0, rr, h), Rim(Mathf.Lerp(a0, a1, 0.3f), radius, 0f), Rim(a1, rr, h));
             b.Quad(Rim(a0, rr, h), Rim(a0, rr, -h), Rim(a1, rr, -h), Rim(a1, rr, h));
         }
         return b.Mesh("Saw");
@@ -269,7 +269,7 @@ public static class MazeMeshes
             v.AddRange(new[] { a, b, c, d });
             for (int k = 0; k < 4; k++) n.Add(nm);
             uv.AddRange(new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1) });
-            t.AddRange(new[] { i, i + 2, i + 1, i, i + 3, i + 2 });
+            t.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });
         }
 
         public void Tri(Vector3 a, Vector3 b, Vector3 c)
@@ -279,7 +279,7 @@ public static class MazeMeshes
             v.AddRange(new[] { a, b, c });
             for (int k = 0; k < 3; k++) n.Add(nm);
             uv.AddRange(new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0.5f, 1) });
-            t.AddRange(new[] { i, i + 2, i + 1 });
+            t.AddRange(new[] { i, i + 1, i + 2 });
         }
 
         public void Box(Vector3 min, Vector3 max)
