@@ -142,8 +142,8 @@ public class Prey
     /// </summary>
     public static Prey SetRemote(int id, Transform body, int state)
     {
-        var p = Find(id);
-        if (p == null || p.IsLocal)
+        var p = All.Find(q => q.Id == id && !q.IsLocal);
+        if (p == null)
         {
             p = new Prey(id, false, null, null);
             All.Add(p);
