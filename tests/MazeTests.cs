@@ -165,4 +165,36 @@ public class MazeTests
         message.WriteValueSafe(0f);
         MazeMachines.Current.OnServer(Wire.Msg.MachineIs, new FastBufferReader(message.ToArray(), Allocator.Temp, -1, 1));
     }
+
+    // play/'s client scene, offline on day 3 at the test's clock, the hero picked: the first machine so named (and so
+    // placed) once it is up.
+    static Transform Machine(string name, System.Func<Transform, bool> which = null)
+    {
+        ArmoryTests.Client();
+        clock = Day(3);
+        DayNightCycle.UseClock(() => clock);
+        Object.FindAnyObjectByType<HeroSelect>().Pick(0);
+        Transform found = null;
+        Assert.True(Host.RunUntil(() => (found = Object.FindAnyObjectByType<MazeBuilder>().transform.Find("Maze_3/Machines")
+            ?.Cast<Transform>().FirstOrDefault(m => m.name == name && (which == null || which(m)))) != null, 60));
+        return found;
+    }
+
+    // A pendulum across a corridor that runs north, swinging about the forward axis, cuts where its blade is seen.
+    [Fact]
+    public void APendulumCutsWhereItsBladeSwings()
+    {
+        var pendulum = Machine("Pendulum", m => Mathf.Abs((m.Find("Beam").rotation * Vector3.forward).x) > 0.9f);
+        var arm = pendulum.Find("Arm");
+        var player = Object.FindAnyObjectByType<FirstPersonController>();
+        var health = player.GetComponent<PlayerHealth>();
+        player.Place(Vector3.Scale(pendulum.position, new Vector3(1f, 0f, 1f)) + Vector3.forward * 1.5f, 0);   // on the ground beside its path
+        for (int i = 0; i < 2000 && Vector3.Angle(Vector3.down, arm.rotation * Vector3.down) is < 12f or > 22f; i++, clock += 0.05)
+            Host.Frame(0.05f);
+        player.Place(arm.position + arm.rotation * Vector3.down * 9.5f - Vector3.up * 1.3f, 0);
+        Host.Frame();
+        Assert.True(health.Health < health.Max);
+        Host.Reset();
+        ArmoryTests.Restore();
+    }
 }

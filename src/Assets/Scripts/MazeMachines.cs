@@ -1544,14 +1544,14 @@ public class MazeMachines : MonoBehaviour
             float sideways = Vector3.Dot(off, Axis);
             away = Vector3.zero;
             if (Mathf.Abs(sideways) > 0.35f + radius) return false;
-            float across = Vector3.Dot(off, Across);
+            float across = Vector3.Dot(off, Vector3.Cross(Axis, Vector3.up));
             float down = -off.y;
             float dist = Mathf.Sqrt(across * across + down * down);
             if (dist < 8f || dist > 10.1f) return false;
             float at = Mathf.Atan2(across, down) * Mathf.Rad2Deg;
             float angle = Angle(now);
             float velocity = Mathf.Cos((float)((now / spec.q + spec.p) % 1d) * Mathf.PI * 2f);
-            away = Across * -Mathf.Sign(velocity) * 6f;
+            away = Vector3.Cross(Axis, Vector3.up) * -Mathf.Sign(velocity) * 6f;
             return Mathf.Abs(Mathf.DeltaAngle(at, -angle)) < 9f + radius * 6f;
         }
 
