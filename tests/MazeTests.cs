@@ -197,4 +197,23 @@ public class MazeTests
         Host.Reset();
         ArmoryTests.Restore();
     }
+
+    // A drum caught turning pushes a player off its walls where they stand.
+    [Fact]
+    public void ATurningDrumPushesFromWhereItsWallsStand()
+    {
+        var drum = Machine("Drum");
+        var ring = drum.Find("Ring");
+        var center = Vector3.Scale(drum.position, new Vector3(1f, 0f, 1f));   // on the ground
+        var player = Object.FindAnyObjectByType<FirstPersonController>();
+        player.Place(center, 0);   // inside the ring, clear of its walls
+        for (int i = 0; i < 2000 && ring.eulerAngles.y % 90f is < 30f or > 60f; i++, clock += 0.1)
+            Host.Frame(0.1f);
+        var wall = ring.Cast<Transform>().Where(c => c.name == "Wall").ElementAt(4).position - drum.position;   // mid-arc
+        player.Place(center + new Vector3(wall.x, 0f, wall.z).normalized * 3.2f, 0);
+        Host.Frame();
+        Assert.True(Vector3.Distance(player.transform.position, center) < 3.1f);
+        Host.Reset();
+        ArmoryTests.Restore();
+    }
 }

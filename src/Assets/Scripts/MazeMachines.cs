@@ -1324,7 +1324,7 @@ public class MazeMachines : MonoBehaviour
             off.y = 0f;
             float dist = off.magnitude;
             if (dist < Radius - 0.9f || dist > Radius + 0.9f) return;
-            float angle = (Mathf.Atan2(off.z, off.x) * Mathf.Rad2Deg + Angle(now) + 720f) % 360f;
+            float angle = (Mathf.Atan2(off.z, off.x) * Mathf.Rad2Deg - Angle(now) + 720f) % 360f;
             if (!((angle > 37f && angle < 143f) || (angle > 217f && angle < 323f))) return;
             float to = dist < Radius ? 2.98f : 4.22f;
             if (Mathf.Abs(dist - Radius) >= 0.6f) return;
