@@ -224,7 +224,7 @@ public class Monster : MonoBehaviour
         mouth.maxDistance = 140f;
         mouth.pitch = stats.pitch * Random.Range(0.85f, 1f);
         mouth.PlayOneShot(clips[Random.Range(0, clips.Length)]);
-        StartCoroutine(Unfocus(far));
+        if (far < 140f) StartCoroutine(Unfocus(far)); // a cry still carrying far leaves the earlier one to bring it back
         return true;
     }
 
