@@ -812,7 +812,7 @@ public class MazeMachines : MonoBehaviour
 
         public override void Local(double now, ref Body player)
         {
-            if (Grown(now) >= 1f && S.state == 1
+            if (Grown(now) >= 1f && grows
                 && PushOut(ref player, center + Vector3.up * 2.5f, new Vector3(4f, 2.5f, 0.25f), Quaternion.LookRotation(across)))
                 HurtPlayer(Hazard.Trap, 2f, Vector3.zero, 1f);
         }
