@@ -1423,8 +1423,9 @@ public class MazeMachines : MonoBehaviour
         public override void Monsters(double now)
         {
             foreach (var m in Near(center, 8f))
-                if (Cuts(m.transform.position + Vector3.up * 0.8f, m.Info.radius, now, 1f, out var away))
-                    HurtMonster(m, 40f, away, 0.8f);
+                foreach (float side in spec.b == 1 ? new[] { 1f, -1f } : new[] { 1f })
+                    if (Cuts(m.transform.position + Vector3.up * 0.8f, m.Info.radius, side < 0f ? now + spec.q * 0.5 : now, side, out var away))
+                        HurtMonster(m, 40f, away, 0.8f);
         }
     }
 
