@@ -752,7 +752,7 @@ public class MazeMachines : MonoBehaviour
                 });
                 float stiff = Mathf.Lerp(0.6f, 0.1f, y / height);
                 for (int k = 0; k < 4; k++) sway.Add(new Vector4(normal.x, normal.z, stiff, R(0.85f, 1.05f)));
-                triangles.AddRange(new[] { first, first + 2, first + 1, first, first + 3, first + 2 });
+                triangles.AddRange(new[] { first, first + 1, first + 2, first, first + 2, first + 3 });
             }
             var mesh = new Mesh { name = "Vines" };
             mesh.SetVertices(vertices);
