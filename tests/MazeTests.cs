@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Unity.Collections;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -140,6 +142,78 @@ public class MazeTests
         Vector3 From((int x, int y) c) => MazeSpace.Center(layout, new Vector2Int(c.x, c.y)) + Vector3.up * 1.5f;
         Assert.True(Physics.Raycast(From(wall), Vector3.right, out RaycastHit hit, 11f));
         Assert.Equal(MazeSpace.Lane, hit.distance, 2);
+        // Its faces are wound outward, as their normals say: it encloses a volume of its own sign.
+        var mesh = hit.collider.GetComponent<MeshFilter>().sharedMesh;
+        var v = mesh.vertices; var t = mesh.triangles;
+        Assert.True(Enumerable.Range(0, t.Length / 3).Sum(i => Vector3.Dot(v[t[3 * i]], Vector3.Cross(v[t[3 * i + 1]], v[t[3 * i + 2]]))) > 0);
         Assert.False(Physics.Raycast(From(open), Vector3.right, 11f));
+    }
+
+    // A machine's state the host sends while this page still raises the day's machines: the one not up yet waits for the
+    // list the page asks for once they are all up.
+    [Fact]
+    public void AMachineStateHeardWhileTheMachinesGoUpWaits()
+    {
+        var builder = Maze();
+        clock = Day(3);
+        Host.Frame();
+        using var message = Wire.Begin(Wire.Msg.MachineIs, 32);
+        message.WriteValueSafe(3);
+        message.WriteValueSafe((ushort)(builder.Layout.Machines.Count - 1));
+        message.WriteValueSafe((byte)1);
+        message.WriteValueSafe(0d);
+        message.WriteValueSafe(0f);
+        MazeMachines.Current.OnServer(Wire.Msg.MachineIs, new FastBufferReader(message.ToArray(), Allocator.Temp, -1, 1));
+    }
+
+    // play/'s client scene, offline on day 3 at the test's clock, the hero picked: the first machine so named (and so
+    // placed) once it is up.
+    static Transform Machine(string name, System.Func<Transform, bool> which = null)
+    {
+        ArmoryTests.Client();
+        clock = Day(3);
+        DayNightCycle.UseClock(() => clock);
+        Object.FindAnyObjectByType<HeroSelect>().Pick(0);
+        Transform found = null;
+        Assert.True(Host.RunUntil(() => (found = Object.FindAnyObjectByType<MazeBuilder>().transform.Find("Maze_3/Machines")
+            ?.Cast<Transform>().FirstOrDefault(m => m.name == name && (which == null || which(m)))) != null, 60));
+        return found;
+    }
+
+    // A pendulum across a corridor that runs north, swinging about the forward axis, cuts where its blade is seen.
+    [Fact]
+    public void APendulumCutsWhereItsBladeSwings()
+    {
+        var pendulum = Machine("Pendulum", m => Mathf.Abs((m.Find("Beam").rotation * Vector3.forward).x) > 0.9f);
+        var arm = pendulum.Find("Arm");
+        var player = Object.FindAnyObjectByType<FirstPersonController>();
+        var health = player.GetComponent<PlayerHealth>();
+        player.Place(Vector3.Scale(pendulum.position, new Vector3(1f, 0f, 1f)) + Vector3.forward * 1.5f, 0);   // on the ground beside its path
+        for (int i = 0; i < 2000 && Vector3.Angle(Vector3.down, arm.rotation * Vector3.down) is < 12f or > 22f; i++, clock += 0.05)
+            Host.Frame(0.05f);
+        player.Place(arm.position + arm.rotation * Vector3.down * 9.5f - Vector3.up * 1.3f, 0);
+        Host.Frame();
+        Assert.True(health.Health < health.Max);
+        Host.Reset();
+        ArmoryTests.Restore();
+    }
+
+    // A drum caught turning pushes a player off its walls where they stand.
+    [Fact]
+    public void ATurningDrumPushesFromWhereItsWallsStand()
+    {
+        var drum = Machine("Drum");
+        var ring = drum.Find("Ring");
+        var center = Vector3.Scale(drum.position, new Vector3(1f, 0f, 1f));   // on the ground
+        var player = Object.FindAnyObjectByType<FirstPersonController>();
+        player.Place(center, 0);   // inside the ring, clear of its walls
+        for (int i = 0; i < 2000 && ring.eulerAngles.y % 90f is < 30f or > 60f; i++, clock += 0.1)
+            Host.Frame(0.1f);
+        var wall = ring.Cast<Transform>().Where(c => c.name == "Wall").ElementAt(4).position - drum.position;   // mid-arc
+        player.Place(center + new Vector3(wall.x, 0f, wall.z).normalized * 3.2f, 0);
+        Host.Frame();
+        Assert.True(Vector3.Distance(player.transform.position, center) < 3.1f);
+        Host.Reset();
+        ArmoryTests.Restore();
     }
 }

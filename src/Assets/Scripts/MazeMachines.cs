@@ -480,7 +480,7 @@ public class MazeMachines : MonoBehaviour
         if (seed != Seed) { pending = (seed, got); return; }
         foreach (var (id, st) in got)
         {
-            if (id >= states.Length) continue;
+            if (id >= states.Length || parts[id] == null) continue; // not up yet: the list Build asks for at its end has it
             var was = states[id]; states[id] = st; parts[id].Changed(was, st);
         }
     }
@@ -752,7 +752,7 @@ public class MazeMachines : MonoBehaviour
                 });
                 float stiff = Mathf.Lerp(0.6f, 0.1f, y / height);
                 for (int k = 0; k < 4; k++) sway.Add(new Vector4(normal.x, normal.z, stiff, R(0.85f, 1.05f)));
-                triangles.AddRange(new[] { first, first + 2, first + 1, first, first + 3, first + 2 });
+                triangles.AddRange(new[] { first, first + 1, first + 2, first, first + 2, first + 3 });
             }
             var mesh = new Mesh { name = "Vines" };
             mesh.SetVertices(vertices);
@@ -812,7 +812,7 @@ public class MazeMachines : MonoBehaviour
 
         public override void Local(double now, ref Body player)
         {
-            if (Grown(now) >= 1f && S.state == 1
+            if (Grown(now) >= 1f && grows
                 && PushOut(ref player, center + Vector3.up * 2.5f, new Vector3(4f, 2.5f, 0.25f), Quaternion.LookRotation(across)))
                 HurtPlayer(Hazard.Trap, 2f, Vector3.zero, 1f);
         }
@@ -1324,7 +1324,7 @@ public class MazeMachines : MonoBehaviour
             off.y = 0f;
             float dist = off.magnitude;
             if (dist < Radius - 0.9f || dist > Radius + 0.9f) return;
-            float angle = (Mathf.Atan2(off.z, off.x) * Mathf.Rad2Deg + Angle(now) + 720f) % 360f;
+            float angle = (Mathf.Atan2(off.z, off.x) * Mathf.Rad2Deg - Angle(now) + 720f) % 360f;
             if (!((angle > 37f && angle < 143f) || (angle > 217f && angle < 323f))) return;
             float to = dist < Radius ? 2.98f : 4.22f;
             if (Mathf.Abs(dist - Radius) >= 0.6f) return;
@@ -1423,8 +1423,9 @@ public class MazeMachines : MonoBehaviour
         public override void Monsters(double now)
         {
             foreach (var m in Near(center, 8f))
-                if (Cuts(m.transform.position + Vector3.up * 0.8f, m.Info.radius, now, 1f, out var away))
-                    HurtMonster(m, 40f, away, 0.8f);
+                foreach (float side in spec.b == 1 ? new[] { 1f, -1f } : new[] { 1f })
+                    if (Cuts(m.transform.position + Vector3.up * 0.8f, m.Info.radius, side < 0f ? now + spec.q * 0.5 : now, side, out var away))
+                        HurtMonster(m, 40f, away, 0.8f);
         }
     }
 
@@ -1544,14 +1545,14 @@ public class MazeMachines : MonoBehaviour
             float sideways = Vector3.Dot(off, Axis);
             away = Vector3.zero;
             if (Mathf.Abs(sideways) > 0.35f + radius) return false;
-            float across = Vector3.Dot(off, Across);
+            float across = Vector3.Dot(off, Vector3.Cross(Axis, Vector3.up));
             float down = -off.y;
             float dist = Mathf.Sqrt(across * across + down * down);
             if (dist < 8f || dist > 10.1f) return false;
             float at = Mathf.Atan2(across, down) * Mathf.Rad2Deg;
             float angle = Angle(now);
             float velocity = Mathf.Cos((float)((now / spec.q + spec.p) % 1d) * Mathf.PI * 2f);
-            away = Across * -Mathf.Sign(velocity) * 6f;
+            away = Vector3.Cross(Axis, Vector3.up) * -Mathf.Sign(velocity) * 6f;
             return Mathf.Abs(Mathf.DeltaAngle(at, -angle)) < 9f + radius * 6f;
         }
 
