@@ -142,4 +142,31 @@ public class MazeTests
         Assert.Equal(MazeSpace.Lane, hit.distance, 2);
         Assert.False(Physics.Raycast(From(open), Vector3.right, 11f));
     }
+
+    [Fact]
+    public void FromTheHubBesideTheEastGateASoundTakesItsShortestWayThroughThatGate()
+    {
+        var builder = Maze();
+        clock = Day(3);
+        Raise(builder, 3);
+        var ear = new GameObject("Ear").AddComponent<AudioListener>().transform;
+        ear.position = new Vector3(48, 1.6f, 0);
+        // Day 3's cell (28, 22) lies east of the hub, nearer through the east gate than through the north.
+        MazeAcoustics.Hear(new Vector3(120, 1, 48), out Vector3 seemsAt, out _, out _);
+        Assert.True(seemsAt.x > ear.position.x, $"seems at {seemsAt}");
+    }
+
+    [Fact]
+    public void OnATowersUpperWayOutASoundAtItsFootIsHeardDownTheTower()
+    {
+        var builder = Maze();
+        clock = Day(3);
+        Raise(builder, 3);
+        var tower = builder.Layout.Towers[0];
+        int floor = System.Array.FindIndex(tower.exits, side => side >= 0);
+        var way = MazeSpace.Center(builder.Layout, new Vector2Int(tower.x, tower.y) + MazeSpace.Step(tower.exits[floor]));
+        new GameObject("Ear").AddComponent<AudioListener>().transform.position = way + Vector3.up * (floor * 7 + 1.6f);
+        MazeAcoustics.Hear(MazeSpace.Center(builder.Layout, new Vector2Int(tower.x, tower.y)), out _, out _, out float gain);
+        Assert.True(gain > 0.5f, $"gain {gain}");
+    }
 }

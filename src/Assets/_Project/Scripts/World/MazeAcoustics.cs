@@ -168,6 +168,7 @@ public static class MazeAcoustics
         origin = marked;
         walkedAt = Time.time;
         Array.Fill(steps, -1);
+        sources.Sort((a, b) => a.start.CompareTo(b.start));
         Queue<int> queue = new Queue<int>();
         foreach ((int cell, int start) in sources)
         {
@@ -175,14 +176,17 @@ public static class MazeAcoustics
             turns[cell] = 0;
             via[cell] = marked == -2 ? cell : -1;
             from[cell] = -1;
-            queue.Enqueue(cell);
         }
 
         MazeMachines machines = MazeMachines.Current;
         int cells = size * size;
-        while (queue.Count > 0)
+        int joined = 0;
+        while (queue.Count > 0 || joined < sources.Count)
         {
-            int node = queue.Dequeue();
+            // A further gate sets out once the walk from the nearer ones has come as many steps.
+            int node = joined < sources.Count && (queue.Count == 0 || steps[queue.Peek()] >= sources[joined].start)
+                ? sources[joined++].cell
+                : queue.Dequeue();
             // Beyond this many steps the sound is taken as not carrying.
             if (steps[node] >= Reach)
             {
@@ -250,8 +254,10 @@ public static class MazeAcoustics
                 }
             }
 
-            if (level == 0 && layout.TowerAt(c, r, out MazeLayout.Tower tower))
+            if (layout.TowerAt(c, r, out MazeLayout.Tower tower))
             {
+                // Down the tower from an upper floor's way in, and up to each floor's way out.
+                Go(flat, 4);
                 for (int floor = 1; floor < 5; floor++)
                 {
                     if (tower.exits[floor] < 0)
