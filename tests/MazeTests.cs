@@ -169,4 +169,21 @@ public class MazeTests
         MazeAcoustics.Hear(MazeSpace.Center(builder.Layout, new Vector2Int(tower.x, tower.y)), out _, out _, out float gain);
         Assert.True(gain > 0.5f, $"gain {gain}");
     }
+
+    [Fact]
+    public void AMazeVoiceKeepsAQuietSourceQuiet()
+    {
+        var builder = Maze();
+        clock = Day(3);
+        Raise(builder, 3);
+        new GameObject("Ear").AddComponent<AudioListener>().transform.position = new Vector3(0, 1.6f, 72);
+        var voice = new GameObject("Voice");
+        voice.transform.position = new Vector3(0, 1, 70);
+        var source = voice.AddComponent<AudioSource>();
+        source.volume = 0.4f;
+        voice.AddComponent<MazeVoice>();
+        Host.Frame();
+        Host.Frame();
+        Assert.Equal(0.4f, source.volume, 3);
+    }
 }

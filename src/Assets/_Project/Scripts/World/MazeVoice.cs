@@ -8,6 +8,7 @@ using UnityEngine;
 public class MazeVoice : MonoBehaviour
 {
     private AudioSource[] sources;
+    private float[] volumes;
     private AudioLowPassFilter filter;
     private float next;
 
@@ -17,6 +18,7 @@ public class MazeVoice : MonoBehaviour
     private void Start()
     {
         sources = GetComponents<AudioSource>();
+        volumes = System.Array.ConvertAll(sources, source => source.volume);
         filter = GetComponent<AudioLowPassFilter>();
     }
 
@@ -37,11 +39,11 @@ public class MazeVoice : MonoBehaviour
             filter.cutoffFrequency = cutoff;
         }
 
-        foreach (AudioSource source in sources)
+        for (int i = 0; i < sources.Length; i++)
         {
-            if (source != null)
+            if (sources[i] != null)
             {
-                source.volume = Mathf.Clamp01(0.25f + gain);
+                sources[i].volume = volumes[i] * Mathf.Clamp01(0.25f + gain);
             }
         }
     }
