@@ -323,7 +323,7 @@ public class Graffiti : MonoBehaviour
             float env = Mathf.SmoothStep(0, 1, t / 0.08f) * Mathf.SmoothStep(1, 0, (t - 0.6f) / 0.4f);
             data[i] = (white - smooth) * 0.5f * env;
         }
-        var clip = AudioClip.Create("SprayHiss", rate, 1, 22050, false);
+        var clip = AudioClip.Create("SprayHiss", rate, 1, rate, false);
         clip.SetData(data, 0);
         return clip;
     }

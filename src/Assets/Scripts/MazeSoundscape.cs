@@ -77,7 +77,7 @@ public class MazeSoundscape : MonoBehaviour
         AudioSource n = Bed(zone + "_Night");
         if (d == null && n == null) { AudioSource one = Bed(zone); if (one != null) Ease(one, weight * bedVolume * Mathf.Lerp(0.7f, 1f, 1f - Tension * 0.65f)); return; }
         float tension = 1f - Tension * 0.65f;                 // threat outranks the hour
-        Ease(d, weight * day * bedVolume * tension);
+        if (n != null) Ease(d, weight * day * bedVolume * tension);
         Ease(n ?? d, weight * (1f - day) * bedVolume * tension + (n == null ? weight * day * bedVolume * tension : 0f));
     }
 

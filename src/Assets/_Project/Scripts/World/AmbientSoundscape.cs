@@ -191,7 +191,7 @@ public class AmbientSoundscape : MonoBehaviour
         nextCreak = new float[creakSources.Length];
         for (int creak = 0; creak < nextCreak.Length; creak++)
         {
-            nextCreak[creak] = Random.Range(creakCooldown.x, creakCooldown.y);
+            nextCreak[creak] = Time.time + Random.Range(creakCooldown.x, creakCooldown.y);
         }
 
         AudioListener heard = FindAnyObjectByType<AudioListener>();
