@@ -1,4 +1,4 @@
-// Stand-in for Unity: physics part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Stand-in for Unity: the physics part of the engine surface the game calls (UnityEngine and its packages can't be had here).
 // Colliders are tested by their world bounds (axis-aligned boxes, spheres as spheres); bodies move box against box.
 using System;
 using System.Collections.Generic;
@@ -56,7 +56,7 @@ namespace UnityEngine
             if (!Live) return 0;
             var flags = Physics.Sweep(Collider.Near(World(), motion), World(), c => c == this || Physics.ignoring.Contains((this, c)), motion, StepOffset, out var moved, null);
             transform.position += moved;
-            m_Grounded = (flags & Physics.Below) != 0;
+            m_Grounded = (flags & CollisionFlags.Below) != 0;
             m_Velocity = Time.deltaTime > 0f ? moved / Time.deltaTime : Vector3.zero;
             return flags;
         }
@@ -298,7 +298,9 @@ namespace UnityEngine
     }
     [Flags] public enum CollisionFlags
     {
+        Sides=1,
         Above=2,
+        Below=4,
     }
     public partial struct ContactPoint
     {
@@ -315,6 +317,8 @@ namespace UnityEngine
     }
     public enum ForceMode
     {
+        Force=0,
+        Impulse=1,
         Acceleration=5,
         VelocityChange=2,
     }
@@ -333,7 +337,6 @@ namespace UnityEngine
     }
     public static partial class Physics
     {
-        internal const CollisionFlags Sides = (CollisionFlags)1, Below = (CollisionFlags)4;
         const float Skin = 1e-3f;
         static readonly Vector3 Gravity = new Vector3(0f, -9.81f, 0f);
         /// <summary>(trigger, body) pairs that overlapped at the last step.</summary>
@@ -400,7 +403,7 @@ namespace UnityEngine
                     Host.Send(body.gameObject, "OnCollisionEnter", new Collision(c, relative, new ContactPoint(p, n, own[0].c)));
                     Host.Send(other != null ? other.gameObject : c.gameObject, "OnCollisionEnter", new Collision(own[0].c, -relative, new ContactPoint(p, -n, c)));
                 }
-                if ((flags & Below) != 0)
+                if ((flags & CollisionFlags.Below) != 0)
                 {
                     var rub = Vector3.MoveTowards(new Vector3(v.x, 0f, v.z), Vector3.zero, (material != null ? material.dynamicFriction : 0.6f) * 9.81f * dt);
                     v = new Vector3(rub.x, v.y, rub.z);
@@ -444,7 +447,7 @@ namespace UnityEngine
                     else if (d < 0f && o.hi[a] <= lo[a] + Skin) d = Math.Max(d, Math.Min(0f, o.hi[a] - lo[a]));
                     else if (d != 0f && (d > 0f ? o.lo[a] > lo[a] + Skin : o.hi[a] < hi[a] - Skin) && o.c.attachedRigidbody == null) d = 0f;
                     if (d == was) continue;
-                    flags |= a != 1 ? Sides : was > 0f ? CollisionFlags.Above : Below;
+                    flags |= a != 1 ? CollisionFlags.Sides : was > 0f ? CollisionFlags.Above : CollisionFlags.Below;
                     var n = new float[3];
                     n[a] = was > 0f ? -1f : 1f;
                     var p = new float[3];
@@ -570,21 +573,21 @@ namespace UnityEngine
 
         public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             First(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             First(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Query(Collider.Near(new Bounds(start, Vector3.one * (2f * Math.Max(radius, 0f))), (end - start).normalized, (end - start).magnitude), layerMask, queryTriggerInteraction).Any(s => Gap(start, end, s.c, s.b) <= radius);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
         /// <summary>Keeps the two colliders from stopping each other's bodies; queries still see both.</summary>
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
@@ -655,8 +658,8 @@ namespace UnityEngine
         /// <summary>Force and Impulse are divided by the mass; Force and Acceleration act over the step, the others at once.</summary>
         public void AddForce(Vector3 force, ForceMode mode)
         {
-            var change = (int)mode <= 1 ? force / mass : force;
-            if ((int)mode == 0 || mode == ForceMode.Acceleration) m_Accel += change;
+            var change = mode == ForceMode.Force || mode == ForceMode.Impulse ? force / mass : force;
+            if (mode == ForceMode.Force || mode == ForceMode.Acceleration) m_Accel += change;
             else m_Push += change;
         }
     }

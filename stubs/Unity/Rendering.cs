@@ -1,4 +1,4 @@
-// Stand-in for Unity: rendering part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Stand-in for Unity: the rendering part of the engine surface the game calls (UnityEngine and its packages can't be had here).
 // Nothing is drawn: these keep the state the game gives them and answer from it.
 using System;
 using System.Collections;
@@ -418,11 +418,11 @@ namespace UnityEngine
             internal float constantMin, curveMultiplier;
             internal AnimationCurve curveMin, curveMax;
             public MinMaxCurve(float constant) : this() { this.constant = constant; }
-            public MinMaxCurve(float min, float max) : this() { mode = (ParticleSystemCurveMode)3; constantMin = min; constant = max; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = (ParticleSystemCurveMode)1; curveMultiplier = multiplier; curveMax = curve; }
+            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constant = max; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
             public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
             {
-                mode = (ParticleSystemCurveMode)2;
+                mode = ParticleSystemCurveMode.TwoCurves;
                 curveMultiplier = multiplier;
                 curveMin = min;
                 curveMax = max;
@@ -535,6 +535,9 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode
     {
         Constant=0,
+        Curve=1,
+        TwoCurves=2,
+        TwoConstants=3,
     }
     public sealed partial class ParticleSystemRenderer : Renderer
     {

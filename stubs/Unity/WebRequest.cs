@@ -1,26 +1,10 @@
-// Stand-in for Unity: webrequest part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Stand-in for Unity: the UnityWebRequest part of the engine surface the game calls (UnityEngine and its packages can't be had here).
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
-using UnityEngine.Events;
-using UnityEngine.Networking;
-using UnityEngine.Audio;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
-using TMPro;
-using Unity.Collections;
-using Unity.Netcode;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine.Networking
 {
@@ -39,7 +23,7 @@ namespace UnityEngine.Networking
         readonly string url, method;
         readonly List<KeyValuePair<string, string>> headers = new();
         readonly CancellationTokenSource abort = new();
-        Result state; // 0 InProgress, 2 ConnectionError, 3 ProtocolError as in Unity
+        Result state;
         string failure;
         long code;
 
@@ -74,19 +58,22 @@ namespace UnityEngine.Networking
                 using var response = await client.SendAsync(request, cancel.Token);
                 code = (long)response.StatusCode;
                 if (downloadHandler != null) downloadHandler.data = await response.Content.ReadAsByteArrayAsync(cancel.Token);
-                state = code >= 400 ? (Result)3 : Result.Success;
+                state = code >= 400 ? Result.ProtocolError : Result.Success;
                 if (code >= 400) failure = $"HTTP/1.1 {code} {response.ReasonPhrase}";
             }
             catch (Exception e) when (e is HttpRequestException or OperationCanceledException)
             {
-                state = (Result)2;
+                state = Result.ConnectionError;
                 failure = abort.IsCancellationRequested ? "Request aborted" : e is OperationCanceledException ? "Request timeout" : e.Message;
             }
         }
 
         public enum Result
         {
+            InProgress=0,
             Success=1,
+            ConnectionError=2,
+            ProtocolError=3,
         }
     }
     public partial class UnityWebRequestAsyncOperation : AsyncOperation
