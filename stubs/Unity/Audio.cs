@@ -1,4 +1,4 @@
-// Stand-in for Unity: audio part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Stand-in for Unity: the audio part of the engine surface the game calls (UnityEngine and its packages can't be had here).
 // Nothing is heard: a source keeps its settings and knows, by game time and its clip's length, whether it is playing.
 using UnityEngine.Audio;
 

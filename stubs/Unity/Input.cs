@@ -39,7 +39,7 @@ namespace UnityEngine.InputSystem
     public partial class Keyboard : InputDevice
     {
         public static Keyboard current { get; internal set; }
-        public KeyControl this[string key] => Control<KeyControl>(key);
+        internal KeyControl this[string key] => Control<KeyControl>(key);
         public KeyControl spaceKey => this["space"];
         public KeyControl enterKey => this["enter"];
         public KeyControl escapeKey => this["escape"];
@@ -152,9 +152,9 @@ namespace UnityEngine.InputSystem
                 }
                 foreach (var binding in map.GetProperty("bindings").EnumerateArray())
                 {
-                    string path2 = binding.GetProperty("path").GetString();
+                    string controlPath = binding.GetProperty("path").GetString();
                     if (!asset.byName.TryGetValue(binding.GetProperty("action").GetString(), out var made)) continue;
-                    var control = InputSystem.Resolve(path2);
+                    var control = InputSystem.Resolve(controlPath);
                     if (control != null) made.bindings.Add((control, binding.TryGetProperty("name", out var part) ? part.GetString() : ""));
                 }
             }

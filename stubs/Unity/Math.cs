@@ -1,4 +1,4 @@
-// Stand-in for Unity: math part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Stand-in for Unity: the math part of the engine surface the game calls (UnityEngine and its packages can't be had here).
 // Left-handed like the engine: +x right, +y up, +z forward; Euler angles turn Z, then X, then Y.
 using System;
 using System.Globalization;

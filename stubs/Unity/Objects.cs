@@ -1,4 +1,4 @@
-// Stand-in for Unity: objects part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Stand-in for Unity: the objects part of the engine surface the game calls (UnityEngine and its packages can't be had here).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,9 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using UnityEngine;
 using UnityEngine.Events;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine
 {

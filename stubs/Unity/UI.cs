@@ -1,4 +1,4 @@
-// Stand-in for Unity: ui part of the engine surface the game calls (UnityEngine and its packages can't be had here).
+// Stand-in for Unity: the UI part of the engine surface the game calls (UnityEngine and its packages can't be had here).
 // Nothing is drawn: the UI and TextMesh Pro components keep their state.
 using System;
 using UnityEngine;
