@@ -203,7 +203,7 @@ public class HubNetwork : MonoBehaviour
     {
         var go = new GameObject("NetworkManager");
         transport = go.AddComponent<Transport>();
-        transport.MaxPayloadSize = 65536;
+        transport.MaxPayloadSize = Wire.MaxSize;
         manager = go.AddComponent<NetworkManager>();
         manager.NetworkConfig = new NetworkConfig
         {
@@ -296,7 +296,7 @@ public class HubNetwork : MonoBehaviour
             manager.CustomMessagingManager.SendNamedMessage("f", sender, answer, Delivery(fast: true));
             return;
         }
-        if ((byte)type >= 128)
+        if (type >= Wire.Msg.Mobs)
         {
             // Monster traffic belongs to the sender's room rather than to the world.
             var number = world.NumberOf((int)sender);
@@ -727,7 +727,7 @@ public class HubNetwork : MonoBehaviour
         {
             return;
         }
-        var alive = LocalHealth != null && !LocalHealth.Alive ? 0
+        var life = LocalHealth != null && !LocalHealth.Alive ? 0
             : localPlayer.enabled ? 1 : 2;
         using var writer = Wire.Begin(Wire.Msg.Pose, 40);
         var p = localPlayer.transform.position;
@@ -740,7 +740,7 @@ public class HubNetwork : MonoBehaviour
         writer.WriteValueSafe(ref sent);
         var grounded = airTime < MinAirTime;
         writer.WriteValueSafe(ref grounded);
-        var stance = (byte)alive;
+        var stance = (byte)life;
         writer.WriteValueSafe(ref stance);
         Send(writer, fast: true);
     }
@@ -776,7 +776,7 @@ public class HubNetwork : MonoBehaviour
             // Only the reply to the handshake means anything until we have been let in.
             return;
         }
-        if ((byte)type >= 128)
+        if (type >= Wire.Msg.Mobs)
         {
             var subject = Wire.ReadInt(reader);
             MonsterMessage?.Invoke(type, subject, reader);
@@ -790,8 +790,8 @@ public class HubNetwork : MonoBehaviour
 
             case Wire.Msg.DejaIs:
             {
-                var (seed, index, state, inPocket, at) = WorldServer.ReadDeja(reader);
-                DejaVuField.Instance?.ApplyItem(seed, index, state, inPocket, at);
+                var (seed, index, holder, banked, at) = WorldServer.ReadDeja(reader);
+                DejaVuField.Instance?.ApplyItem(seed, index, holder, banked, at);
                 break;
             }
 
@@ -805,10 +805,10 @@ public class HubNetwork : MonoBehaviour
 
             case Wire.Msg.Stash:
             {
-                var by = Wire.ReadInt(reader);
-                var stored = Wire.ReadBool(reader);
-                var floors = Wire.ReadInt(reader);
-                DejaVuField.Instance?.ApplyStash(by, stored, floors);
+                var stash = Wire.ReadInt(reader);
+                var forged = Wire.ReadBool(reader);
+                var power = Wire.ReadInt(reader);
+                DejaVuField.Instance?.ApplyStash(stash, forged, power);
                 break;
             }
 
@@ -1139,7 +1139,7 @@ public class HubNetwork : MonoBehaviour
             var state = WorldServer.ReadTool(reader);
             ApplyTool(state.tool, state.holder, state.p, state.q, state.since);
         }
-        foreach (var pack in toolHolder != null ? new Tool[] { toolHolder.Weapon, toolHolder.Thing } : System.Array.Empty<Tool>())
+        foreach (var pack in toolHolder != null ? new Tool[] { toolHolder.Weapon, toolHolder.Thing } : Array.Empty<Tool>())
         {
             if (pack == null)
             {
@@ -1154,7 +1154,7 @@ public class HubNetwork : MonoBehaviour
         }
 
         var dejaCount = Wire.ReadInt(reader);
-        var dejaTotems = new List<(int seed, int index, int state, bool inPocket, Vector3? at)>();
+        var dejaTotems = new List<(int seed, int index, int holder, bool banked, Vector3? at)>();
         for (var i = 0; i < dejaCount; i++)
         {
             dejaTotems.Add(WorldServer.ReadDeja(reader));
@@ -1165,10 +1165,10 @@ public class HubNetwork : MonoBehaviour
         {
             tagList.Add(WorldServer.ReadTag(reader));
         }
-        var dejaBePinned = Wire.ReadInt(reader);
-        var dejaStored = Wire.ReadBool(reader);
-        var stashFloors = Wire.ReadInt(reader);
-        DejaVuField.Instance?.Welcome(dejaTotems, dejaBePinned, dejaStored, stashFloors);
+        var stash = Wire.ReadInt(reader);
+        var forged = Wire.ReadBool(reader);
+        var power = Wire.ReadInt(reader);
+        DejaVuField.Instance?.Welcome(dejaTotems, stash, forged, power);
         Graffiti.Instance?.Welcome(tagList);
         Debug.Log($"[net] in the world as player {LocalId}, {heroes.Count} heroes here");
     }
@@ -1193,9 +1193,9 @@ public class HubNetwork : MonoBehaviour
             {
                 hero.HoldGuns(armed.right, armed.left);
             }
-            if (compasses.TryGetValue(id, out var fold))
+            if (compasses.TryGetValue(id, out var kind))
             {
-                RemoteCompass.On(hero).Show((Compass.Kind)fold);
+                RemoteCompass.On(hero).Show((Compass.Kind)kind);
             }
             Debug.Log($"[net] hero {id} appeared, {heroes.Count} here");
         }

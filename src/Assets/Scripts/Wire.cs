@@ -21,7 +21,7 @@ public static class Wire
     }
 
     // As far as a message may grow: the transport's MaxPayloadSize (HubNetwork.Awake).
-    const int MaxSize = 65536;
+    public const int MaxSize = 65536;
 
     /// <summary>
     /// Писатель сообщения с уже записанным типом; size — первая прикидка, дальше он растёт.
