@@ -276,8 +276,8 @@ public class WorldServer : MonoBehaviour
         player.hero = players.Values.Any(p => p.hero == saved.hero) ? -1 : saved.hero;
         player.name = saved.name ?? "";
         player.rides = saved.rides;
-        player.rideSeconds = Mathf.Clamp(saved.rideSeconds, 0f, 300f);
-        player.wood = Mathf.Clamp(saved.wood, 0, 10);
+        player.rideSeconds = Mathf.Clamp(saved.rideSeconds, 0f, Mount.LearnSeconds);
+        player.wood = Mathf.Clamp(saved.wood, 0, Firewood.Carry);
         // A dead hero, or one inside a day that is gone, does not come back where it was.
         bool strayed = saved.dead || (saved.inMaze && saved.mazeSeed != MazeSeed);
         player.health = saved.dead ? MaxHealth : Mathf.Clamp(saved.health, 1f, MaxHealth);
@@ -742,9 +742,9 @@ public class WorldServer : MonoBehaviour
             case Wire.Msg.Forge:
             {
                 Wire.ReadBool(reader);
-                if (!forged && stash >= 6)
+                if (!forged && stash >= DejaVuField.ForPower)
                 {
-                    stash -= 6;
+                    stash -= DejaVuField.ForPower;
                     forged = true;
                 }
                 if (!forged || power != 0 || player.dead)
@@ -839,7 +839,7 @@ public class WorldServer : MonoBehaviour
             {
                 int seed = Wire.ReadInt(reader), stand = Wire.ReadInt(reader), from = Wire.ReadByte(reader);
                 if (Firewood.Instance == null) return;
-                if (player.dead || !player.pose.HasValue || player.wood >= 10
+                if (player.dead || !player.pose.HasValue || player.wood >= Firewood.Carry
                     || !Firewood.Instance.Gathered(seed, stand, from, player.pose.Value.position))
                 {
                     // The client guessed and the world does not agree; the truth follows.
@@ -885,7 +885,7 @@ public class WorldServer : MonoBehaviour
                 if (front == id || back == id) break;
                 bool near = player.pose.HasValue
                     && (player.pose.Value.position - MountPose().position).sqrMagnitude < MountReach * MountReach;
-                if (player.dead || !near || Time.time - player.thrownAt < 3f
+                if (player.dead || !near || Time.time - player.thrownAt < Mount.ThrownSeconds
                     || !(front == 0 || back == 0))
                 {
                     SendMount(Mount.How.Still, id);
@@ -906,7 +906,7 @@ public class WorldServer : MonoBehaviour
                 bool near = player.pose.HasValue && Wire.Finite(p)
                     && float.IsFinite(yaw) && (p - player.pose.Value.position).sqrMagnitude < MountReach * MountReach;
                 if (player.dead || !near || !(Hero.Get(player.hero)?.rides ?? false)
-                    || front != 0 || back != 0 || Time.time - player.calledAt < 10f)
+                    || front != 0 || back != 0 || Time.time - player.calledAt < Mount.CallSeconds)
                 {
                     SendMount(Mount.How.Still, id);
                     break;
@@ -930,7 +930,7 @@ public class WorldServer : MonoBehaviour
         if (tags.Count > 0 && tag.seed > tags[0].seed) tags.Clear();
         if (tags.Count > 0 && tag.seed != tags[0].seed) return;
         tags.Add(tag);
-        if (tags.Count > 600) tags.RemoveAt(0);
+        if (tags.Count > Graffiti.Most) tags.RemoveAt(0);
     }
 
     void SetTool(ToolState state)
@@ -981,7 +981,7 @@ public class WorldServer : MonoBehaviour
     {
         using (var writer = Wire.Begin(Wire.Msg.Wood, 4))
         {
-            byte count = (byte)Mathf.Clamp(player.wood, 0, 10);
+            byte count = (byte)Mathf.Clamp(player.wood, 0, Firewood.Carry);
             writer.WriteValueSafe(count);
             network.SendTo(player.number, writer);
         }
@@ -996,7 +996,7 @@ public class WorldServer : MonoBehaviour
     const float Hover = 1.35f;
     const float LogoutSeconds = 30f;
 
-    static bool IsDeja(int seed, int index) => Math.Abs(seed) < 1000000000 && index >= 0 && index < 8;
+    static bool IsDeja(int seed, int index) => Math.Abs(seed) < 1000000000 && index >= 0 && index < DejaVuField.PerDay;
 
     static bool IsToolId(string value)
     {
@@ -1041,7 +1041,7 @@ public class WorldServer : MonoBehaviour
     void TakeFront(Player player)
     {
         front = player.number;
-        buckAt = Rides(player) ? float.PositiveInfinity : Time.time + UnityEngine.Random.Range(8f, 15f);
+        buckAt = Rides(player) ? float.PositiveInfinity : Time.time + UnityEngine.Random.Range(Mount.BuckMin, Mount.BuckMax);
         strayedAt = float.PositiveInfinity;
     }
 
@@ -1100,7 +1100,7 @@ public class WorldServer : MonoBehaviour
     void KeepMount()
     {
         if (front != 0 && Time.time >= buckAt) Buck();
-        if (front == 0 && Time.time - strayedAt > 20f)
+        if (front == 0 && Time.time - strayedAt > Mount.StraySeconds)
         {
             mountAt = null;
             strayedAt = float.PositiveInfinity;
@@ -1125,9 +1125,9 @@ public class WorldServer : MonoBehaviour
     void Teach(Player player, float seconds = 0f)
     {
         if (Rides(player)) return;
-        bool yes = seconds > 0f;
+        bool learning = seconds > 0f;
         player.rideSeconds += seconds;
-        if (player.rideSeconds >= 300f)
+        if (player.rideSeconds >= Mount.LearnSeconds)
         {
             player.rides = true;
             player.learning = false;
@@ -1136,9 +1136,9 @@ public class WorldServer : MonoBehaviour
             Debug.Log($"[world] player {player.number} can ride now");
             return;
         }
-        if (yes != player.learning || (yes && Time.time - player.toldAt >= LearnTell))
+        if (learning != player.learning || (learning && Time.time - player.toldAt >= LearnTell))
         {
-            player.learning = yes;
+            player.learning = learning;
             SendRiding(player);
         }
     }
@@ -1268,7 +1268,7 @@ public class WorldServer : MonoBehaviour
         return new SavedMonsters
         {
             seed = seed,
-            alive = Monster.All.Where(m => m.Seed == seed && !m.Dead && m.Id < 100000 && !m.Shadow)
+            alive = Monster.All.Where(m => m.Seed == seed && !m.Dead && m.Id < MonsterSync.HordeIds && !m.Shadow)
                 .Select(m => new SavedMonster { id = m.Id, position = m.transform.position,
                     yaw = m.transform.eulerAngles.y, health = m.Health })
                 .ToArray()
@@ -1281,7 +1281,7 @@ public class WorldServer : MonoBehaviour
         int matched = 0;
         foreach (Monster monster in Monster.All.ToList())
         {
-            if (monster.Seed != saved.seed || monster.Id >= 100000) continue;
+            if (monster.Seed != saved.seed || monster.Id >= MonsterSync.HordeIds) continue;
             if (alive.TryGetValue(monster.Id, out SavedMonster kept))
             {
                 monster.Restore(kept.position, kept.yaw, kept.health);
@@ -1448,8 +1448,8 @@ public class WorldServer : MonoBehaviour
         {
             kind = kind.ToString(),
             name = Monster.For(kind).name,
-            day = alive.Count(m => m.Type == kind && m.Id < 100000),
-            night = alive.Count(m => m.Type == kind && m.Id >= 100000)
+            day = alive.Count(m => m.Type == kind && m.Id < MonsterSync.HordeIds),
+            night = alive.Count(m => m.Type == kind && m.Id >= MonsterSync.HordeIds)
         }).ToArray();
         foreach (var away in barred.Where(b => b.Value <= now).Select(b => b.Key).ToList()) barred.Remove(away);
         status.barred = barred.Select(b => new WorldAdmin.BarredInfo
