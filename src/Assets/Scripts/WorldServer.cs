@@ -815,7 +815,7 @@ public class WorldServer : MonoBehaviour
                 byte from = Wire.ReadByte(reader);
                 float amount = Wire.ReadFloat(reader);
                 if (!player.dead && float.IsFinite(amount) && amount > 0f && amount <= 300f && from < 32)
-                    Hurt(player.number, amount, (byte)(100 + from), false);
+                    Hurt(player.number, amount, (byte)(MazeMachines.HazardBase + from), false);
                 break;
             }
             case Wire.Msg.Trip:
