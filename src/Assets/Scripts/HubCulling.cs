@@ -16,7 +16,7 @@ public class HubCulling : MonoBehaviour
     private void Start()
     {
         if (view == null) { view = Camera.main; }
-        const float points = 53f;
+        const float reach = 53f;
         foreach (Transform child in transform)
         {
             if (child.name.StartsWith("Wall_"))
@@ -24,7 +24,7 @@ public class HubCulling : MonoBehaviour
                 foreach (Renderer r in child.GetComponentsInChildren<Renderer>(true))
                 {
                     Vector3 c = r.bounds.center;
-                    if (Mathf.Max(Mathf.Abs(c.x - transform.position.x), Mathf.Abs(c.z - transform.position.z)) < points)
+                    if (Mathf.Max(Mathf.Abs(c.x - transform.position.x), Mathf.Abs(c.z - transform.position.z)) < reach)
                     { inside.Add(r); }
                 }
             }

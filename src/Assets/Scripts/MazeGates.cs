@@ -136,7 +136,7 @@ public class MazeGates : MonoBehaviour
     static bool Clear(Vector3 from, Vector3 to)
     {
         Vector3 ray = to - from;
-        int n = Physics.RaycastNonAlloc(from, ray.normalized, hits, ray.magnitude, ~(1 << 2), QueryTriggerInteraction.Ignore);
+        int n = Physics.RaycastNonAlloc(from, ray.normalized, hits, ray.magnitude, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore);
         for (int i = 0; i < n; i++)
         {
             Collider c = hits[i].collider;
@@ -205,7 +205,7 @@ public class MazeGates : MonoBehaviour
 
             if (stopped) { g.boom.Play(); }
 
-            bool near = !NetConfig.IsServer && (g.center - ear).sqrMagnitude < 190f * 190f;
+            bool near = !NetConfig.IsServer && (g.center - ear).sqrMagnitude < ShedRange * ShedRange;
             if (Moving && near) { Shed(g, along, fast); }
             if (stopped && near) { SlamHome(g); }
             float closeness = 1f - Mathf.Clamp01(Vector3.Distance(ear, g.center) / shakeRange);
@@ -231,8 +231,8 @@ public class MazeGates : MonoBehaviour
     // emitted as whole particles as they accrue.
     void Shed(Gate g, float slide, float speed)
     {
-        float sheen = Mathf.Lerp(0.35f, 1f, speed) * Time.deltaTime;
-        g.stonesDue += StonesPerSecond * sheen;
+        float share = Mathf.Lerp(0.35f, 1f, speed) * Time.deltaTime;
+        g.stonesDue += StonesPerSecond * share;
         while (stones != null && g.stonesDue >= 1f)
         {
             g.stonesDue -= 1f;
@@ -252,7 +252,7 @@ public class MazeGates : MonoBehaviour
                 Puff(g, at, heave * 0.5f + Vector3.down * Random.Range(2f, 4f), Random.Range(0.6f, 1.3f), 0.6f);
             }
         }
-        g.dustDue += DustPerSecond * sheen;
+        g.dustDue += DustPerSecond * share;
         while (dust != null && g.dustDue >= 1f)
         {
             g.dustDue -= 1f;
