@@ -16,8 +16,8 @@ public static class MazeSpace
     // Cells are twelve yards across and centred on a multiple of twelve.
     public static Vector2Int CellAt(MazeLayout layout, Vector3 p)
         => new(
-            Mathf.RoundToInt(p.x / 12f) + layout.Center,
-            Mathf.RoundToInt(p.z / 12f) + layout.Center);
+            Mathf.RoundToInt(p.x / MazeLayout.CellSize) + layout.Center,
+            Mathf.RoundToInt(p.z / MazeLayout.CellSize) + layout.Center);
 
     public static Vector3 Center(MazeLayout layout, Vector2Int cell)
     {
@@ -42,7 +42,7 @@ public static class MazeSpace
         var ground = MazeGround.Current;
         return ground != null && p.y >= 5.5f
             && ground.DeckUnder(p.x, p.z, p.y, out float height)
-            ? Mathf.RoundToInt(height / 7f) : 0;
+            ? Mathf.RoundToInt(height / MazeLayout.LevelRise) : 0;
     }
 
     // Whether the step from c to the given side is open, on the floor or on the deck at `level`.
