@@ -63,7 +63,7 @@ public sealed class MazeGround
         }
     }
 
-    private const float Lane = 4f;         // half cell minus wall
+    private const float Lane = MazeSpace.Lane;   // half cell minus wall
     private const float TunnelHalf = 1.6f; // half width of a passage through a crumbled or fake wall
     private const float Run = 0.7f;        // how far past either lip of a pit the stride eases over
     private static readonly float HubEdge = 56f;
@@ -150,8 +150,8 @@ public sealed class MazeGround
 
     private bool Cell(float x, float z, out int cx, out int cy, out float lx, out float lz)
     {
-        cx = Mathf.RoundToInt(x / 12f) + layout.Center;
-        cy = Mathf.RoundToInt(z / 12f) + layout.Center;
+        cx = Mathf.RoundToInt(x / MazeLayout.CellSize) + layout.Center;
+        cy = Mathf.RoundToInt(z / MazeLayout.CellSize) + layout.Center;
         var c = layout.CellCenter(cx, cy);
         lx = x - c.Item1; lz = z - c.Item2;
         return cx >= 0 && cy >= 0 && cx < layout.Size && cy < layout.Size;
@@ -235,13 +235,13 @@ public sealed class MazeGround
         // Ordinary ground rolls across the slab as little dips and small hills of slow Perlin.
         float rough = Wave(roll, x, z, 0.11f) + 0.35f * Wave(roll + new Vector2(37f, 11f), x, z, 0.29f);
         // The roll's amplitude swells with slow noise and grows in marsh.
-        float pool = 0.3f + PondDepth * Mathf.PerlinNoise(swell.x + x * 0.018f, swell.y + z * 0.018f);
+        float amplitude = 0.3f + PondDepth * Mathf.PerlinNoise(swell.x + x * 0.018f, swell.y + z * 0.018f);
         Zones(x, z, out _, out _, out float marsh, out _);
-        pool *= 1f + 0.5f * marsh;
+        amplitude *= 1f + 0.5f * marsh;
         // Inside a hall the floor rises and falls over a wider range.
-        float wood = 1.7f * Wave(roll + new Vector2(71f, 23f), x, z, 0.06f) + 0.3f * rough;
+        float hallRoll = 1.7f * Wave(roll + new Vector2(71f, 23f), x, z, 0.06f) + 0.3f * rough;
         float dig = Pond(x, z);
-        return rising * (Mathf.Lerp(rough * pool, wood * (1f - dig), HallDepth(x, z)) - PondDepth * dig);
+        return rising * (Mathf.Lerp(rough * amplitude, hallRoll * (1f - dig), HallDepth(x, z)) - PondDepth * dig);
     }
 
     /// Where a pool sits in its hall: 1 in the bed, easing to 0 at the skirt.
@@ -266,7 +266,7 @@ public sealed class MazeGround
     private void Zones(float x, float z, out float overgrown, out float ruined, out float marsh, out float barren)
     {
         overgrown = ruined = marsh = barren = 0f;
-        float gx = x / 12f + layout.Center, gz = z / 12f + layout.Center;
+        float gx = x / MazeLayout.CellSize + layout.Center, gz = z / MazeLayout.CellSize + layout.Center;
         int ix = Mathf.FloorToInt(gx), iz = Mathf.FloorToInt(gz);
         float fx = gx - ix, fz = gz - iz;
         for (int i = 0; i < 2; i++)
@@ -440,29 +440,29 @@ public sealed class MazeGround
         float clump = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 0.72f, Mathf.PerlinNoise(tufts.x + 90f + x * 0.12f, tufts.y + z * 0.12f)));
         Zones(x, z, out float over, out float ruin, out float marsh, out float barrenness);
         // Paved ground thins the first overlay.
-        Vector3 machine = Paving(x, z);
-        float crumbs = Mathf.Clamp01(machine.x + machine.y + machine.z);
-        float vermin = Mathf.Clamp01(grow * 0.85f + bare * 0.35f + crypt * 0.45f + ossuary * 0.85f
-            + (ruin * 0.3f + barrenness * 0.55f) * flatten) * (1f - clearing) * (1f - Run * crumbs);
+        Vector3 paving = Paving(x, z);
+        float paved = Mathf.Clamp01(paving.x + paving.y + paving.z);
+        float dirt = Mathf.Clamp01(grow * 0.85f + bare * 0.35f + crypt * 0.45f + ossuary * 0.85f
+            + (ruin * 0.3f + barrenness * 0.55f) * flatten) * (1f - clearing) * (1f - 0.7f * paved);
         // Low ground, and marsh, take the second overlay.
-        float fluvial = Mathf.Max(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.1f + 0.25f * marsh, -0.4f + 0.2f * marsh, height)) * (0.55f + 0.45f * flatten), marsh * grow * 0.5f)
-            * (1f - Run * clearing);
-        fluvial = Mathf.Max(fluvial, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.2f, -0.6f, height)));
+        float mud = Mathf.Max(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.1f + 0.25f * marsh, -0.4f + 0.2f * marsh, height)) * (0.55f + 0.45f * flatten), marsh * grow * 0.5f)
+            * (1f - 0.7f * clearing);
+        mud = Mathf.Max(mud, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.2f, -0.6f, height)));
         float wood = (1f - grove) * (1f - 0.8f * barrenness) * (1f - ossuary);
-        float paint = Mathf.Max(meadow * (1f - fluvial), Mathf.Max(bare * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 0.6f, flatten)) * 0.9f, clump * Mathf.Min(1f, 0.85f + over)) * wood);
-        paint = Mathf.Max(paint, over * 0.6f * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.55f, flatten)) * wood);
+        float grass = Mathf.Max(meadow * (1f - mud), Mathf.Max(bare * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 0.6f, flatten)) * 0.9f, clump * Mathf.Min(1f, 0.85f + over)) * wood);
+        grass = Mathf.Max(grass, over * 0.6f * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.55f, flatten)) * wood);
         // Leaf litter lies in groves and in overgrown patches.
-        float needles = Mathf.Max(grove, over * 0.35f * grow);
-        float total = vermin + fluvial + paint + needles;
-        Color portrait = new Color(vermin, fluvial, paint, needles);
-        return total <= 1f ? portrait : portrait * (1f / total);
+        float leaves = Mathf.Max(grove, over * 0.35f * grow);
+        float total = dirt + mud + grass + leaves;
+        Color mix = new Color(dirt, mud, grass, leaves);
+        return total <= 1f ? mix : mix * (1f / total);
     }
 
     /// Paving laid by each zone and hall kind, blended across the four nearest cells and
     /// thinned by slow noise.
     public Vector3 Paving(float x, float z)
     {
-        float gx = x / 12f + layout.Center, gz = z / 12f + layout.Center;
+        float gx = x / MazeLayout.CellSize + layout.Center, gz = z / MazeLayout.CellSize + layout.Center;
         int ix = Mathf.FloorToInt(gx), iz = Mathf.FloorToInt(gz);
         float fx = gx - ix, fz = gz - iz;
         Vector3 source = Vector3.zero;
