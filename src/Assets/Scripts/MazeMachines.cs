@@ -272,7 +272,7 @@ public class MazeMachines : MonoBehaviour
     {
         if (Layout == null || level <= 0) return false;
         if (!byCell.TryGetValue(x + y * Layout.Size + level * Layout.Size * Layout.Size, out var p)) return false;
-        return p is Collapse && states[p.spec.id].state >= (byte)1 && Now - states[p.spec.id].since > Collapse.Warning;
+        return p is Collapse && states[p.spec.id].state >= 1 && Now - states[p.spec.id].since > Collapse.Warning;
     }
 
     public static bool Gone(MazeLayout layout, int level, int x, int y)
@@ -317,7 +317,7 @@ public class MazeMachines : MonoBehaviour
     /// <summary>An amount of hammering, shown here straight away; the host decides whether the machine gives way.</summary>
     public void Work(int id, float amount)
     {
-        if (id < 0 || id >= parts.Length || states[id].state != (byte)0) return;
+        if (id < 0 || id >= parts.Length || states[id].state != 0) return;
         // Felt here straight away, and the host says so too.
         parts[id].Hit(amount);
         if (Online) { SendWork(id, amount); return; }
@@ -327,7 +327,7 @@ public class MazeMachines : MonoBehaviour
     private void Worked(int id, float amount)
     {
         var s = states[id];
-        if (s.state != (byte)0) return;
+        if (s.state != 0) return;
         float left = s.value - amount;
         if (left <= 0f) Set(id, 1, Now, 0f);
         else Set(id, 0, s.since, left);
@@ -345,7 +345,7 @@ public class MazeMachines : MonoBehaviour
     public void Rest(int id, float value)
     {
         var was = states[id];
-        states[id] = new State { state = (byte)0, since = double.NegativeInfinity, value = value };
+        states[id] = new State { state = 0, since = double.NegativeInfinity, value = value };
         parts[id].Changed(was, states[id]);
     }
 
@@ -399,7 +399,7 @@ public class MazeMachines : MonoBehaviour
     {
         if (network == null || !network.Online) return;
         using var w = Wire.Begin(Wire.Msg.Noise, 24);
-        w.WriteValueSafe(in at); float r = radius; w.WriteValueSafe(in r);
+        w.WriteValueSafe(in at); w.WriteValueSafe(in radius);
         network.Send(w, false);
     }
 
@@ -430,7 +430,7 @@ public class MazeMachines : MonoBehaviour
                 reader.ReadValueSafe(out int theirs);
                 if (theirs != Seed) break; // Belongs to a layout that does not exist here.
                 var loose = new List<int>();
-                for (int i = 0; i < states.Length && parts[i] != null; i++) if (states[i].state != (byte)0 || states[i].value != parts[i].Toughness) loose.Add(i);
+                for (int i = 0; i < states.Length && parts[i] != null; i++) if (states[i].state != 0 || states[i].value != parts[i].Toughness) loose.Add(i);
                 using var w = Wire.Begin(Wire.Msg.Machines, 16 + loose.Count * 16);
                 int seed = Seed; w.WriteValueSafe(in seed);
                 ushort count = (ushort)loose.Count; w.WriteValueSafe(in count);
@@ -501,7 +501,7 @@ public class MazeMachines : MonoBehaviour
     {
         var s = new Saved { seed = Seed };
         for (int i = 0; i < states.Length && parts[i] != null; i++) // the machines not up yet are left out
-            if (states[i].state != (byte)0 || states[i].value != parts[i].Toughness)
+            if (states[i].state != 0 || states[i].value != parts[i].Toughness)
             {
                 s.ids.Add(i); s.states.Add(states[i].state); s.since.Add(states[i].since); s.values.Add(states[i].value);
             }
@@ -706,7 +706,7 @@ public class MazeMachines : MonoBehaviour
         {
             base.Place();
             var outward = MazeSpace.Outward(spec.side);
-            center += outward * 12f * 0.5f;
+            center += outward * MazeLayout.CellSize * 0.5f;
             center.y = G != null ? G.Height(center.x, center.z) : 0f;
             across = outward;
             along = MazeSpace.Along(spec.side);
@@ -744,7 +744,7 @@ public class MazeMachines : MonoBehaviour
                     at + side * size * 0.5f + up * size, at - side * size * 0.5f + up * size
                 });
                 for (int k = 0; k < 4; k++) normals.Add(normal);
-                var cluster = MazeBuilderIvy.Clusters[random.Next(MazeBuilderIvy.Clusters.Length)];
+                var cluster = Ivy.Clusters[random.Next(Ivy.Clusters.Length)];
                 uvs.AddRange(new[]
                 {
                     new Vector2(cluster.x, cluster.y), new Vector2(cluster.z, cluster.y),
@@ -854,7 +854,7 @@ public class MazeMachines : MonoBehaviour
         }
     }
 
-    private static class MazeBuilderIvy
+    private static class Ivy
     {
         public static readonly Vector4[] Clusters =
         {
@@ -878,7 +878,7 @@ public class MazeMachines : MonoBehaviour
         public override void Place()
         {
             base.Place();
-            center += MazeSpace.Outward(spec.side) * 12f * 0.5f;
+            center += MazeSpace.Outward(spec.side) * MazeLayout.CellSize * 0.5f;
             center.y = 0f;
             across = MazeSpace.Outward(spec.side);
             along = MazeSpace.Along(spec.side);
@@ -1001,7 +1001,7 @@ public class MazeMachines : MonoBehaviour
         public override void Place()
         {
             base.Place();
-            center += MazeSpace.Outward(spec.side) * 12f * 0.5f;
+            center += MazeSpace.Outward(spec.side) * MazeLayout.CellSize * 0.5f;
             center.y = 0f;
             across = MazeSpace.Outward(spec.side);
             along = spec.side == 0 ? Vector3.forward : Vector3.right;
@@ -1105,7 +1105,7 @@ public class MazeMachines : MonoBehaviour
         public override void Place()
         {
             base.Place();
-            center += MazeSpace.Outward(spec.side) * 12f * 0.5f;
+            center += MazeSpace.Outward(spec.side) * MazeLayout.CellSize * 0.5f;
             center.y = G != null ? G.Height(center.x, center.z) : 0f;
             across = MazeSpace.Outward(spec.side);
             reach = 6f;
@@ -2061,13 +2061,13 @@ public class MazeMachines : MonoBehaviour
         private GameObject slab;
         private Vector3 axis;
         private Vector3 top;
-        private float lastY = 1f;
+        private float lastDown = 1f;
 
         public override void Place()
         {
             base.Place();
             axis = MazeSpace.Outward(spec.side);
-            center += axis * 12f * 0.5f;
+            center += axis * MazeLayout.CellSize * 0.5f;
             center.y = MazeLayout.LevelHeight(spec.level);
             top = center + Vector3.up * 3.4f;
             reach = 5f;
@@ -2099,8 +2099,8 @@ public class MazeMachines : MonoBehaviour
             float t = (float)((now / spec.q + spec.p) % 1d * spec.q);
             float wait = spec.q - Drop - Hold - Lift;
             if (body != null && t > wait - Warn && t - dt <= wait - Warn) MazeSound.At("Chain_Rattle", top, 0.8f, 2f, 22f, 1f);
-            if (body != null && down >= 0.99f && lastY < 0.99f) MazeSound.At("Crusher_Slam", center + Vector3.up, 1f, 3f, 45f, 1f);
-            lastY = down;
+            if (body != null && down >= 0.99f && lastDown < 0.99f) MazeSound.At("Crusher_Slam", center + Vector3.up, 1f, 3f, 45f, 1f);
+            lastDown = down;
         }
 
         private bool Under(Vector3 feet, float radius)
