@@ -158,14 +158,14 @@ public class MazeSoundscape : MonoBehaviour
         if (!layout.Inside(c.x, c.y)) return false;
         if (layout.TowerAt(c.x, c.y, out _)) return true;
         int level = MazeSpace.LevelOf(layout, p);
-        return level + 1 < 5 && layout.Deck(level + 1, c.x, c.y);
+        return level + 1 < MazeLayout.Levels && layout.Deck(level + 1, c.x, c.y);
     }
 
     // Wind: a low corridor loop always tied to how shut in you are, plus a hiss that
     // rises with height on the topmost ramps.
     private void Wind(MazeLayout layout, Transform ear)
     {
-        float height = Mathf.Clamp01(ear.position.y / 38f);
+        float height = Mathf.Clamp01(ear.position.y / MazeLayout.TallWall);
         bool corridor = layout != null && layout.InHall(MazeSpace.CellAt(layout, ear.position).x, MazeSpace.CellAt(layout, ear.position).y);
         float gust = GlobalWind.Instance != null ? GlobalWind.Instance.GustAt(ear.position) : 0.3f;
         float low = inside * windVolume * (corridor ? 0.8f : 0.5f) * (0.6f + gust * 0.8f) * (1f - height);
@@ -188,7 +188,7 @@ public class MazeSoundscape : MonoBehaviour
             if (MazeSpace.Open(layout, c, dir)) continue;
             float h = layout.HeightSide(c.x, c.y, dir);
             if (h < 4f) continue;
-            return MazeSpace.Center(layout, c) + MazeSpace.Outward(dir) * 12f * 0.5f + Vector3.up * (h + 0.3f);
+            return MazeSpace.Center(layout, c) + MazeSpace.Outward(dir) * MazeLayout.CellSize * 0.5f + Vector3.up * (h + 0.3f);
         }
         return near + Vector3.up * 20f;
     }

@@ -50,7 +50,7 @@ public static class MazeAcoustics
     private static int origin = -1;
     private static float walkedAt = -99f;
     private const int Reach = 30;
-    private const float Cell = 12f;
+    private const float Cell = MazeLayout.CellSize;
 
     /// <summary>
     /// Where a sound at source seems to come from for the listener, with the low-pass cutoff
@@ -129,7 +129,7 @@ public static class MazeAcoustics
         {
             layout = maze;
             size = maze.Size;
-            int nodes = size * size * 5;
+            int nodes = size * size * MazeLayout.Levels;
             steps = new int[nodes];
             turns = new int[nodes];
             via = new int[nodes];
@@ -258,7 +258,7 @@ public static class MazeAcoustics
             {
                 // Down the tower from an upper floor's way in, and up to each floor's way out.
                 Go(flat, 4);
-                for (int floor = 1; floor < 5; floor++)
+                for (int floor = 1; floor < MazeLayout.Levels; floor++)
                 {
                     if (tower.exits[floor] < 0)
                     {

@@ -188,7 +188,7 @@ public class PlayerAudio : MonoBehaviour
 	Surface SurfaceUnderfoot()
 	{
 		if (!Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out var hit, 1.5f,
-			~(1 << 2), QueryTriggerInteraction.Ignore))
+			Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
 			return fallback;
 
 		return SurfaceAt(hit);
@@ -265,7 +265,7 @@ public class PlayerAudio : MonoBehaviour
 			Vector3 bearing = Quaternion.Euler(0, i * 45f, 0) * Vector3.forward;
 
 			// Every layer but Ignore Raycast.
-			if (!Physics.Raycast(eyes, bearing, out RaycastHit hit, nearest, ~(1 << 2), QueryTriggerInteraction.Ignore))
+			if (!Physics.Raycast(eyes, bearing, out RaycastHit hit, nearest, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
 				continue;
 			if (hit.collider.bounds.size.y < wallMinHeight)
 				continue;
