@@ -14,143 +14,143 @@ using UnityEngine;
 public class AmbientSoundscape : MonoBehaviour
 {
     /// <summary>
-    /// Soundscape day bed.
+    /// Day bed.
     /// </summary>
     [Header("Beds")]
     [SerializeField]
     private AudioClip day;
 
     /// <summary>
-    /// Soundscape evening bed.
+    /// Evening bed.
     /// </summary>
     [SerializeField]
     private AudioClip evening;
 
     /// <summary>
-    /// Soundscape night bed.
+    /// Night bed.
     /// </summary>
     [SerializeField]
     private AudioClip night;
 
     /// <summary>
-    /// Soundscape breeze bed.
+    /// Breeze bed.
     /// </summary>
     [SerializeField]
     private AudioClip breeze;
 
     /// <summary>
-    /// Soundscape volume of the day, evening and night beds.
+    /// Volume of the day, evening and night beds.
     /// </summary>
     [SerializeField]
     [Range(0f, 1f)]
     private float bedVolume = 0.45f;
 
     /// <summary>
-    /// Soundscape distant breeze volume.
+    /// Distant breeze volume.
     /// </summary>
     [SerializeField]
     [Range(0f, 1f)]
     private float breezeVolume = 0.3f;
 
     /// <summary>
-    /// Soundscape owl calls.
+    /// Owl calls.
     /// </summary>
     [Header("Owls in the groves")]
     [SerializeField]
     private AudioClip[] owls;
 
     /// <summary>
-    /// Soundscape owl spots.
+    /// Owl spots.
     /// </summary>
     [SerializeField]
     private Transform[] owlSpots;
 
     /// <summary>
-    /// Soundscape owl interval.
+    /// Owl interval.
     /// </summary>
     [SerializeField]
     private Vector2 owlInterval = new Vector2(25f, 60f);
 
     /// <summary>
-    /// Soundscape owl volume.
+    /// Owl volume.
     /// </summary>
     [SerializeField]
     [Range(0f, 1f)]
     private float owlVolume = 0.5f;
 
     /// <summary>
-    /// Soundscape hammering.
+    /// Hammering.
     /// </summary>
     [Header("Hammering in the workshop")]
     [SerializeField]
     private AudioClip[] hammering;
 
     /// <summary>
-    /// Soundscape workshop spots.
+    /// Workshop spots.
     /// </summary>
     [SerializeField]
     private Transform[] workshopSpots;
 
     /// <summary>
-    /// Soundscape hammer interval.
+    /// Hammer interval.
     /// </summary>
     [SerializeField]
     private Vector2 hammerInterval = new Vector2(20f, 60f);
 
     /// <summary>
-    /// Soundscape hammer volume.
+    /// Hammer volume.
     /// </summary>
     [SerializeField]
     [Range(0f, 1f)]
     private float hammerVolume = 0.6f;
 
     /// <summary>
-    /// Soundscape rustle loop.
+    /// Rustle loop.
     /// </summary>
     [Header("Gusts")]
     [SerializeField]
     private AudioClip rustle;
 
     /// <summary>
-    /// Soundscape rustle spots: out in front of the maple groves.
+    /// Rustle spots: out in front of the maple groves.
     /// </summary>
     [SerializeField]
     private Transform[] rustleSpots;
 
     /// <summary>
-    /// Soundscape rustle volume.
+    /// Rustle volume.
     /// </summary>
     [SerializeField]
     [Range(0f, 1f)]
     private float rustleVolume = 0.5f;
 
     /// <summary>
-    /// Soundscape creak clips: one-shots taken when the wind is live.
+    /// Creak clips: one-shots taken when the wind is live.
     /// </summary>
     [SerializeField]
     private AudioClip[] creaks;
 
     /// <summary>
-    /// Soundscape creak spots.
+    /// Creak spots.
     /// </summary>
     [SerializeField]
     private Transform[] creakSpots;
 
     /// <summary>
-    /// Soundscape creak volume.
+    /// Creak volume.
     /// </summary>
     [SerializeField]
     [Range(0f, 1f)]
     private float creakVolume = 0.55f;
 
     /// <summary>
-    /// Soundscape creaks start at this much gust.
+    /// Creaks start at this much gust.
     /// </summary>
     [SerializeField]
     private float creakThreshold = 0.3f;
 
     /// <summary>
-    /// Soundscape random range of seconds between creaks.
+    /// Random range of seconds between creaks.
     /// </summary>
     [SerializeField]
     private Vector2 creakCooldown = new Vector2(8f, 22f);
@@ -165,9 +165,6 @@ public class AmbientSoundscape : MonoBehaviour
     private Transform listener;
     private float here = 1f;
 
-    /// <summary>
-    /// Soundscape start.
-    /// </summary>
     private void Start()
     {
         daySource = CreateLoop("Day", day);
@@ -198,9 +195,6 @@ public class AmbientSoundscape : MonoBehaviour
         listener = heard != null ? heard.transform : transform;
     }
 
-    /// <summary>
-    /// Soundscape update.
-    /// </summary>
     private void Update()
     {
         if (listener == null)

@@ -15,9 +15,6 @@ public class MazeOccluded : MonoBehaviour
     private float next;
     private float volume = 1f;
 
-    /// <summary>
-    /// Component.
-    /// </summary>
     private void Awake()
     {
         source = GetComponent<AudioSource>();
@@ -62,9 +59,6 @@ public class MazeOccluded : MonoBehaviour
         }
     }
 
-    /// <summary>
-    /// Component late update.
-    /// </summary>
     private void LateUpdate()
     {
         if (source == null || !source.isPlaying || Time.time < next)

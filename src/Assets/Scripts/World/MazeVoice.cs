@@ -12,9 +12,6 @@ public class MazeVoice : MonoBehaviour
     private AudioLowPassFilter filter;
     private float next;
 
-    /// <summary>
-    /// Component.
-    /// </summary>
     private void Start()
     {
         sources = GetComponents<AudioSource>();
@@ -22,9 +19,6 @@ public class MazeVoice : MonoBehaviour
         filter = GetComponent<AudioLowPassFilter>();
     }
 
-    /// <summary>
-    /// Component update.
-    /// </summary>
     private void Update()
     {
         if (Time.time < next || sources == null)
