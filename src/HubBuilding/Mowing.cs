@@ -169,13 +169,13 @@ public class Mowing : MonoBehaviour
         }
         for (int i = 0; i < blades / 2; i++)
         {
-            var open = Color.Lerp(tone, new Color(0.7f, 0.66f, 0.45f), Random.value * 0.6f) * light;
-            open.a = 0.8f;
+            var speck = Color.Lerp(tone, new Color(0.7f, 0.66f, 0.45f), Random.value * 0.6f) * light;
+            speck.a = 0.8f;
             chaff.Emit(new ParticleSystem.EmitParams
             {
                 position = at + new Vector3(Random.Range(-0.3f, 0.3f), Random.Range(0.1f, 0.5f), Random.Range(-0.3f, 0.3f)),
                 velocity = toss * Random.Range(0.3f, 1.4f) + Vector3.up * Random.Range(0.6f, 2f) + Random.insideUnitSphere * 0.5f,
-                startColor = open,
+                startColor = speck,
                 startSize = Random.Range(0.012f, 0.03f),
                 startLifetime = Random.Range(0.9f, 1.8f),
             }, 1);

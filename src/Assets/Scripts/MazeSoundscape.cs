@@ -51,7 +51,7 @@ public class MazeSoundscape : MonoBehaviour
         heartFast = Bed("Heartbeat_Fast_Loop");
     }
 
-    // A looping bed, started silent; AudioWeather has the same shape and they must not collide.
+    // A looping bed, started silent.
     private AudioSource Bed(string name)
     {
         if (beds.TryGetValue(name, out AudioSource existing)) return existing;
@@ -143,11 +143,11 @@ public class MazeSoundscape : MonoBehaviour
         for (int i = 0; i < ZoneBeds.Length; i++) Mix(ZoneBeds[i], deep[i], day);
 
         // Under a roof the tunnel bed joins in.
-        AudioSource g = Bed("Bed_Tunnel");
-        if (g != null)
+        AudioSource tunnel = Bed("Bed_Tunnel");
+        if (tunnel != null)
         {
             bool passage = layout != null && Enclosed(layout, ear.position);
-            g.volume = Mathf.MoveTowards(g.volume, passage ? bedVolume * 0.7f * inside : 0f, Time.deltaTime * 0.4f);
+            tunnel.volume = Mathf.MoveTowards(tunnel.volume, passage ? bedVolume * 0.7f * inside : 0f, Time.deltaTime * 0.4f);
         }
     }
 

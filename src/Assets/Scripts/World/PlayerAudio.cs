@@ -198,7 +198,7 @@ public class PlayerAudio : MonoBehaviour
 	// This is the same reading the step is chosen by, so what it points at is exactly what the feet hear.
 	public Surface SurfaceAt(RaycastHit hit)
 	{
-		if (hit.collider.TryGetComponent<MazeFloor>(out var maze))
+		if (hit.collider.TryGetComponent<MazeFloor>(out _))
 			return Match(MazeFloor.SurfaceAt(hit.point));
 
 		// Terrain has no material: the layer with the most weight where the feet are is the ground.
