@@ -236,7 +236,7 @@ public class Monster : MonoBehaviour
 
     public int Id { get; private set; }
     public bool Shadow { get; private set; }
-    public int Lender { get; set; }
+    public int Borrower { get; set; }
     public int Seed { get; private set; }
 
     // Places it where it was written down, with the health it had.

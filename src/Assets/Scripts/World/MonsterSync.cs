@@ -47,7 +47,7 @@ public class MonsterSync : MonoBehaviour
     public static bool Runs(Monster monster)
         => !monster.Shadow && (instance == null
             ? true
-            : (monster.Lender != 0 ? monster.Lender == instance.LocalId : instance.Hosting));
+            : (monster.Borrower != 0 ? monster.Borrower == instance.LocalId : instance.Hosting));
 
     static MonsterSync instance;
 
@@ -219,7 +219,7 @@ public class MonsterSync : MonoBehaviour
         var flat = new Vector3(direction.x, 0f, direction.z).normalized;
         sync.SendNote(new Note
         {
-            kind = NoteKind.Hit, to = monster.Lender, m = monster.Id, seed = monster.Seed,
+            kind = NoteKind.Hit, to = monster.Borrower, m = monster.Id, seed = monster.Seed,
             d = damage, x = flat.x, z = flat.z, n = Gun.Valid(gun) ? gun + 1 : 0,
         });
     }
@@ -231,13 +231,13 @@ public class MonsterSync : MonoBehaviour
     public static bool Borrow(Monster monster)
     {
         var sync = instance;
-        if (sync == null || !sync.Online || sync.Server || monster.Lender != 0) return false;
+        if (sync == null || !sync.Online || sync.Server || monster.Borrower != 0) return false;
 
-        monster.Lender = sync.LocalId;
+        monster.Borrower = sync.LocalId;
         monster.TakeOver();
         if (monster.Dead)
         {
-            monster.Lender = 0;
+            monster.Borrower = 0;
             monster.Shade();
             return false;
         }
@@ -276,12 +276,12 @@ public class MonsterSync : MonoBehaviour
             seen = now;
             foreach (var monster in Monster.All)
             {
-                if (!online) { monster.Lender = 0; continue; }
+                if (!online) { monster.Borrower = 0; continue; }
                 if (wasHosting && !hosting && !monster.Shadow && monster.Seized)
-                    monster.Lender = local;
-                else if (monster.Shadow && monster.Lender == 0 && monster.Seized && was != 0
+                    monster.Borrower = local;
+                else if (monster.Shadow && monster.Borrower == 0 && monster.Seized && was != 0
                          && was != network.HostId)
-                    monster.Lender = was;
+                    monster.Borrower = was;
             }
             sent.Clear();
             full = hosting;
@@ -310,20 +310,20 @@ public class MonsterSync : MonoBehaviour
         {
             // A borrower that has left the world has not said so: taken to have,
             // so its beasts come home rather than standing idle.
-            if (monster.Lender != 0 && monster.Lender != local && (!online
-                || !network.IsHere(monster.Lender) || monster.Lender == network.HostId
-                || Time.unscaledTime - Heard(monster.Lender) > LendQuiet))
-                monster.Lender = 0;
+            if (monster.Borrower != 0 && monster.Borrower != local && (!online
+                || !network.IsHere(monster.Borrower) || monster.Borrower == network.HostId
+                || Time.unscaledTime - Heard(monster.Borrower) > LendQuiet))
+                monster.Borrower = 0;
 
             // A host borrows nothing, and a page that stalled gives back what it
             // had borrowed: it may have been taken while it stood still.
-            if (monster.Lender == local && (hosting || jumped))
+            if (monster.Borrower == local && (hosting || jumped))
             {
-                monster.Lender = 0;
+                monster.Borrower = 0;
                 if (jumped && !hosting) returned.Add(monster.Id);
             }
 
-            var runs = monster.Lender == 0 ? hosting : monster.Lender == local;
+            var runs = monster.Borrower == 0 ? hosting : monster.Borrower == local;
             if (runs && monster.Shadow) monster.TakeOver();
             else if (!runs && !monster.Shadow) monster.Shade();
         }
@@ -405,8 +405,8 @@ public class MonsterSync : MonoBehaviour
         var lending = false;
         foreach (var monster in Monster.All)
         {
-            var seized = !hosting && monster.Lender == local && !monster.Shadow && !monster.Seized;
-            lending |= !hosting && monster.Lender == local && !monster.Shadow;
+            var seized = !hosting && monster.Borrower == local && !monster.Shadow && !monster.Seized;
+            lending |= !hosting && monster.Borrower == local && !monster.Shadow;
             if (monster.Shadow && !everyone) continue;
             if (monster.Seed != seed) continue;
 
@@ -449,7 +449,7 @@ public class MonsterSync : MonoBehaviour
 
         // Beasts given back are no longer lent.
         foreach (var id in returned)
-            if (byId.TryGetValue(id, out var monster)) { monster.Lender = 0; borrowed.Remove(monster); }
+            if (byId.TryGetValue(id, out var monster)) { monster.Borrower = 0; borrowed.Remove(monster); }
 
         gone.Clear();
         returned.Clear();
@@ -663,7 +663,7 @@ public class MonsterSync : MonoBehaviour
 
         foreach (var monster in Monster.All.ToArray())
         {
-            if (monster.Shadow && monster.Lender == 0 && !monster.Dead
+            if (monster.Shadow && monster.Borrower == 0 && !monster.Dead
                 && monster.Seed == day && !reported.Contains(monster.Id))
                 Destroy(monster.gameObject);
         }
@@ -685,8 +685,8 @@ public class MonsterSync : MonoBehaviour
                 Destroy(monster.gameObject);
 
         foreach (var id in returned)
-            if (Find(id, day, out var mine) && mine.Lender == from)
-                mine.Lender = 0;
+            if (Find(id, day, out var mine) && mine.Borrower == from)
+                mine.Borrower = 0;
 
         for (var i = 0; i < count; i++)
         {
@@ -707,7 +707,7 @@ public class MonsterSync : MonoBehaviour
     /// <summary>Whether a page's account of a beast counts for it: its borrower's
     /// does, and the host's for a beast that is not lent.</summary>
     static bool Owns(Monster monster, int from, bool fromHost)
-        => monster.Lender == from || (fromHost && monster.Lender == 0);
+        => monster.Borrower == from || (fromHost && monster.Borrower == 0);
 
     /// <summary>
     /// Whether this page follows what a page's packet says of a beast: it does
@@ -720,7 +720,7 @@ public class MonsterSync : MonoBehaviour
         if (Owns(monster, from, fromHost)) return true;
         if (!fromHost && !Hosting && Monster.IsSeized(state))
         {
-            monster.Lender = from;
+            monster.Borrower = from;
             return true;
         }
         return false;
@@ -740,7 +740,7 @@ public class MonsterSync : MonoBehaviour
                     {
                         // The brain is in another page: the hit goes on, once, to
                         // its borrower, or to the host; a host dropping it here.
-                        var brain = monster.Lender != 0 ? monster.Lender : (Hosting ? -1 : 0);
+                        var brain = monster.Borrower != 0 ? monster.Borrower : (Hosting ? -1 : 0);
                         if (note.by == 0 && brain >= 0)
                             SendNote(new Note
                             {
@@ -766,9 +766,9 @@ public class MonsterSync : MonoBehaviour
                 if (Hosting)
                 {
                     if (monster != null && !monster.Shadow && !monster.Dead
-                        && !monster.Seized && monster.Lender == 0)
+                        && !monster.Seized && monster.Borrower == 0)
                     {
-                        monster.Lender = note.id;
+                        monster.Borrower = note.id;
                         heard[note.id] = Time.unscaledTime;
                     }
                     else
@@ -780,10 +780,10 @@ public class MonsterSync : MonoBehaviour
                 break;
 
             case NoteKind.Refuse:
-                if (monster != null && monster.Lender == LocalId && borrowed.TryGetValue(monster, out var loan)
+                if (monster != null && monster.Borrower == LocalId && borrowed.TryGetValue(monster, out var loan)
                     && loan == note.n)
                 {
-                    monster.Lender = 0;
+                    monster.Borrower = 0;
                     borrowed.Remove(monster);
                     returned.Add(monster.Id);
                 }
