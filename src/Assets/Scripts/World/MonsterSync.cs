@@ -82,7 +82,7 @@ public class MonsterSync : MonoBehaviour
     struct Note
     {
         public NoteKind kind;
-        public int id, to, m, seed, n;
+        public int sender, to, m, seed, n;
         public float d, x, z;
 
         /// <summary>The hurter's page id, set when a hit is forwarded.</summary>
@@ -104,7 +104,7 @@ public class MonsterSync : MonoBehaviour
 
         public static Note Read(FastBufferReader reader, int from) => new Note
         {
-            id = from,
+            sender = from,
             kind = (NoteKind)Wire.ReadByte(reader),
             to = Wire.ReadInt(reader), m = Wire.ReadInt(reader), seed = Wire.ReadInt(reader),
             n = Wire.ReadInt(reader),
@@ -296,9 +296,9 @@ public class MonsterSync : MonoBehaviour
             if (!hosting) Want();
         }
 
-        var now_tick = Time.realtimeSinceStartup;
-        var jumped = lastFrame > 0f && now_tick - lastFrame > LendQuiet;
-        lastFrame = now_tick;
+        var tick = Time.realtimeSinceStartup;
+        var jumped = lastFrame > 0f && tick - lastFrame > LendQuiet;
+        lastFrame = tick;
 
         if (!online)
         {
@@ -637,7 +637,7 @@ public class MonsterSync : MonoBehaviour
         {
             var id = Wire.ReadInt(reader);
             var kind = (Monster.Kind)Wire.ReadByte(reader);
-            var at_pos = Wire.ReadVector3(reader);
+            var position = Wire.ReadVector3(reader);
             var euler = Wire.ReadVector3(reader);
             var state = Wire.ReadByte(reader);
             var health = Wire.ReadFloat(reader);
@@ -651,12 +651,12 @@ public class MonsterSync : MonoBehaviour
                 if (hosting || Monster.IsDead(state) || byId.ContainsKey(id)) continue;
 
                 // One this page has not met yet is built where it is said to be.
-                monster = fauna.Spawn(kind, at_pos, id >= HordeIds, null, null, id);
+                monster = fauna.Spawn(kind, position, id >= HordeIds, null, null, id);
                 if (monster == null) continue;
             }
 
             if (Follows(monster, from, fromHost, state))
-                monster.Receive(from, at, at_pos, Quaternion.Euler(euler), state, health, target);
+                monster.Receive(from, at, position, Quaternion.Euler(euler), state, health, target);
         }
 
         if (reported == null) return;
@@ -745,12 +745,12 @@ public class MonsterSync : MonoBehaviour
                             SendNote(new Note
                             {
                                 kind = NoteKind.Hit, to = brain, m = note.m, seed = note.seed,
-                                d = note.d, x = note.x, z = note.z, n = note.n, by = note.id,
+                                d = note.d, x = note.x, z = note.z, n = note.n, by = note.sender,
                             });
                         break;
                     }
 
-                    var who = note.by != 0 ? note.by : note.id;
+                    var who = note.by != 0 ? note.by : note.sender;
                     var gun = Gun.Valid(note.n - 1) ? note.n - 1 : -1;
                     if (!Server || WorldServer.Instance == null
                         || WorldServer.Instance.MayHit(who, monster, note.d, gun))
@@ -768,12 +768,12 @@ public class MonsterSync : MonoBehaviour
                     if (monster != null && !monster.Shadow && !monster.Dead
                         && !monster.Seized && monster.Borrower == 0)
                     {
-                        monster.Borrower = note.id;
-                        heard[note.id] = Time.unscaledTime;
+                        monster.Borrower = note.sender;
+                        heard[note.sender] = Time.unscaledTime;
                     }
                     else
                     {
-                        SendNote(new Note { kind = NoteKind.Refuse, to = note.id, m = note.m, seed = note.seed, n = note.n });
+                        SendNote(new Note { kind = NoteKind.Refuse, to = note.sender, m = note.m, seed = note.seed, n = note.n });
                         if (monster != null && !monster.Shadow) sent.Remove(monster);
                     }
                 }
