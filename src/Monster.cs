@@ -525,9 +525,9 @@ public class Monster : MonoBehaviour
             // What it heard overrules the wandering for a while.
             if (heard is { } noisy && Time.time < heardUntil)
             {
-                var hearer = MazeSpace.CellAt(layout, noisy);
-                if (hearer == here) heard = null;   // got there, found nothing
-                else if (MazeSpace.NextStep(layout, here, hearer, 220, out var closer, level)) step = closer;
+                var noiseCell = MazeSpace.CellAt(layout, noisy);
+                if (noiseCell == here) heard = null;   // got there, found nothing
+                else if (MazeSpace.NextStep(layout, here, noiseCell, 220, out var closer, level)) step = closer;
             }
 
             previousCell = here;
@@ -679,15 +679,15 @@ public class Monster : MonoBehaviour
         var center = MazeSpace.Center(layout, wallCell);
         var outward = MazeSpace.Outward(face);
         var sideways = MazeSpace.Along(face);
-        var toPlayer = target.Position;
+        var playerAt = target.Position;
         var wallPoint = WallPoint();
-        float flatDistance = Flat(toPlayer - wallPoint).magnitude;
-        float along = Vector3.Dot(toPlayer - center, sideways);
-        float beyond = 4f - Vector3.Dot(toPlayer - center, outward);
+        float flatDistance = Flat(playerAt - wallPoint).magnitude;
+        float along = Vector3.Dot(playerAt - center, sideways);
+        float beyond = 4f - Vector3.Dot(playerAt - center, outward);
 
         if (flatDistance < LeapRange && wallAt.y > 1.5f && Time.time >= nextSwing)
         {
-            StartLeap(wallPoint, toPlayer);
+            StartLeap(wallPoint, playerAt);
             return;
         }
 
@@ -1130,9 +1130,9 @@ public class Monster : MonoBehaviour
         motion.Play(CreatureAnimation.Role.Run, 3f);
         flight += Vector3.down * Gravity * 0.3f * dt;
         var step = flight * dt;
-        var head = Middle;
+        var middle = Middle;
         float radius = Mathf.Min(stats.radius, 0.4f);
-        if (FlightHit(head, step, radius, out var point, out var normal))
+        if (FlightHit(middle, step, radius, out var point, out var normal))
         {
             Splat(point, normal);
             return;
@@ -1323,7 +1323,7 @@ public class Monster : MonoBehaviour
         if (splatDue is { } due && render >= due.at)
         {
             splatDue = null;
-            if (!Seized) { restScale = transform.localScale; foreach (var handle in colliders) handle.enabled = false; }
+            if (!Seized) { restScale = transform.localScale; foreach (var collider in colliders) collider.enabled = false; }
             flight = due.thrown;
             Smudge(due.point, due.normal);
             Say(voice?.hurt, true);
@@ -1353,12 +1353,12 @@ public class Monster : MonoBehaviour
                 transform.SetPositionAndRotation(position, rotation);
 
                 // A copy shoved into a wall marks it too, as the one that runs it does.
-                var another = Flat(position - MazeSpace.Clamp(layout, position, stats.radius + 0.1f));
+                var over = Flat(position - MazeSpace.Clamp(layout, position, stats.radius + 0.1f));
                 if (state == State.Reel && !slammed && velocity.sqrMagnitude > 9f &&
-                    another.sqrMagnitude > 1e-8f && Vector3.Dot(velocity, another) > 0f)
+                    over.sqrMagnitude > 1e-8f && Vector3.Dot(velocity, over) > 0f)
                 {
                     slammed = true;
-                    Smack(-another.normalized, velocity.magnitude);
+                    Smack(-over.normalized, velocity.magnitude);
                 }
             }
             Become(now);
@@ -1407,12 +1407,12 @@ public class Monster : MonoBehaviour
         {
             transform.localScale = restScale;
             streak = null;
-            foreach (var handle in colliders) handle.enabled = true;
+            foreach (var collider in colliders) collider.enabled = true;
         }
         else if (!Seized && nowSeized)
         {
             restScale = transform.localScale;
-            foreach (var handle in colliders) handle.enabled = false;
+            foreach (var collider in colliders) collider.enabled = false;
         }
 
         if (next == State.Landed) Strike(1.8f, stats.damage * 1.5f, true);   // exactly what leaping on the player does to them
@@ -1449,7 +1449,7 @@ public class Monster : MonoBehaviour
         if (killedWith != NoKill) Unkilled?.Invoke(this, killedWith);
         killedWith = NoKill;
         hp = reported;
-        foreach (var handle in colliders) handle.enabled = true;
+        foreach (var collider in colliders) collider.enabled = true;
         if (ragdoll != null) ragdoll.Undo();
         ragdoll = null;
         motion.Resume();
@@ -1480,7 +1480,7 @@ public class Monster : MonoBehaviour
         if (state == State.Dead) return;   // lying flat, where it is
 
         if (Seized) { transform.localScale = restScale; streak = null; }
-        foreach (var handle in colliders) handle.enabled = true;
+        foreach (var collider in colliders) collider.enabled = true;
         velocity = knock = Vector3.zero;
         cryAt = -1f;
         previousCell = MazeSpace.CellAt(layout, transform.position);

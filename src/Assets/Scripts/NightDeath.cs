@@ -61,9 +61,9 @@ public class NightDeath : MonoBehaviour
         if (cycle.IsDay && inMaze && cycle.SecondsLeft <= warnSeconds && warnedCycle != cyclesNow)
         {
             warnedCycle = cyclesNow;
-            int warnSeconds = Mathf.CeilToInt(cycle.SecondsLeft);
+            int left = Mathf.CeilToInt(cycle.SecondsLeft);
             ScreenMessage.Instance.Show("СОЛНЦЕ САДИТСЯ",
-                $"Ворота закроются через {warnSeconds} {Seconds(warnSeconds)}.\nВозвращайся в хаб: ночью Лабиринт охотится.", false);
+                $"Ворота закроются через {left} {Seconds(left)}.\nВозвращайся в хаб: ночью Лабиринт охотится.", false);
             hideWarningAt = Time.unscaledTime + 6f;
         }
         if (hideWarningAt > 0f && Time.unscaledTime > hideWarningAt)

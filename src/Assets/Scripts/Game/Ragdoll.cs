@@ -305,16 +305,16 @@ public class Ragdoll : MonoBehaviour
         if (forking) run.RemoveAt(run.Count - 1);    // it hangs off its own capsule, from the fork
 
         // The run ends at the fork, or at the tip of its skin.
-        Vector3 third;
-        if (forking) third = first.position;
+        Vector3 end;
+        if (forking) end = first.position;
         else
-            third = Tip(first, run.Count > 1 ? run[run.Count - 2].position : from.bone.position);
+            end = Tip(first, run.Count > 1 ? run[run.Count - 2].position : from.bone.position);
         var part = from;
         if (run.Count > 0)
         {
             var longitude = new float[run.Count + 1];
             for (int i = 1; i <= run.Count; i++) longitude[i] = longitude[i - 1]
-                + Vector3.Distance(run[i - 1].position, i < run.Count ? run[i].position : third);
+                + Vector3.Distance(run[i - 1].position, i < run.Count ? run[i].position : end);
             var cuts = Mathf.Clamp(Mathf.RoundToInt(longitude[run.Count] / (Segment * size)), 1, 3);
 
             var cut = new List<int>();
@@ -329,7 +329,7 @@ public class Ragdoll : MonoBehaviour
             }
 
             for (int i = 0; i < cut.Count && parts.Count < MostParts; i++)
-                part = Add(run[cut[i]], part, i + 1 < cut.Count ? run[cut[i + 1]].position : third);
+                part = Add(run[cut[i]], part, i + 1 < cut.Count ? run[cut[i + 1]].position : end);
         }
         if (forking && parts.Count < MostParts) Fork(first, Add(first, part, first.position));
     }
@@ -340,27 +340,27 @@ public class Ragdoll : MonoBehaviour
     /// </summary>
     Vector3 Tip(Transform bone, Vector3 before)
     {
-        var bone2 = bone;
-        while (children.TryGetValue(bone2, out var kids) && kids.Count > 0)
+        var end = bone;
+        while (children.TryGetValue(end, out var kids) && kids.Count > 0)
         {
             var next = kids[0];
-            foreach (var kid in kids) if (Length(bone2, kid) > Length(bone2, next)) next = kid;
-            bone2 = next;
+            foreach (var kid in kids) if (Length(end, kid) > Length(end, next)) next = kid;
+            end = next;
         }
-        var axis = bone2.position - (bone2 == bone ? before : bone.position);
+        var axis = end.position - (end == bone ? before : bone.position);
         var direction = axis.sqrMagnitude > 1e-6f ? axis.normalized : Vector3.down;
-        float run = bone2 == bone ? Mathf.Max(axis.magnitude * 0.4f, 0.06f * size) : 0f;
-        if (pointsOf.TryGetValue(bone2, out var carried) && carried.Count >= 8)
+        float run = end == bone ? Mathf.Max(axis.magnitude * 0.4f, 0.06f * size) : 0f;
+        if (pointsOf.TryGetValue(end, out var carried) && carried.Count >= 8)
         {
             var centre = Vector3.zero;
             foreach (var point in carried) centre += point;
-            centre = centre / carried.Count - bone2.position;
-            if (bone2 == bone && centre.magnitude > 0.02f * size) direction = centre.normalized;
+            centre = centre / carried.Count - end.position;
+            if (end == bone && centre.magnitude > 0.02f * size) direction = centre.normalized;
             var ahead = new List<float>(carried.Count);
-            foreach (var point in carried) ahead.Add(Vector3.Dot(point - bone2.position, direction));
+            foreach (var point in carried) ahead.Add(Vector3.Dot(point - end.position, direction));
             run = Mathf.Max(Percentile(ahead, 0.9f), 0.03f * size);   // the limb's own 0.9 share, not the bone's next joint
         }
-        return bone2.position + direction * run;
+        return end.position + direction * run;
     }
 
     /// <summary>
@@ -489,10 +489,10 @@ public class Ragdoll : MonoBehaviour
         if (along < 0.03f * size || along < thin)
         {
             holder.transform.position = (part.from + part.to) / 2f;
-            var capsule = holder.AddComponent<SphereCollider>();
-            capsule.radius = Mathf.Max(thin, along / 2f);
-            part.shape = capsule;
-            part.volume = 4.19f * capsule.radius * capsule.radius * capsule.radius;
+            var sphere = holder.AddComponent<SphereCollider>();
+            sphere.radius = Mathf.Max(thin, along / 2f);
+            part.shape = sphere;
+            part.volume = 4.19f * sphere.radius * sphere.radius * sphere.radius;
         }
         else
         {

@@ -208,10 +208,10 @@ public partial class MazeFauna : MonoBehaviour
     {
         Func<Transform, float, GameObject> shape = name == "Spider" ? SpiderShape : BugShape;
         var root = Creature(name, model, size, shape, scenery: true);
-        float phase = Range(0f, 2 * Mathf.PI);
+        float heading = Range(0f, 2 * Mathf.PI);
         if (root != null)
             root.gameObject.AddComponent<Critter>()
-                .Init(layout, habit, eye, cell, face, at, phase);
+                .Init(layout, habit, eye, cell, face, at, heading);
     }
 
     void Hang(MazeLayout layout, Vector2Int cell)
@@ -223,10 +223,10 @@ public partial class MazeFauna : MonoBehaviour
         Vector3 from = center + along + outward * 4f + Vector3.up * height;
         Vector3 to = center + along - outward * 4f + Vector3.up * (height + Range(-0.6f, 0.6f));
         var root = Creature("HangingSpider", spider, 0.36f, SpiderShape, scenery: true);
-        float drop = Range(0.3f, 0.7f), sway = Range(1.5f, 2.2f);
+        float anchorAt = Range(0.3f, 0.7f), hang = Range(1.5f, 2.2f);
         if (root != null)
             root.gameObject.AddComponent<HangingSpider>()
-                .Init(from, to, drop, sway, 0.36f, web, eye);
+                .Init(from, to, anchorAt, hang, 0.36f, web, eye);
     }
 
     static int RingOf(Monster.Kind kind, MazeLayout layout)
