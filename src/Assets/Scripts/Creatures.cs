@@ -47,7 +47,7 @@ public class Critter : MonoBehaviour
         // Beyond the threshold nothing is drawn and the legs stop, so a
         // distant creature costs next to nothing.
         bool aware = eye == null ||
-            (eye.position - transform.position).sqrMagnitude < 40f * 40f;
+            (eye.position - transform.position).sqrMagnitude < SleepDistance * SleepDistance;
         if (aware != awake)
         {
             awake = aware;
@@ -335,7 +335,7 @@ public class HangingSpider : MonoBehaviour
         if (!awake) return;
         float dt = Mathf.Min(Time.deltaTime, 0.1f);
 
-        float obstruction = anchor.y - lowest;
+        float longest = anchor.y - lowest;
         switch (phase)
         {
             case Phase.Up:
@@ -343,12 +343,12 @@ public class HangingSpider : MonoBehaviour
                 if (wait <= 0f && distance < Notice && distance > 4.8f) phase = Phase.Down;
                 break;
             case Phase.Down:
-                length = Mathf.MoveTowards(length, obstruction, DropSpeed * dt);
+                length = Mathf.MoveTowards(length, longest, DropSpeed * dt);
                 if (distance < TooClose) phase = Phase.Climb;
-                else if (length >= obstruction)
+                else if (length >= longest)
                 {
                     phase = Phase.Hang;
-                    wait = Random.Range(6f, Notice);
+                    wait = Random.Range(6f, 16f);
                 }
                 break;
             case Phase.Hang:
