@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-/// The ONE hunt. The cold dark is the mod's result; this is what stays afterwards —
-/// it is also the only thing anywhere that SPAWNS monsters (MonsterSync: host-only
-/// spawn).
+/// The night hunt: once the gates shut on a player out in the maze, packs of monsters
+/// come for him, faster as the night wears on. Only the host spawns them (MonsterSync
+/// shows them to everyone else).
 [RequireComponent(typeof(MazeFauna))]
 public class NightHorde : MonoBehaviour {
     /// The hard cap on how many hunters walk the maze at once.
@@ -13,7 +13,7 @@ public class NightHorde : MonoBehaviour {
 
     private static readonly float[] Joins = { 0f, 0f, 1f, 3f, 5f };
 
-    /// Their own minutes starting when the door shut — never the player's deeper count.
+    /// One hunted player's own clock, from when his hunt began.
     private class Hunt {
         public float startedAt;
         public float nextSpawn;
@@ -27,8 +27,8 @@ public class NightHorde : MonoBehaviour {
     public static bool Hunting { get; private set; }
     public static float Elapsed => Hunting ? Time.time - startedAt : 0f;
 
-    /// The open world's catch across ALL minds — any of them alone is a hunt, and
-    /// the gate (and the colour) follow it.
+    /// Whether any player at all is out in the maze at night, the local one or
+    /// another.
     public static bool Holds {
         get { foreach (var p in Prey.All) if (p.OutAtNight) return true; return false; }
     }
@@ -95,7 +95,7 @@ public class NightHorde : MonoBehaviour {
         }
     }
 
-    /// The host, and only the host — a client's own Update never reaches an Entity.
+    /// The host, and only the host, spawns the horde; a client's copies come from MonsterSync.
     private void Spawn() {
         if (!MonsterSync.IsHost || fauna.Layout == null) { hunts.Clear(); return; }
         horde.RemoveAll(m => m == null || m.Dead);
@@ -114,19 +114,19 @@ public class NightHorde : MonoBehaviour {
             if (Time.time < hunt.nextSpawn) continue;
             float minutes = (Time.time - hunt.startedAt) / 60f;
 
-            /// Faster as it wears on. The pace is the only thing you can put
-            /// distance between, and a room this big has nowhere to walk to.
+            /// Faster as it wears on: from every sixteen seconds or so down to
+            /// every six over the first six minutes.
             hunt.nextSpawn = Time.time + Mathf.Lerp(16f, 6f, Mathf.Clamp01(minutes / 6f)) * Random.Range(0.8f, 1.2f);
             if (horde.Count < most) SpawnPack(prey, minutes);
         }
     }
 
-    /// Always tonight's. A player's pack spawns on his floor (his corner logic picks
-    /// the actual spot within range); a walker's own hunt (his fear) stays in the open.
+    /// One pack for one hunted player, on a high wall near him or around a corner
+    /// out of his sight.
     private void SpawnPack(Prey prey, float minutes) {
-        /// WHICH kind comes next depends on how long he's run: seekers first, then
-        /// sightrings, then the waxers join — ABOVE him, determined by the minute he
-        /// prances. His own level is what raises his share of whatever arrived.
+        /// WHICH kind comes depends on how long he has been hunted: each kind joins at
+        /// its own minute (Joins), and from then on the higher a kind's level, the
+        /// faster its share grows.
         float totalWeight = 0f;
         var weights = new float[5];
         for (int k = 0; k < 5; k++) {
@@ -142,32 +142,30 @@ public class NightHorde : MonoBehaviour {
 
         int size = Mathf.Min(
             2 + Mathf.FloorToInt(minutes * 0.9f) + Random.Range(0, 2),   // a pack, not ones
-            9,                                         // a party — at 11 gens, a corner can be a whole cell of empties
-            most - horde.Count);                        // and nothing past the cap, wherever the wall it spawned from
+            9,                                         // and never more than nine
+            most - horde.Count);                        // nor anything past the cap
 
-        /// The deep rarity is sparse: land THREE anywhere and a player gets hunted by
-        /// a swarm of three, and finds none of the others in a whole playthrough.
+        /// The toughest kinds are rare: they come one or two to a pack, and the rest
+        /// of the pack are crawlers.
         int same = stats.level >= 4 ? Mathf.Min(size, Random.Range(1, 3)) : size;
 
         var kinds = new List<Monster.Kind>();
         for (int n = 0; n < size; n++)
             kinds.Add((Monster.Kind)(n < same ? kind : 0));
 
-        /// Whoever can climb arrives ON the wall — directly above the player, on the
-        /// far side of one, with a close rect to walk down. Their own odds: the
-        /// spider every time, the others more often than not.
-        /// They arrive in ANOTHER room: spawned where the player stands, the
-        /// struck-blind cutoff unglues whatever lands partly outside his disc, and a
-        /// billboard in the open is the whole reason everything else walks.
+        /// Whoever can climb arrives ON a high wall near the player and climbs down
+        /// it: the cyclops every time, the crawlers more often than not.
+        /// Everyone else, and the climbers where no such wall is near, arrives
+        /// around a corner out of his sight, never where he stands.
         var pack = new Monster.Pack();
         bool onWall = stats.climbs && (kind == 4 || Random.value < 0.6f);
         if (!onWall || !FromWall(prey, kinds, pack)) FromCorner(prey, kinds, pack);
         horde.AddRange(pack.members);
     }
 
-    /// One flood from his floor, shared by both spawn shapes: a corner can only
-    /// pick a cell inside its range, the wall anywhere — and both choices need his
-    /// distance per cell, not just whether it is some.
+    /// How many steps every cell within reach is from his, on one level: both ways
+    /// of arriving choose by it, a corner by how far and out of sight, a wall by
+    /// being near.
     private Dictionary<Vector2Int, int> Steps(MazeLayout layout, Vector2Int from, int reach, int level = 0) {
         var step = new Dictionary<Vector2Int, int> { [from] = 0 };
         var spread = new Queue<Vector2Int>();
@@ -186,8 +184,8 @@ public class NightHorde : MonoBehaviour {
         return step;
     }
 
-    /// The visual horror, and the fresh-death shape — one ring at a time, because
-    /// inventing WHERE from behind the wall is the same trap, only with more corridors.
+    /// Around a corner: the pack is set down together in one cell a few steps away
+    /// on his own level, out of his sight where there is such a cell.
     private void FromCorner(Prey prey, List<Monster.Kind> kinds, Monster.Pack pack) {
         var layout = fauna.Layout;
         var eyes = prey.Eyes;
@@ -196,8 +194,8 @@ public class NightHorde : MonoBehaviour {
         var drop = Vector3.up * MazeLayout.LevelHeight(level);
         var step = Steps(layout, MazeSpace.CellAt(layout, at), 7, level);
 
-        /// 2-6 cells away out of the line of sight — but where there's no wall left
-        /// to hold that line, the places DEEP are what put him at his back instead.
+        /// 2-6 cells away out of the line of sight — but where there's no such cell,
+        /// one 6 or 7 steps away instead.
         var sheltered = new List<Vector2Int>();
         var deep = new List<Vector2Int>();
         /// Seen from his eyes, aimed a little above the floor of each cell.
@@ -210,24 +208,23 @@ public class NightHorde : MonoBehaviour {
         }
         var pool = sheltered.Count > 0 ? sheltered : deep;
         if (pool.Count == 0) return;
-        /// Wherever it spawns, it holds no ground — MonsterAI puts it on the navmesh
-        /// of whichever `MazeSpace.LevelOf` it ends up on.
+        /// Set down on his level's floor; Spawn puts each one on the ground there
+        /// (`MazeGround.WalkAt`).
         var from = MazeSpace.Center(layout, pool[Random.Range(0, pool.Count)]) + drop;
         foreach (var kind in kinds)
             fauna.Spawn(kind, from + new Vector3(Random.Range(-2.5f, 2.5f), 0f, Random.Range(-2.5f, 2.5f)),
                 horde: true, pack: pack, quarry: prey);
     }
 
-    /// On the wall above him. Only from his own floor: a wall above a post-fall
-    /// 2.7 m hole reads as a spawn closet, and an upper floor's walls top out at
-    /// the same 27 m the headroom ceiling caps everything else at.
+    /// On a high wall near him, and only while he is on the ground floor; false
+    /// otherwise, or where no wall near him is high enough.
     private bool FromWall(Prey prey, List<Monster.Kind> kinds, Monster.Pack pack) {
         var layout = fauna.Layout;
         if (MazeSpace.LevelOf(layout, prey.Position) > 0) return false;
         var step = Steps(layout, MazeSpace.CellAt(layout, prey.Position), 4);
 
-        /// High AND over rooms: a wall over somebody's own floor reads as a closet
-        /// above its spawn, and a 12.5 m outdoor one is just a low curtain.
+        /// Only faces 27 m high or more, of cells one to four steps from his, not
+        /// his own.
         var sheltered = new List<(Vector2Int cell, int face)>();
         foreach (var (cell, count) in step) {
             if (count < 1) continue;
