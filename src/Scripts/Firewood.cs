@@ -572,9 +572,9 @@ public class Firewood : MonoBehaviour
         Vector3 way = Quaternion.Euler(0f, tree.yaw, 0f) * Vector3.forward;
         float room = -1f;
         // The lean itself, then fanning out to both sides in 15 degree steps up to 90.
-        for (int degrees = 0; degrees <= 12; degrees++)
+        for (int attempt = 0; attempt <= 12; attempt++)
         {
-            float fan = ((degrees + 1) / 2) * 15f * (degrees % 2 == 0 ? 1f : -1f);
+            float fan = ((attempt + 1) / 2) * 15f * (attempt % 2 == 0 ? 1f : -1f);
             Vector3 candidate = Quaternion.Euler(0f, tree.yaw + fan, 0f) * Vector3.forward;
             float clear = Clearance(tree, candidate);
             if (clear >= tree.height * 0.92f)

@@ -346,8 +346,8 @@ public class Hearth : MonoBehaviour
 	{
 		// counted in the world's own hours, 24 to a day
 		var cycle = DayNightCycle.Instance;
-		float fullDay = cycle != null ? (cycle.DaySeconds + cycle.NightSeconds) / 24f : 60f;
-		int hours = Mathf.FloorToInt(seconds / fullDay);
+		float hourLength = cycle != null ? (cycle.DaySeconds + cycle.NightSeconds) / 24f : 60f;
+		int hours = Mathf.FloorToInt(seconds / hourLength);
 		if (hours < 1) return "меньше чем на час";
 		if (hours >= 48)
 		{

@@ -399,21 +399,21 @@ public class HearthFire : MonoBehaviour
     private void Bed(bool burning, float fuel)
     {
         if (emberMaterial == null || logMesh == null) { return; }
-        int mathematics = burning ? Mathf.Clamp(Mathf.RoundToInt(3f + Mathf.Pow(fuel, 0.75f)), 3, 48) : 3;
-        while (bed.Count < mathematics) { bed.Add(Log(bed.Count)); }
+        int logs = burning ? Mathf.Clamp(Mathf.RoundToInt(3f + Mathf.Pow(fuel, 0.75f)), 3, 48) : 3;
+        while (bed.Count < logs) { bed.Add(Log(bed.Count)); }
         for (int i = 0; i < bed.Count; i++)
         {
-            if (bed[i].r != null) { bed[i].r.gameObject.SetActive(i < mathematics); }
+            if (bed[i].r != null) { bed[i].r.gameObject.SetActive(i < logs); }
         }
 
-        float mathWhat = burning ? 1.4f + 0.25f * Mathf.Sqrt(fuel) : 1.4f * Mathf.Clamp01(1f - outFor / 120f);
+        float heat = burning ? 1.4f + 0.25f * Mathf.Sqrt(fuel) : 1.4f * Mathf.Clamp01(1f - outFor / 120f);
         float moment = Time.time;
         foreach (var (renderer, offset) in bed)
         {
             if (renderer == null || !renderer.gameObject.activeSelf) { continue; }
             float flicker = 0.7f + 0.3f * Mathf.PerlinNoise(offset, moment * 1.7f) + 0.15f * Mathf.PerlinNoise(offset + 5f, moment * 6f);
             renderer.GetPropertyBlock(block);
-            block.SetColor(EmissionId, EmberColor * (mathWhat * flicker));
+            block.SetColor(EmissionId, EmberColor * (heat * flicker));
             renderer.SetPropertyBlock(block);
         }
     }

@@ -64,8 +64,8 @@ public class ScreenMessage : MonoBehaviour
     {
         if (Mathf.Approximately(visible, target)) return;
 
-        float speed = target > visible ? fadeIn : fadeOut;
-        visible = Mathf.MoveTowards(visible, target, Time.unscaledDeltaTime / speed);
+        float seconds = target > visible ? fadeIn : fadeOut;
+        visible = Mathf.MoveTowards(visible, target, Time.unscaledDeltaTime / seconds);
         Apply();
     }
 

@@ -162,17 +162,17 @@ public class DejaVuHud : MonoBehaviour
         float block = cell * 2.7f;
         if (has)
         {
-            float point = gather != null ? gather.Gathered : 0f;
+            float spin = gather != null ? gather.Gathered : 0f;
             Vector2 icon = new Vector2(cell * 0.8f, -cell * 3.65f);
             Place(spiral.rectTransform, icon, Vector2.one * cell * 1.45f);
-            spiral.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -now * (40f + 900f * point));
-            spiral.color = Color.Lerp(WithAlpha(Chalk, 0.9f), DejaVuShard.Iridescence(now * 0.4f), point);
+            spiral.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -now * (40f + 900f * spin));
+            spiral.color = Color.Lerp(WithAlpha(Chalk, 0.9f), DejaVuShard.Iridescence(now * 0.4f), spin);
             Place(ready.rectTransform, icon, Vector2.one * cell * 1.75f);
             ready.fillAmount = gather != null ? gather.Ready : 1f;
             ready.color = WithAlpha(gather != null && gather.Ready >= 1f ? Pink : Chalk, 0.75f);
 
             powerTitle.fontSize = cell * 0.6f;
-            powerTitle.color = Color.Lerp(Pink, Color.white, point * 0.5f);
+            powerTitle.color = Color.Lerp(Pink, Color.white, spin * 0.5f);
             powerTitle.text = gather != null && gather.Spinning
                 ? $"ВИХРЬ · {gather.Holding}"
                 : "ВИХРЬ";

@@ -42,7 +42,7 @@ public class Vortex : MonoBehaviour
     readonly List<Caught> caught = new List<Caught>();
 
     // The glowing rings of the column: transform, renderer, properties, tilt, spin speed and height.
-    readonly List<(Transform t, Renderer r, MaterialPropertyBlock mat, float thick, float speed, float height)> rings = new();
+    readonly List<(Transform t, Renderer r, MaterialPropertyBlock mat, float tilt, float speed, float height)> rings = new();
 
     public bool Active => active;
     public float Spin => spin;
@@ -294,12 +294,12 @@ public class Vortex : MonoBehaviour
     void ShowRings()
     {
         float alpha = spin * spin;
-        foreach (var (t, r, mat, thick, speed, height) in rings)
+        foreach (var (t, r, mat, tilt, speed, height) in rings)
         {
             r.enabled = alpha > 0.01f;
             if (!r.enabled) continue;
             t.localPosition = Vector3.up * height;
-            t.rotation = Quaternion.Euler(thick * Mathf.Sin(Time.time * 0.7f + height), turn * Mathf.Rad2Deg * speed, thick);
+            t.rotation = Quaternion.Euler(tilt * Mathf.Sin(Time.time * 0.7f + height), turn * Mathf.Rad2Deg * speed, tilt);
             mat.SetFloat(AlphaId, alpha);
             r.SetPropertyBlock(mat);
         }

@@ -53,14 +53,14 @@ public class Whirlwind : MonoBehaviour
     {
         if (vortex == null) vortex = Vortex.On(player.gameObject, true);
 
-        bool reach = HasPower && player.enabled && Pressed();
+        bool held = HasPower && player.enabled && Pressed();
 
-        if (reach && !vortex.Active && Time.time >= readyAt)
+        if (held && !vortex.Active && Time.time >= readyAt)
         {
             vortex.Begin();
             if (network != null) network.SendWhirl(true);
         }
-        else if (!reach && vortex.Active)
+        else if (!held && vortex.Active)
         {
             Vector3 aim = Aim();
             vortex.Fling(aim);

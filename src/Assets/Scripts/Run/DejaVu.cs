@@ -423,14 +423,14 @@ public class DejaVuField : MonoBehaviour
 
     private void TouchShards()
     {
-        Vector3 up = player.transform.position + Vector3.up * 0.35f;
-        Vector3 down = player.transform.position + Vector3.up * 1.45f;
+        Vector3 low = player.transform.position + Vector3.up * 0.35f;
+        Vector3 high = player.transform.position + Vector3.up * 1.45f;
         foreach (Item item in items)
         {
             if (item.where != Where.Lying || item.shard == null) continue;
             Vector3 at = item.shard.transform.position;
-            Vector3 axis = down - up;
-            Vector3 near = up + axis * Mathf.Clamp01(Vector3.Dot(at - up, axis) / axis.sqrMagnitude);
+            Vector3 axis = high - low;
+            Vector3 near = low + axis * Mathf.Clamp01(Vector3.Dot(at - low, axis) / axis.sqrMagnitude);
             if ((at - near).sqrMagnitude < 0.95f * 0.95f) Pick(item);
         }
     }
