@@ -54,7 +54,7 @@ public class VibeHud : MonoBehaviour
         float perceived = box != null && player != null ? box.LoudnessAt(player.transform.position) : 0f;
 
         // Дуги догоняют громкость плавно, а не скачут на каждом акценте.
-        shownLoudness = Mathf.MoveTowards(shownLoudness, perceived, Time.unscaledDeltaTime * FadeSeconds);
+        shownLoudness = Mathf.MoveTowards(shownLoudness, perceived, Time.unscaledDeltaTime * 1.5f);
 
         if (on != wasOn) { wasOn = on; changedAt = Time.unscaledTime; }
         if (on || level > 0) vibedAt = Time.unscaledTime;

@@ -72,9 +72,9 @@ public class WoodHud : MonoBehaviour
         Place(line.rectTransform, new Vector2(0, -r * 0.42f), new Vector2(r * 5, r * 0.36f));
         Place(smudge.rectTransform, new Vector2(r * 1.5f, -r * 0.1f), new Vector2(r * 5, r * 1.9f));
 
-        bool full = carried >= 10;
+        bool full = carried >= Firewood.Carry;
         title.text = "ДРОВА";
-        count.text = $"{carried}<size=60%> / {10}</size>";
+        count.text = $"{carried}<size=60%> / {Firewood.Carry}</size>";
         title.color = WithAlpha(Chalk, 0.9f);
         count.color = WithAlpha(Color.Lerp(Chalk, new Color(1f, 0.72f, 0.4f), full ? 1f : beat), 0.95f);
 

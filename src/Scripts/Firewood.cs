@@ -782,7 +782,7 @@ public class Firewood : MonoBehaviour
         }
         Mark(heap, log, true);
         Set(Carried + 1);
-        Play(picks, piece.transform.position, TouchRadius, Random.Range(0.95f, 1.1f));
+        Play(picks, piece.transform.position, 0.9f, Random.Range(0.95f, 1.1f));
         GameObject flown = Instantiate(piece, transform);
         flown.SetActive(true);
         flying.Add((flown.transform, flown.transform.position, Time.time));
@@ -953,8 +953,7 @@ public class Firewood : MonoBehaviour
     {
         using (FastBufferWriter w = Wire.Begin(Wire.Msg.WantWood, 8))
         {
-            int s = seed;
-            w.WriteValueSafe(in s);
+            w.WriteValueSafe(in seed);
             network.Send(w);
         }
     }
@@ -963,8 +962,7 @@ public class Firewood : MonoBehaviour
     {
         using (FastBufferWriter w = Wire.Begin(Wire.Msg.Chop, 24))
         {
-            int s = seed;
-            w.WriteValueSafe(in s);
+            w.WriteValueSafe(in seed);
             ushort id = (ushort)tree.id;
             w.WriteValueSafe(in id);
             w.WriteValueSafe(in amount);
@@ -977,8 +975,7 @@ public class Firewood : MonoBehaviour
     {
         using (FastBufferWriter w = Wire.Begin(Wire.Msg.Gather, 16))
         {
-            int s = seed;
-            w.WriteValueSafe(in s);
+            w.WriteValueSafe(in seed);
             w.WriteValueSafe(in heap);
             byte index = (byte)log;
             w.WriteValueSafe(in index);
@@ -998,8 +995,7 @@ public class Firewood : MonoBehaviour
 
     private static void WritePile(FastBufferWriter w, Pile pile)
     {
-        int id = pile.id;
-        w.WriteValueSafe(in id);
+        w.WriteValueSafe(in pile.id);
         w.WriteValueSafe(in pile.at);
         byte count = (byte)pile.count;
         w.WriteValueSafe(in count);
@@ -1041,8 +1037,7 @@ public class Firewood : MonoBehaviour
         }
         using (FastBufferWriter w = Wire.Begin(Wire.Msg.TreeIs, 24))
         {
-            int s = seed;
-            w.WriteValueSafe(in s);
+            w.WriteValueSafe(in seed);
             WriteTree(w, tree);
             network.SendToAll(w);
         }
@@ -1056,8 +1051,7 @@ public class Firewood : MonoBehaviour
         }
         using (FastBufferWriter w = Wire.Begin(Wire.Msg.PileIs, 32))
         {
-            int s = seed;
-            w.WriteValueSafe(in s);
+            w.WriteValueSafe(in seed);
             WritePile(w, pile);
             network.SendToAll(w);
         }
@@ -1074,8 +1068,7 @@ public class Firewood : MonoBehaviour
         List<Tree> woods = trees.FindAll(t => t.Felled || t.left < t.toughness || t.taken != 0);
         using (FastBufferWriter w = Wire.Begin(Wire.Msg.Woods, 16 + woods.Count * 12 + piles.Count * 24))
         {
-            int s = this.seed;
-            w.WriteValueSafe(in s);
+            w.WriteValueSafe(in this.seed);
             ushort count = (ushort)woods.Count;
             w.WriteValueSafe(in count);
             foreach (Tree tree in woods)

@@ -225,7 +225,7 @@ public class Hearth : MonoBehaviour
 				if (fire != null) fire.Land();
 				continue;
 			}
-			float arc = FlightSeconds + 0.12f * Vector3.Distance(it.from, to);
+			float arc = 0.5f + 0.12f * Vector3.Distance(it.from, to);
 			it.log.position = Vector3.Lerp(it.from, to, t) + Vector3.up * arc * 4f * t * (1f - t);
 			it.log.rotation = Quaternion.AngleAxis(Time.deltaTime * 600f, it.axis) * it.log.rotation;
 		}

@@ -67,7 +67,7 @@ public class DejaVuForge : MonoBehaviour
         if (Instance == this) Instance = null;
     }
 
-    // Called by FieldInteractable. Returns true if it did something.
+    // Called by ToolHolder. Returns true if it did something.
     public bool Use()
     {
         var field = Field;

@@ -12,7 +12,7 @@ public class HealthHud : MonoBehaviour
 
     private const float FadeSeconds = 1.5f;
 
-    private const float BarAspect = 5.3333335f;
+    private const float BarAspect = 512f / 96f;
     static readonly Color Chalk = new Color(0.93f, 0.94f, 0.98f);
     static readonly Color Blood = new Color(0.88f, 0.29f, 0.26f);
 

@@ -100,7 +100,7 @@ public static class UiSprites
 
     public static Vector2 WaveSpan(int wave)
     {
-        var half = WaveRadius(wave) * Mathf.Sin(WaveSpread * Mathf.Deg2Rad) + WaveWidth / 256f;
+        var half = WaveRadius(wave) * Mathf.Sin(WaveSpread * Mathf.Deg2Rad) + WaveWidth / SketchSize;
         return new Vector2(Mouth.y - half, Mouth.y + half);
     }
 

@@ -86,7 +86,7 @@ public class Whirlwind : MonoBehaviour
     Vector3 Aim()
     {
         var cam = viewCamera.transform;
-        int count = Physics.RaycastNonAlloc(cam.position, cam.forward, hits, aimRange, ~(1 << 2),
+        int count = Physics.RaycastNonAlloc(cam.position, cam.forward, hits, aimRange, Physics.DefaultRaycastLayers,
                                             QueryTriggerInteraction.Ignore);
         float near = float.MaxValue;
         Vector3 point = cam.position + cam.forward * 40;

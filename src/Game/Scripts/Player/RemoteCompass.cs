@@ -29,8 +29,7 @@ public class RemoteCompass : MonoBehaviour
     {
         if (hero.TryGetComponent(out RemoteCompass existing)) return existing;
 
-        RemoteCompass compass = hero.gameObject.AddComponent<RemoteCompass>();
-        return compass;
+        return hero.gameObject.AddComponent<RemoteCompass>();
     }
 
     /// <summary>Показать или убрать компас нужного вида.</summary>
