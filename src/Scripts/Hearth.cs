@@ -225,7 +225,7 @@ public class Hearth : MonoBehaviour
 				if (fire != null) fire.Land();
 				continue;
 			}
-			float arc = FlightSeconds + 0.12f * Vector3.Distance(it.from, to);
+			float arc = 0.5f + 0.12f * Vector3.Distance(it.from, to);
 			it.log.position = Vector3.Lerp(it.from, to, t) + Vector3.up * arc * 4f * t * (1f - t);
 			it.log.rotation = Quaternion.AngleAxis(Time.deltaTime * 600f, it.axis) * it.log.rotation;
 		}
@@ -346,8 +346,8 @@ public class Hearth : MonoBehaviour
 	{
 		// counted in the world's own hours, 24 to a day
 		var cycle = DayNightCycle.Instance;
-		float fullDay = cycle != null ? (cycle.DaySeconds + cycle.NightSeconds) / 24f : 60f;
-		int hours = Mathf.FloorToInt(seconds / fullDay);
+		float hourLength = cycle != null ? (cycle.DaySeconds + cycle.NightSeconds) / 24f : 60f;
+		int hours = Mathf.FloorToInt(seconds / hourLength);
 		if (hours < 1) return "меньше чем на час";
 		if (hours >= 48)
 		{

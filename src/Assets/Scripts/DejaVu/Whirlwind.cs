@@ -53,14 +53,14 @@ public class Whirlwind : MonoBehaviour
     {
         if (vortex == null) vortex = Vortex.On(player.gameObject, true);
 
-        bool reach = HasPower && player.enabled && Pressed();
+        bool held = HasPower && player.enabled && Pressed();
 
-        if (reach && !vortex.Active && Time.time >= readyAt)
+        if (held && !vortex.Active && Time.time >= readyAt)
         {
             vortex.Begin();
             if (network != null) network.SendWhirl(true);
         }
-        else if (!reach && vortex.Active)
+        else if (!held && vortex.Active)
         {
             Vector3 aim = Aim();
             vortex.Fling(aim);
@@ -86,7 +86,7 @@ public class Whirlwind : MonoBehaviour
     Vector3 Aim()
     {
         var cam = viewCamera.transform;
-        int count = Physics.RaycastNonAlloc(cam.position, cam.forward, hits, aimRange, ~(1 << 2),
+        int count = Physics.RaycastNonAlloc(cam.position, cam.forward, hits, aimRange, Physics.DefaultRaycastLayers,
                                             QueryTriggerInteraction.Ignore);
         float near = float.MaxValue;
         Vector3 point = cam.position + cam.forward * 40;
