@@ -103,7 +103,7 @@ public class Hearth : MonoBehaviour
 	static int Today()
 	{
 		var cycle = DayNightCycle.Instance;
-		return cycle == null ? int.MinValue : (int)Math.Floor(DayNightCycle.Now / (cycle.DaySeconds + cycle.NightSeconds));
+		return cycle == null ? int.MinValue : (int)Math.Floor(DayNightCycle.ServerTime / (cycle.DaySeconds + cycle.NightSeconds));
 	}
 
 	void Update()

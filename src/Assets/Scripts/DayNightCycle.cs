@@ -14,7 +14,6 @@ public class DayNightCycle : MonoBehaviour
 
     /// <summary>Время мира в секундах: поставленные часы или местное время игры.</summary>
     public static double ServerTime => clock != null ? clock() : Time.time;
-    public static double Now => ServerTime;
 
     /// <summary>Ставит часы мира; null возвращает местные.</summary>
     public static void UseClock(Func<double> clock) => DayNightCycle.clock = clock;
@@ -27,7 +26,7 @@ public class DayNightCycle : MonoBehaviour
     double Length => DaySeconds + NightSeconds;
 
     /// <summary>Секунды от начала суток: сначала день, потом ночь.</summary>
-    public float CycleTime => (float)(Now - Math.Floor(Now / Length) * Length);
+    public float CycleTime => (float)(ServerTime - Math.Floor(ServerTime / Length) * Length);
 
     /// <summary>Час на циферблате: днём от 6 до 18, ночью от 18 до 6.</summary>
     public float Hour
@@ -52,7 +51,7 @@ public class DayNightCycle : MonoBehaviour
     }
 
     /// <summary>Сколько целых суток прошло: номер дня лабиринта, его зерно.</summary>
-    public int MazeDay => (int)Math.Floor(Now / Length);
+    public int MazeDay => (int)Math.Floor(ServerTime / Length);
 
     /// <summary>На солнце, единичный днём; ночью солнца нет, и вектор нулевой.</summary>
     public Vector3 LightDirection

@@ -57,7 +57,7 @@ public class NightDeath : MonoBehaviour
         bool inMaze = !gates.IsInside(player.transform.position);
 
         // The sun sets on the maze: a little warning, once per night.
-        int cyclesNow = (int)(DayNightCycle.Now / (cycle.DaySeconds + cycle.NightSeconds));
+        int cyclesNow = (int)(DayNightCycle.ServerTime / (cycle.DaySeconds + cycle.NightSeconds));
         if (cycle.IsDay && inMaze && cycle.SecondsLeft <= warnSeconds && warnedCycle != cyclesNow)
         {
             warnedCycle = cyclesNow;
