@@ -73,10 +73,10 @@ public class HandRig
         var along = tip != null ? tip.position - hand.position : (hand.position - lower.position);
         HandLength = tip != null ? along.magnitude : 0.08f;
 
-        var spread = fingers[3] ?? fingers[6];                // index base
+        var index = fingers[3] ?? fingers[6];                // index base
         var pinky = fingers[12] ?? fingers[9];                // pinky base
-        var facing = spread != null && pinky != null && spread != pinky
-            ? Vector3.ProjectOnPlane(pinky.position - spread.position, along)
+        var facing = index != null && pinky != null && index != pinky
+            ? Vector3.ProjectOnPlane(pinky.position - index.position, along)
             : Vector3.zero;
         var thumb = fingers[0] != null
             ? Vector3.ProjectOnPlane(fingers[0].position - hand.position, along)

@@ -240,11 +240,11 @@ public class FirstPersonController : MonoBehaviour
         look *= LookScale;
 
         float dt = Time.deltaTime;
-        Vector2 lungeNow = kickPending * (1f - Mathf.Exp(-45f * dt));
-        kickPending -= lungeNow;
+        Vector2 kickNow = kickPending * (1f - Mathf.Exp(-45f * dt));
+        kickPending -= kickNow;
         Vector2 backNow = kickBack * (1f - Mathf.Exp(-7f * dt));
-        kickBack += lungeNow * 0.6f - backNow;
-        look += lungeNow - backNow;
+        kickBack += kickNow * 0.6f - backNow;
+        look += kickNow - backNow;
         transform.Rotate(0f, look.x, 0f);
         pitch = Mathf.Clamp(pitch - look.y, -maxPitch, maxPitch);
         cameraPivot.localRotation = Quaternion.Euler(pitch, 0f, 0f);

@@ -23,7 +23,7 @@ public struct HandGrip
 
     /// <summary>Anchor for a hand on a gun. The main hand sits on the grip; a supporting
     /// hand sits at the support point (or a quarter metre down the barrel), posed one way
-    /// for the Breather class and another for every other class.</summary>
+    /// for the Sniper class and another for every other class.</summary>
     public static HandGrip OnGun(Transform gun, Transform support, Gun.Class type,
         bool leftHand, bool supporting)
     {

@@ -59,7 +59,7 @@ public class RemoteHero : MonoBehaviour
     Transform neck;
 
     bool armed => guns[0] != null;
-    bool raised => weapon != null && !armed;   // a sword, never a gun
+    bool raised => weapon != null && !armed;   // a tool, never a gun
     bool shouldered => thing != null;
 
     int toolLayer = -1;
@@ -164,9 +164,9 @@ public class RemoteHero : MonoBehaviour
         nameLabel.outlineWidth = 0.22f;
         nameLabel.outlineColor = new Color32(12, 10, 10, 255);
         nameLabel.rectTransform.sizeDelta = new Vector2(4f, 0.4f);
-        var tmp = go.GetComponent<MeshRenderer>();
-        tmp.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        tmp.receiveShadows = false;
+        var labelRenderer = go.GetComponent<MeshRenderer>();
+        labelRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        labelRenderer.receiveShadows = false;
     }
 
     void PlaceName()
@@ -212,9 +212,9 @@ public class RemoteHero : MonoBehaviour
         // Hidden while a gun is up. The knuckles give the palm's width, the hand to the
         // middle finger the direction the grip runs.
         weapon.SetActive(!armed);
-        var baked = hand.InverseTransformDirection(index.position - little.position);
+        var knuckles = hand.InverseTransformDirection(index.position - little.position);
         var toPommel = hand.InverseTransformDirection(middle.position - hand.position);
-        weapon.transform.localRotation = Tool.Orient(tool.Info, baked, toPommel);
+        weapon.transform.localRotation = Tool.Orient(tool.Info, knuckles, toPommel);
         weapon.transform.position = Vector3.Lerp(hand.position, middle.position, 0.6f);
         Restyle();
     }

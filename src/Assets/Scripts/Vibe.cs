@@ -39,21 +39,21 @@ public class Vibe : MonoBehaviour
 
     private void Update()
     {
-        Boombox down = Boombox.Instance;
+        Boombox boombox = Boombox.Instance;
         bool near = false;
-        if (down != null && down.Playing && player != null)
+        if (boombox != null && boombox.Playing && player != null)
         {
             // Once inside, the edge reaches a little further, so standing
             // right on it does not flicker the boost on and off.
-            float range = down.Radius + (On ? EdgeSlack : 0f);
-            near = (player.transform.position - down.SoundPosition).sqrMagnitude <= range * range;
+            float range = boombox.Radius + (On ? EdgeSlack : 0f);
+            near = (player.transform.position - boombox.SoundPosition).sqrMagnitude <= range * range;
         }
         On = near;
 
         // Swing in quickly, settle back over the boombox's own fade.
-        float back = down != null ? down.FadeSeconds : 1f;
+        float fade = boombox != null ? boombox.FadeSeconds : 1f;
         Level = Mathf.MoveTowards(Level, near ? 1f : 0f,
-            Time.deltaTime / (near ? riseSeconds : back));
+            Time.deltaTime / (near ? riseSeconds : fade));
 
         if (player != null) player.SpeedMultiplier = RunMultiplier;
     }

@@ -250,35 +250,35 @@ public class Mount : MonoBehaviour
 
         float dt = Time.deltaTime;
         var me = Me;
-        float spot;
+        float heading;
         bool grounded = true;
 
         if (front != 0 && front == me)
         {
             ground = player.transform.position; // their body is already updated
-            spot = player.transform.eulerAngles.y + player.Veer;
+            heading = player.transform.eulerAngles.y + player.Veer;
             grounded = player.IsGrounded;
         }
         else if (front != 0 && network != null && network.TryGetHero(front, out var rider))
         {
             ground = rider.PosePosition;
-            spot = rider.PoseYaw;
+            heading = rider.PoseYaw;
             grounded = rider.PoseGrounded;
         }
         else
         {
             ground = at;
-            spot = yaw;
+            heading = yaw;
         }
 
         if (!placed)
         {
             lastGround = ground;
-            bodyYaw = spot;
+            bodyYaw = heading;
             placed = true;
         }
 
-        bodyYaw = Mathf.MoveTowardsAngle(bodyYaw, spot, TurnRate * dt);
+        bodyYaw = Mathf.MoveTowardsAngle(bodyYaw, heading, TurnRate * dt);
 
         var step = ground - lastGround;
         lastGround = ground;
@@ -446,18 +446,18 @@ public class Mount : MonoBehaviour
     /// </summary>
     private void CallSpotFor(out Vector3 spot, out float facing)
     {
-        var eyes = player.transform.position;
+        var feet = player.transform.position;
         var heading = player.transform.eulerAngles.y;
-        spot = eyes;
+        spot = feet;
         facing = heading + 180;
 
         float best = -1;
         foreach (float turn in CallTurns)
         {
             var way = Quaternion.Euler(0, heading + turn, 0) * Vector3.forward;
-            var near = eyes + way * CallSpot;
+            var near = feet + way * CallSpot;
             if (!Physics.Raycast(near + Vector3.up * 1.5f, Vector3.down, out var hit, 4, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore)
-                || hit.point.y < eyes.y - 1) // over a drop it'd arrive standing on air
+                || hit.point.y < feet.y - 1) // over a drop it'd arrive standing on air
                 continue;
             near = hit.point;
             if (Physics.CheckCapsule(near + Vector3.up * 0.6f, near + Vector3.up * 1.6f, AirPhase, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))

@@ -585,8 +585,8 @@ public class Arsenal : MonoBehaviour
     {
         if (Fx == null || gun.view == null || Scoped) return;
         Vector3 at = gun.ejector != null ? gun.ejector.position : gun.view.transform.position;
-        Vector3 recoil = player.GetComponent<CharacterController>()?.velocity ?? Vector3.zero;
-        Fx.Eject(at, gun.view.transform.rotation, recoil, gun.spec.size, body);
+        Vector3 carried = player.GetComponent<CharacterController>()?.velocity ?? Vector3.zero;
+        Fx.Eject(at, gun.view.transform.rotation, carried, gun.spec.size, body);
     }
 
     // --- Перезарядка ---

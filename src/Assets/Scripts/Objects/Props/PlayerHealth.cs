@@ -220,8 +220,8 @@ public class PlayerHealth : MonoBehaviour
         // so the two never stack into a red that is too bright to see through.
         flash = Mathf.MoveTowards(flash, 0f, Time.deltaTime * 1.6f);
 
-        float ittersLevel = dead ? 0f : Mathf.Clamp01(1f - health / (maxHealth * 0.6f));
-        float alpha = Mathf.Max(flash * 0.9f, ittersLevel * (0.45f + 0.12f * Mathf.Sin(Time.time * 4.5f)));
+        float hazeLevel = dead ? 0f : Mathf.Clamp01(1f - health / (maxHealth * 0.6f));
+        float alpha = Mathf.Max(flash * 0.9f, hazeLevel * (0.45f + 0.12f * Mathf.Sin(Time.time * 4.5f)));
 
         edges.color = new Color(0.55f, 0.02f, 0.02f, alpha);
         edges.enabled = alpha > 0.005f;
