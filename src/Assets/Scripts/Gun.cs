@@ -47,7 +47,7 @@ public static class Gun
             magazine = 30,
             reload   = 2f,
 
-            spread  = AutoHeadMultiplier,
+            spread  = 1.5f,
             bloom   = 0.3f,
             recoil  = 0.9f,
             push    = 0.85f,

@@ -239,7 +239,7 @@ public class MountIdle {
             if (!watching) {
                 /// Some looks land dead ahead instead of sweeping to a cone edge
                 /// every time.
-                bool ahead = Random.value < LookSeconds;
+                bool ahead = Random.value < 0.3f;
                 yawTo = ahead ? 0f : Random.Range(-1f, 1f) * (ridden ? LookRidden : LookAround);
                 pitchTo = ahead ? 0f : Random.Range(-15f, 12f);
             }
@@ -272,11 +272,11 @@ public class MountIdle {
             ear.next = now + Random.Range(0.6f, 4f);
             ear.swivelTo = attentive ? Random.Range(-10f, 10f) : Random.Range(-35f, 60f);
             ear.layTo = Random.value < 0.2f ? Random.Range(-25f, -10f) : Random.Range(-6f, 6f);
-            if (Random.value < LookSeconds) ear.flick = 0f;
+            if (Random.value < 0.3f) ear.flick = 0f;
 
             /// Sometimes the other ear catches the same sound a moment later.
             var other = ear == ears[0] ? ears[1] : ears[0];
-            if (Random.value < LookSeconds)
+            if (Random.value < 0.3f)
                 other.next = Mathf.Min(other.next, now + Random.Range(0.1f, LookSeconds));
         }
 

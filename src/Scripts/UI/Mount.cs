@@ -291,7 +291,7 @@ public class Mount : MonoBehaviour
         if (grounded && speed > 0.4f)
             Hops += Mathf.Max(speed / hopLength, 1.6f) * dt;
         else if (grounded)
-            Hops = Mathf.MoveTowards(Hops, Mathf.Ceil(Hops), HomeFrom * dt);
+            Hops = Mathf.MoveTowards(Hops, Mathf.Ceil(Hops), 2.5f * dt);
         float phase = grounded ? Hops - Mathf.Floor(Hops) : AirPhase;
         Bounce = grounded ? hopLift * LiftAt(phase) * Mathf.Clamp01(speed / 2) : 0;
 
@@ -460,7 +460,7 @@ public class Mount : MonoBehaviour
                 || hit.point.y < feet.y - 1) // over a drop it'd arrive standing on air
                 continue;
             near = hit.point;
-            if (Physics.CheckCapsule(near + Vector3.up * 0.6f, near + Vector3.up * 1.6f, AirPhase, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
+            if (Physics.CheckCapsule(near + Vector3.up * 0.6f, near + Vector3.up * 1.6f, 0.45f, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
                 continue;
             var clear = ClearRun(near, way, 6);
             if (clear <= best)
@@ -476,7 +476,7 @@ public class Mount : MonoBehaviour
     /// <summary>How far there is to run before the nearest thing in the way, or most.</summary>
     private static float ClearRun(Vector3 spot, Vector3 way, float most)
     {
-        if (!Physics.SphereCast(spot + Vector3.up, AirPhase, way, out var bump, most, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
+        if (!Physics.SphereCast(spot + Vector3.up, 0.45f, way, out var bump, most, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
             return most;
         return Mathf.Max(0, bump.distance - 0.5f);
     }

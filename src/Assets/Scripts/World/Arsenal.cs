@@ -697,7 +697,7 @@ public class Arsenal : MonoBehaviour
         float sway = Mathf.Sin(Time.time * 1.3f) * 0.003f * (1f - aim);
         float draw = 1f - raise;
 
-        Vector3 pos = at + new Vector3(0f, sway - draw * DrawSeconds - dip * 0.12f + kick * 0.012f,
+        Vector3 pos = at + new Vector3(0f, sway - draw * 0.3f - dip * 0.12f + kick * 0.012f,
                                        -kick * Mathf.Lerp(0.03f, 0.11f, spec.size));
 
         var eye = viewCamera.transform;
