@@ -35,8 +35,8 @@ public class AmmoCrate : MonoBehaviour
         openedAt = Time.time;
         var fx = GunFx.Instance;
         if (fx == null) return;
-        fx.Handle(fx.Clips?.ammoOpen, Center, 0.8f);
-        if (any) fx.Handle(fx.Clips?.ammoGrab, Center, 0.9f);
+        fx.Play(fx.Clips?.ammoOpen, Center, 0.8f);
+        if (any) fx.Play(fx.Clips?.ammoGrab, Center, 0.9f);
     }
 
     void Update()

@@ -53,7 +53,7 @@ public class GunRack : MonoBehaviour
         if (gun != null) gun.SetActive(hanging);
         countdown.gameObject.SetActive(!hanging);
         var fx = GunFx.Instance;
-        if (hanging && near && fx != null) fx.Handle(fx.Clips?.grab, Center, 0.5f);
+        if (hanging && near && fx != null) fx.Play(fx.Clips?.grab, Center, 0.5f);
     }
 
     public void Countdown(string text)

@@ -589,7 +589,7 @@ public class GunFx : MonoBehaviour
         }, 1);
     }
 
-    public void Handle(AudioClip clip, Vector3? at, float volume = 0.8f)
+    public void Play(AudioClip clip, Vector3? at, float volume = 0.8f)
     {
         if (clip == null || MazeSound.Silent)
         {
@@ -603,11 +603,11 @@ public class GunFx : MonoBehaviour
         near.PlayOneShot(clip, volume);
     }
 
-    public void Handle(AudioClip[] clips, Vector3? at, float volume = 0.8f)
+    public void Play(AudioClip[] clips, Vector3? at, float volume = 0.8f)
     {
         if (clips != null && clips.Length != 0)
         {
-            Handle(clips[Random.Range(0, clips.Length)], at, volume);
+            Play(clips[Random.Range(0, clips.Length)], at, volume);
         }
     }
 

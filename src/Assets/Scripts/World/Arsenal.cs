@@ -216,7 +216,7 @@ public class Arsenal : MonoBehaviour
             Draw(Slot.Handguns, true);
         }
 
-        if (Fx != null) Fx.Handle(Fx.Clips?.grab, null, 0.9f);
+        if (Fx != null) Fx.Play(Fx.Clips?.grab, null, 0.9f);
         Save();
     }
 
@@ -229,7 +229,7 @@ public class Arsenal : MonoBehaviour
 
         Armory.Instance.Put(rack.Slot);
         Forget(gun);
-        if (Fx != null) Fx.Handle(Fx.Clips?.grab, rack.Center, 0.7f);
+        if (Fx != null) Fx.Play(Fx.Clips?.grab, rack.Center, 0.7f);
         Save();
     }
 
@@ -333,7 +333,7 @@ public class Arsenal : MonoBehaviour
         bloom = 0f;
 
         if (tools != null) tools.Sheathed = Hands != Slot.Melee;
-        if (Hands != Slot.Melee && Fx != null) Fx.Handle(Fx.Clips?.grab, null, 0.5f);
+        if (Hands != Slot.Melee && Fx != null) Fx.Play(Fx.Clips?.grab, null, 0.5f);
         SendArms();
     }
 
@@ -435,7 +435,7 @@ public class Arsenal : MonoBehaviour
     /// <summary>Щелчок пустого магазина — и попытка перезарядиться.</summary>
     void DryFire(Held gun)
     {
-        if (Fx != null) Fx.Handle(Fx.Clips?.dryFire, null, 0.8f);
+        if (Fx != null) Fx.Play(Fx.Clips?.dryFire, null, 0.8f);
         if (gun != null) gun.ready = Time.time + 0.25f;
         StartReload();
     }
@@ -608,7 +608,7 @@ public class Arsenal : MonoBehaviour
         {
             if (h == null || h.boltAt <= 0f || Time.time < h.boltAt) continue;
             h.boltAt = -1f;
-            if (Fx != null) Fx.Handle(Fx.Clips?.boltCycle, null, 0.8f);
+            if (Fx != null) Fx.Play(Fx.Clips?.boltCycle, null, 0.8f);
             Eject(h);
         }
 
@@ -618,7 +618,7 @@ public class Arsenal : MonoBehaviour
         if (!reloadHalf && Time.time >= reloadUntil - reloadSeconds * 0.4f)
         {
             reloadHalf = true;
-            if (Fx != null) Fx.Handle(Fx.Clips?.magIn, null, 0.8f);
+            if (Fx != null) Fx.Play(Fx.Clips?.magIn, null, 0.8f);
         }
 
         if (Time.time < reloadUntil) return;
@@ -627,7 +627,7 @@ public class Arsenal : MonoBehaviour
         else Fill(longGun);
 
         if (Fx != null && gun != null)
-            if (gun.spec.bolt) Fx.Handle(Fx.Clips?.boltCycle, null, 0.7f); else Fx.Handle(Fx.Clips?.slideRack, null, 0.7f);
+            if (gun.spec.bolt) Fx.Play(Fx.Clips?.boltCycle, null, 0.7f); else Fx.Play(Fx.Clips?.slideRack, null, 0.7f);
 
         Save();
     }
@@ -650,7 +650,7 @@ public class Arsenal : MonoBehaviour
         reloadUntil = Time.time + seconds;
         reloadHalf = false;
         aim = 0f;
-        if (Fx != null) Fx.Handle(Fx.Clips?.magOut, null, 0.8f);
+        if (Fx != null) Fx.Play(Fx.Clips?.magOut, null, 0.8f);
     }
 
     void Fill(Held gun)
