@@ -82,8 +82,7 @@ public class Armory : MonoBehaviour
     void Send(Wire.Msg type, int slot)
     {
         using var writer = Wire.Begin(type, 8);
-        byte s = (byte)slot;
-        writer.WriteValueSafe(s);
+        writer.WriteValueSafe((byte)slot);
         network.Send(writer);
     }
 
@@ -130,8 +129,7 @@ public class Armory : MonoBehaviour
 
     void WriteState(FastBufferWriter writer, int slot, int by)
     {
-        byte s = (byte)slot;
-        writer.WriteValueSafe(s);
+        writer.WriteValueSafe((byte)slot);
         writer.WriteValueSafe(takenAt[slot]);
         writer.WriteValueSafe(by);
     }

@@ -254,7 +254,7 @@ public class RemoteHero : MonoBehaviour
         gunKick[hand] = 1f;
 
         var muzzle = gun != null ? GunFx.Node(gun, "Muzzle") : null;
-        var from = muzzle != null ? (Vector3)muzzle.position
+        var from = muzzle != null ? muzzle.position
             : transform.position + Vector3.up * (neckHeight - 0.2f) + transform.forward * 0.5f;
         var heading = to - from;
         var dir = heading.sqrMagnitude > 0.0001f ? heading.normalized : transform.forward;
@@ -467,12 +467,12 @@ public class RemoteHero : MonoBehaviour
                 : (HandGrip?)null;
             animator.SetIKPositionWeight(AvatarIKGoal.RightHand, gunWeight);
             animator.SetIKPosition(AvatarIKGoal.RightHand, rightRig != null
-                ? rightRig.WristFor(rightGrip.Value) : (Vector3)guns[0].transform.position);
+                ? rightRig.WristFor(rightGrip.Value) : guns[0].transform.position);
             if (leftGrip != null)
             {
                 animator.SetIKPositionWeight(AvatarIKGoal.LeftHand, gunWeight);
                 animator.SetIKPosition(AvatarIKGoal.LeftHand, leftRig != null
-                    ? leftRig.WristFor(leftGrip.Value) : (Vector3)leftGrip.Value.point);
+                    ? leftRig.WristFor(leftGrip.Value) : leftGrip.Value.point);
                 return;
             }
         }

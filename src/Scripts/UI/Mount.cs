@@ -586,8 +586,7 @@ public class Mount : MonoBehaviour
     private void Arrive(float distance)
     {
         var from = Quaternion.Euler(0, yaw, 0) * Vector3.back;
-        var far = at + from * ClearRun(at, from, distance);
-        arriveFrom = far;
+        arriveFrom = at + from * ClearRun(at, from, distance);
         arriving = 0;
 
         ground = lastGround = at;
