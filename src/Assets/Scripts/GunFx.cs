@@ -429,7 +429,7 @@ public class GunFx : MonoBehaviour
         if (surfaces != null && Physics.Raycast(at + Vector3.up * 0.15f, Vector3.down, out RaycastHit hit, 0.4f, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
         {
             PlayerAudio.Surface surface = surfaces.SurfaceAt(hit);
-            soft = (int)surface <= 2;
+            soft = surface <= PlayerAudio.Surface.Dirt;
         }
 
         AudioClip[] clips = soft ? sounds.shellDirt : size > 0.5f ? sounds.shellBig : sounds.shellStone;

@@ -355,12 +355,12 @@ public class Arsenal : MonoBehaviour
     void SendArms()
     {
         if (network == null || !network.Online) return;
-        byte f = 255;
-        byte s = 255;
+        byte f = Gun.None;
+        byte s = Gun.None;
         if (Hands == Slot.Handguns && right != null)
         {
             f = (byte)right.kind;
-            s = left != null ? (byte)left.kind : (byte)255;
+            s = left != null ? (byte)left.kind : Gun.None;
         }
         else if (Hands == Slot.Long && longGun != null) f = (byte)longGun.kind;
         network.SendArms(f, s);
