@@ -429,7 +429,7 @@ public class GunFx : MonoBehaviour
         if (surfaces != null && Physics.Raycast(at + Vector3.up * 0.15f, Vector3.down, out RaycastHit hit, 0.4f, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
         {
             PlayerAudio.Surface surface = surfaces.SurfaceAt(hit);
-            soft = (int)surface <= 2;
+            soft = surface <= PlayerAudio.Surface.Dirt;
         }
 
         AudioClip[] clips = soft ? sounds.shellDirt : size > 0.5f ? sounds.shellBig : sounds.shellStone;
@@ -589,7 +589,7 @@ public class GunFx : MonoBehaviour
         }, 1);
     }
 
-    public void Handle(AudioClip clip, Vector3? at, float volume = 0.8f)
+    public void Play(AudioClip clip, Vector3? at, float volume = 0.8f)
     {
         if (clip == null || MazeSound.Silent)
         {
@@ -603,11 +603,11 @@ public class GunFx : MonoBehaviour
         near.PlayOneShot(clip, volume);
     }
 
-    public void Handle(AudioClip[] clips, Vector3? at, float volume = 0.8f)
+    public void Play(AudioClip[] clips, Vector3? at, float volume = 0.8f)
     {
         if (clips != null && clips.Length != 0)
         {
-            Handle(clips[Random.Range(0, clips.Length)], at, volume);
+            Play(clips[Random.Range(0, clips.Length)], at, volume);
         }
     }
 

@@ -250,35 +250,35 @@ public class Mount : MonoBehaviour
 
         float dt = Time.deltaTime;
         var me = Me;
-        float spot;
+        float heading;
         bool grounded = true;
 
         if (front != 0 && front == me)
         {
             ground = player.transform.position; // their body is already updated
-            spot = player.transform.eulerAngles.y + player.Veer;
+            heading = player.transform.eulerAngles.y + player.Veer;
             grounded = player.IsGrounded;
         }
         else if (front != 0 && network != null && network.TryGetHero(front, out var rider))
         {
             ground = rider.PosePosition;
-            spot = rider.PoseYaw;
+            heading = rider.PoseYaw;
             grounded = rider.PoseGrounded;
         }
         else
         {
             ground = at;
-            spot = yaw;
+            heading = yaw;
         }
 
         if (!placed)
         {
             lastGround = ground;
-            bodyYaw = spot;
+            bodyYaw = heading;
             placed = true;
         }
 
-        bodyYaw = Mathf.MoveTowardsAngle(bodyYaw, spot, TurnRate * dt);
+        bodyYaw = Mathf.MoveTowardsAngle(bodyYaw, heading, TurnRate * dt);
 
         var step = ground - lastGround;
         lastGround = ground;
@@ -291,7 +291,7 @@ public class Mount : MonoBehaviour
         if (grounded && speed > 0.4f)
             Hops += Mathf.Max(speed / hopLength, 1.6f) * dt;
         else if (grounded)
-            Hops = Mathf.MoveTowards(Hops, Mathf.Ceil(Hops), HomeFrom * dt);
+            Hops = Mathf.MoveTowards(Hops, Mathf.Ceil(Hops), 2.5f * dt);
         float phase = grounded ? Hops - Mathf.Floor(Hops) : AirPhase;
         Bounce = grounded ? hopLift * LiftAt(phase) * Mathf.Clamp01(speed / 2) : 0;
 
@@ -446,21 +446,21 @@ public class Mount : MonoBehaviour
     /// </summary>
     private void CallSpotFor(out Vector3 spot, out float facing)
     {
-        var eyes = player.transform.position;
+        var feet = player.transform.position;
         var heading = player.transform.eulerAngles.y;
-        spot = eyes;
+        spot = feet;
         facing = heading + 180;
 
         float best = -1;
         foreach (float turn in CallTurns)
         {
             var way = Quaternion.Euler(0, heading + turn, 0) * Vector3.forward;
-            var near = eyes + way * CallSpot;
+            var near = feet + way * CallSpot;
             if (!Physics.Raycast(near + Vector3.up * 1.5f, Vector3.down, out var hit, 4, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore)
-                || hit.point.y < eyes.y - 1) // over a drop it'd arrive standing on air
+                || hit.point.y < feet.y - 1) // over a drop it'd arrive standing on air
                 continue;
             near = hit.point;
-            if (Physics.CheckCapsule(near + Vector3.up * 0.6f, near + Vector3.up * 1.6f, AirPhase, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
+            if (Physics.CheckCapsule(near + Vector3.up * 0.6f, near + Vector3.up * 1.6f, 0.45f, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
                 continue;
             var clear = ClearRun(near, way, 6);
             if (clear <= best)
@@ -476,7 +476,7 @@ public class Mount : MonoBehaviour
     /// <summary>How far there is to run before the nearest thing in the way, or most.</summary>
     private static float ClearRun(Vector3 spot, Vector3 way, float most)
     {
-        if (!Physics.SphereCast(spot + Vector3.up, AirPhase, way, out var bump, most, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
+        if (!Physics.SphereCast(spot + Vector3.up, 0.45f, way, out var bump, most, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
             return most;
         return Mathf.Max(0, bump.distance - 0.5f);
     }
@@ -586,8 +586,7 @@ public class Mount : MonoBehaviour
     private void Arrive(float distance)
     {
         var from = Quaternion.Euler(0, yaw, 0) * Vector3.back;
-        var far = at + from * ClearRun(at, from, distance);
-        arriveFrom = far;
+        arriveFrom = at + from * ClearRun(at, from, distance);
         arriving = 0;
 
         ground = lastGround = at;

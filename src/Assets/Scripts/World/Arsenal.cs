@@ -216,7 +216,7 @@ public class Arsenal : MonoBehaviour
             Draw(Slot.Handguns, true);
         }
 
-        if (Fx != null) Fx.Handle(Fx.Clips?.grab, null, 0.9f);
+        if (Fx != null) Fx.Play(Fx.Clips?.grab, null, 0.9f);
         Save();
     }
 
@@ -229,7 +229,7 @@ public class Arsenal : MonoBehaviour
 
         Armory.Instance.Put(rack.Slot);
         Forget(gun);
-        if (Fx != null) Fx.Handle(Fx.Clips?.grab, rack.Center, 0.7f);
+        if (Fx != null) Fx.Play(Fx.Clips?.grab, rack.Center, 0.7f);
         Save();
     }
 
@@ -333,7 +333,7 @@ public class Arsenal : MonoBehaviour
         bloom = 0f;
 
         if (tools != null) tools.Sheathed = Hands != Slot.Melee;
-        if (Hands != Slot.Melee && Fx != null) Fx.Handle(Fx.Clips?.grab, null, 0.5f);
+        if (Hands != Slot.Melee && Fx != null) Fx.Play(Fx.Clips?.grab, null, 0.5f);
         SendArms();
     }
 
@@ -355,12 +355,12 @@ public class Arsenal : MonoBehaviour
     void SendArms()
     {
         if (network == null || !network.Online) return;
-        byte f = 255;
-        byte s = 255;
+        byte f = Gun.None;
+        byte s = Gun.None;
         if (Hands == Slot.Handguns && right != null)
         {
             f = (byte)right.kind;
-            s = left != null ? (byte)left.kind : (byte)255;
+            s = left != null ? (byte)left.kind : Gun.None;
         }
         else if (Hands == Slot.Long && longGun != null) f = (byte)longGun.kind;
         network.SendArms(f, s);
@@ -435,7 +435,7 @@ public class Arsenal : MonoBehaviour
     /// <summary>Щелчок пустого магазина — и попытка перезарядиться.</summary>
     void DryFire(Held gun)
     {
-        if (Fx != null) Fx.Handle(Fx.Clips?.dryFire, null, 0.8f);
+        if (Fx != null) Fx.Play(Fx.Clips?.dryFire, null, 0.8f);
         if (gun != null) gun.ready = Time.time + 0.25f;
         StartReload();
     }
@@ -585,8 +585,8 @@ public class Arsenal : MonoBehaviour
     {
         if (Fx == null || gun.view == null || Scoped) return;
         Vector3 at = gun.ejector != null ? gun.ejector.position : gun.view.transform.position;
-        Vector3 recoil = player.GetComponent<CharacterController>()?.velocity ?? Vector3.zero;
-        Fx.Eject(at, gun.view.transform.rotation, recoil, gun.spec.size, body);
+        Vector3 carried = player.GetComponent<CharacterController>()?.velocity ?? Vector3.zero;
+        Fx.Eject(at, gun.view.transform.rotation, carried, gun.spec.size, body);
     }
 
     // --- Перезарядка ---
@@ -608,7 +608,7 @@ public class Arsenal : MonoBehaviour
         {
             if (h == null || h.boltAt <= 0f || Time.time < h.boltAt) continue;
             h.boltAt = -1f;
-            if (Fx != null) Fx.Handle(Fx.Clips?.boltCycle, null, 0.8f);
+            if (Fx != null) Fx.Play(Fx.Clips?.boltCycle, null, 0.8f);
             Eject(h);
         }
 
@@ -618,7 +618,7 @@ public class Arsenal : MonoBehaviour
         if (!reloadHalf && Time.time >= reloadUntil - reloadSeconds * 0.4f)
         {
             reloadHalf = true;
-            if (Fx != null) Fx.Handle(Fx.Clips?.magIn, null, 0.8f);
+            if (Fx != null) Fx.Play(Fx.Clips?.magIn, null, 0.8f);
         }
 
         if (Time.time < reloadUntil) return;
@@ -627,7 +627,7 @@ public class Arsenal : MonoBehaviour
         else Fill(longGun);
 
         if (Fx != null && gun != null)
-            if (gun.spec.bolt) Fx.Handle(Fx.Clips?.boltCycle, null, 0.7f); else Fx.Handle(Fx.Clips?.slideRack, null, 0.7f);
+            if (gun.spec.bolt) Fx.Play(Fx.Clips?.boltCycle, null, 0.7f); else Fx.Play(Fx.Clips?.slideRack, null, 0.7f);
 
         Save();
     }
@@ -650,7 +650,7 @@ public class Arsenal : MonoBehaviour
         reloadUntil = Time.time + seconds;
         reloadHalf = false;
         aim = 0f;
-        if (Fx != null) Fx.Handle(Fx.Clips?.magOut, null, 0.8f);
+        if (Fx != null) Fx.Play(Fx.Clips?.magOut, null, 0.8f);
     }
 
     void Fill(Held gun)
@@ -697,7 +697,7 @@ public class Arsenal : MonoBehaviour
         float sway = Mathf.Sin(Time.time * 1.3f) * 0.003f * (1f - aim);
         float draw = 1f - raise;
 
-        Vector3 pos = at + new Vector3(0f, sway - draw * DrawSeconds - dip * 0.12f + kick * 0.012f,
+        Vector3 pos = at + new Vector3(0f, sway - draw * 0.3f - dip * 0.12f + kick * 0.012f,
                                        -kick * Mathf.Lerp(0.03f, 0.11f, spec.size));
 
         var eye = viewCamera.transform;
