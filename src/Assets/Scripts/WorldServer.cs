@@ -258,7 +258,7 @@ public class WorldServer : MonoBehaviour
         SendRiding(player);
         // Everybody else's bow is already out; the newcomer may not have seen it.
         foreach (Player other in players.Values)
-            if (other != player && (other.right != 255 || other.left != 255)) SendArms(other, player.number);
+            if (other != player && (other.right != Gun.None || other.left != Gun.None)) SendArms(other, player.number);
         foreach (Player other in players.Values)
             if (other != player && other.compass != 0) SendCompass(other, player.number);
         if (Armory.Instance != null) Armory.Instance.Welcome(player.number);
@@ -462,9 +462,9 @@ public class WorldServer : MonoBehaviour
         player.health = 0f;
         GetOff(player);
         // An empty bow and an empty sleeve.
-        if (player.right != 255 || player.left != 255)
+        if (player.right != Gun.None || player.left != Gun.None)
         {
-            player.left = player.right = 255;
+            player.left = player.right = Gun.None;
             SendArms(player);
         }
         if (player.compass != 0) { player.compass = 0; SendCompass(player); }
@@ -643,8 +643,8 @@ public class WorldServer : MonoBehaviour
             {
                 // An unknown gun is refused. The empty hand is always valid.
                 byte right = Wire.ReadByte(reader), left = Wire.ReadByte(reader);
-                if ((right != 255 && !Gun.Valid(right)) || (left != 255 && !Gun.Valid(left))) return;
-                if (player.dead) left = right = 255;
+                if ((right != Gun.None && !Gun.Valid(right)) || (left != Gun.None && !Gun.Valid(left))) return;
+                if (player.dead) left = right = Gun.None;
                 player.right = right;
                 player.left = left;
                 SendArms(player);
@@ -1510,8 +1510,8 @@ public class WorldServer : MonoBehaviour
         public bool rides;
         public float rideSeconds;
         public bool learning;
-        public byte right = 255;
-        public byte left = 255;
+        public byte right = Gun.None;
+        public byte left = Gun.None;
         public byte compass;
         public float shotBudget = ShotBurst;
         public float shotAt;
