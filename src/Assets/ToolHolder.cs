@@ -305,7 +305,7 @@ public class ToolHolder : MonoBehaviour
         if (b > a)
         {
             Mowing.Swath(player.transform.position, player.transform.forward,
-                         Mathf.Lerp(70f, -60f, a), Mathf.Lerp(70f, -60f, b));
+                         Mathf.Lerp(Mowing.SwathRight, Mowing.SwathLeft, a), Mathf.Lerp(Mowing.SwathRight, Mowing.SwathLeft, b));
         }
     }
 

@@ -361,7 +361,7 @@ public class RemoteHero : MonoBehaviour
             elapsed = Mathf.Min(elapsed + Time.deltaTime, spec.strike);
             if (!raised || !weaponSpec.mows) yield break;
             Mowing.Swath(transform.position, transform.forward,
-                Mathf.Lerp(70f, -60f, span), Mathf.Lerp(70f, -60f, elapsed / spec.strike));
+                Mathf.Lerp(Mowing.SwathRight, Mowing.SwathLeft, span), Mathf.Lerp(Mowing.SwathRight, Mowing.SwathLeft, elapsed / spec.strike));
             yield return null;
         }
     }

@@ -245,7 +245,7 @@ public class DejaVuField : MonoBehaviour
         foreach ((int x, int y, bool lateral) in layout.RoofEnds)
         {
             Vector3 at = MazeSpace.Center(layout, new Vector2Int(x, y))
-                         + (lateral ? Vector3.right : Vector3.forward) * 12f * 0.5f;
+                         + (lateral ? Vector3.right : Vector3.forward) * MazeLayout.CellSize * 0.5f;
             gabled.Add((at + Vector3.up * 39.6f, layout.Part(x, y)));
         }
 

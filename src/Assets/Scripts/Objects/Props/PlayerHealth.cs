@@ -139,11 +139,11 @@ public class PlayerHealth : MonoBehaviour
     public void Struck(float amount, float left, bool pounce, byte by)
     {
         if (!Alive) return;
-        if (by >= 100)
+        if (by >= MazeMachines.HazardBase)
         {
             // A machine did this, so the death screen names the machine.
             Blow(amount, left, pounce, null,
-                (MazeMachines.Hazard)(by - 100));
+                (MazeMachines.Hazard)(by - MazeMachines.HazardBase));
             return;
         }
         Blow(amount, left, pounce, Monster.For((Monster.Kind)by).name);
